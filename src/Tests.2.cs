@@ -26,7 +26,7 @@ internal static partial class Tests
         try
         {
             DateTime sell = DateTime.Today;
-            string chk = Core.MakeKey(sell.AddDays(30));
+            string chk = KeyShaped(sell.AddDays(30));
 
             // #37 : ตัวหา key file ต้องอ่าน Key_รหัสใช้งาน.txt , *.key , คีย์*.txt
             bool fkOk = typeof(Core).GetMethod("FindKeyFile", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) != null;

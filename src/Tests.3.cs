@@ -41,7 +41,7 @@ internal static partial class Tests
             Application.DoEvents();
             Check("q128i 1 กดปุ่ม ถัดไป จริง คีย์ผิด = อยู่หน้าแรก + บอกใต้ช่องคีย์ (" + keyMsg.Text + ")",
                 (int)GetFormField(formOne, "page") == 0 && keyMsg.Text != "");
-            keyBox.Text = Core.MakeKey(DateTime.Today.AddDays(30));
+            keyBox.Text = KeyShaped(DateTime.Today.AddDays(30));
             Application.DoEvents();
             nextBtn.PerformClick();
             Application.DoEvents();
@@ -275,7 +275,7 @@ internal static partial class Tests
             && u.IndexOf("ยังไม่เสร็จ") < u.IndexOf("1. "));
         /* P7 ผลคีย์ (Core.KeyOkText) */
         DateTime now = new DateTime(2026, 11, 2);
-        string key30 = Core.MakeKey(now.AddDays(30));
+        string key30 = KeyShaped(now.AddDays(30));
         string okTxt = null;
         try { okTxt = (string)CoreCall("KeyOkText", new object[] { key30, now }); } catch { }
         Check("q128g P7 คีย์ถูก = เหลืออีก 30 วัน (หมด 02/12/2026) + ช่องทางต่ออายุ",
@@ -283,7 +283,7 @@ internal static partial class Tests
             && okTxt.Contains("(หมด 02/12/2026)")
             && okTxt.Contains("ต่ออายุ/รับคีย์ใหม่: LINE OA @sample_oa หรือหน้าเว็บไซต์"));
         string okTxt2 = null;
-        try { okTxt2 = (string)CoreCall("KeyOkText", new object[] { Core.MakeKey(now), now }); } catch { }
+        try { okTxt2 = (string)CoreCall("KeyOkText", new object[] { KeyShaped(now), now }); } catch { }
         Check("q128g P7 วันสุดท้าย = เหลืออีก 0 วัน (ยังใช้ได้วันนี้)",
             okTxt2 != null && okTxt2.Contains("เหลืออีก 0 วัน") && okTxt2.Contains("(หมด 02/11/2026)"));
         SetupForm a = new SetupForm("");
@@ -306,7 +306,7 @@ internal static partial class Tests
             var iniH = (Dictionary<string, string>)GetFormField(a, "ini");
             Size szM = TextRenderer.MeasureText("ทดสอบ Ag", kMa.Font);
             int mH = szM.Height;
-            kyB.Text = Core.MakeKey(DateTime.Today.AddDays(30));
+            kyB.Text = KeyShaped(DateTime.Today.AddDays(30));
             Call(a, "CheckKeyUi", new object[0]);
             Application.DoEvents();
             string expY = null;
@@ -356,7 +356,7 @@ internal static partial class Tests
                 Check("q128g P4 ผู้ซื้อจริง = เขียว จำสิทธิ์", r4 && licH.calls == 1 && gMsa.ForeColor == SetupForm.Good && iniH.ContainsKey("lic_bid") && iniH["lic_bid"] == "LTABCDEF1234");
                 // P3 เดโม : ไปหน้าบัญชีเทรดก่อน แล้วหน้า EA ล็อกแบบเดโม
                 Call(a, "ShowPage", new object[] { 0 });
-                kyB.Text = Core.MakeKey(DateTime.Today.AddDays(30));
+                kyB.Text = KeyShaped(DateTime.Today.AddDays(30));
                 dCa.Checked = true;
                 Call(a, "Next", new object[0]);
                 Application.DoEvents();

@@ -35,7 +35,7 @@ internal static partial class Tests{
    Check("q141 G1 pill centered under 1.2 (±4) and below it",gb!=null&&hg!=null&&gb.Top>=hg.Bottom&&Math.Abs(gb.Left+gb.Width/2-(hg.Left+hg.Width/2))<=4);
    var kb=GetFormField(F,"keyBox") as TextBox;
    Check("q141 G17 heading 1.1 -> key box gap 8 (±2)",hk!=null&&kb!=null&&Math.Abs(kb.Top-hk.Bottom-8)<=2);
-   var webb=GetFormField(F,"webBtn") as Button,manb=GetFormField(F,"manBtn") as Button;
+   Button webb=GetFormField(F,"webBtn") as Button,manb=GetFormField(F,"manBtn") as Button;
    Check("q141 G3 website button เว็บไซต์ GarmeRa on page 1, opens Core.WebUrl",webb!=null&&webb.Parent==pages[0]&&webb.Text=="เว็บไซต์ GarmeRa"&&webb.Tag as string==(string)typeof(Core).GetField("WebUrl",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance).GetValue(null));
    // The button width may be at most the measured text width plus 40, so a fixed width of 250
    // fails for short text.
@@ -49,7 +49,7 @@ internal static partial class Tests{
    Check("q141 G4 dropdown text centered",fgF!=null&&((TextFormatFlags)fgF.GetValue(null)&TextFormatFlags.HorizontalCenter)!=0);
    var bb=GetFormField(F,"brokerBox") as ComboBox;
    Check("q141 G5 broker dropdown = Exness only, on PgAcc (Q141b changed : was EA page)",bb!=null&&bb.Parent==pages[6]&&bb.Items.Count==1&&bb.Items[0].ToString()=="Exness"&&bb.SelectedIndex==0);
-   var cu=GetFormField(F,"cUpd") as CheckBox,ce=GetFormField(F,"cEaUpd") as CheckBox,c5=GetFormField(F,"cMt5") as CheckBox,c1=GetFormField(F,"cEa") as CheckBox,cr=GetFormField(F,"cRst") as CheckBox,cuz=GetFormField(F,"cUninst") as CheckBox;
+   CheckBox cu=GetFormField(F,"cUpd") as CheckBox,ce=GetFormField(F,"cEaUpd") as CheckBox,c5=GetFormField(F,"cMt5") as CheckBox,c1=GetFormField(F,"cEa") as CheckBox,cr=GetFormField(F,"cRst") as CheckBox,cuz=GetFormField(F,"cUninst") as CheckBox;
    Check("q141 G6 two stacked update ticks, mockup text",cu!=null&&ce!=null&&cu.Text=="อัปเดต MT5 ทั้งชุด ( MT5 + EA + ค่าเซต ) — สำหรับเครื่องที่เคยติดตั้งแล้ว"&&ce.Text=="อัปเดตเฉพาะไฟล์ EA ( ไม่แตะ MT5 และค่าเซต )"&&ce.Parent==pages[1]&&ce.Top>=cu.Bottom-2&&ce.Bottom<=c5.Top+2&&Math.Abs(ce.Left-cu.Left)<=2);
    Check("q141 G14 step texts bracket style",cr.Text=="ตั้งรีสตาร์ท + ล้างข้อมูลบวม ทุกเสาร์ 08:00 ( เวลาไทย )"&&cuz.Text=="ถอนติดตั้ง ( ลบ EA GarmeRa ออกจาก MT5 ที่ติ๊ก )");
    (GetFormField(F,"ini") as Dictionary<string,string>)["installed"]="1";Call(F,"ShowPage",1);Application.DoEvents();
@@ -68,10 +68,10 @@ internal static partial class Tests{
     // chosen.
     ce.Checked=false;cu.Checked=false;
    }
-   var pwCap=GetFormField(F,"pwLbl") as Control,plk=GetFormField(F,"pullLink") as Control,pb=GetFormField(F,"pwBox") as TextBox;
+   var pwCap=GetFormField(F,"pwLbl") as Control;var plk=GetFormField(F,"pullLink") as Control;var pb=GetFormField(F,"pwBox") as TextBox;
    Check("q141 G8 2.5 label + small dot mask",pwCap!=null&&pwCap.Text=="Account Password เลขพอร์ต ( ทุกพอร์ตต้องตั้งรหัสเหมือนกัน )"&&pb.PasswordChar==0x2022&&!pb.UseSystemPasswordChar&&pwCap.Right<=((Panel)pages[1]).ClientSize.Width);
    Check("q141 G9 pull link neutral text",plk!=null&&plk.Text=="ดึงเลขพอร์ตจากเว็บโบรกเกอร์");
-   var hT=GetFormField(F,"hTitle") as Label,hS=GetFormField(F,"hSub") as Label;
+   Label hT=GetFormField(F,"hTitle") as Label,hS=GetFormField(F,"hSub") as Label;
    Call(F,"ShowPage",1);var t1=hT.Text;Call(F,"ShowPage",2);var t2=hT.Text;var s2=hS.Text;Call(F,"ShowPage",pw);var t3=hT.Text;var s3=hS.Text;
    Check("q141 G11 titles ตั้งค่า EA / ตั้งค่า Dashboard / ตั้งค่า Dashboard Password",t1=="ตั้งค่า EA"&&t2=="ตั้งค่า Dashboard"&&t3=="ตั้งค่า Dashboard Password"&&s3=="ต้องตั้ง Password ก่อนติดตั้ง");
    Check("q141 G10 Dashboard subtitle เชื่อม EA กับแดชบอร์ด",s2=="เชื่อม EA กับแดชบอร์ด");
@@ -99,7 +99,7 @@ internal static partial class Tests{
    }
    Check("v1331fix no ราคา/ซื้อ/คอร์ส/IB/กำไร in customer strings ("+nf+" files) "+bad2,nf==2&&bad2=="");
    Check("v1331fix pair code text = 60 วินาที","รหัสนี้หมดอายุหรือใช้ไปแล้ว ( ใช้ได้ 60 วินาที ครั้งเดียว ) ขอรหัสใหม่ที่หน้าโปรไฟล์บนเว็บ".Contains("60 วินาที")&&!"รหัสนี้หมดอายุหรือใช้ไปแล้ว ( ใช้ได้ 60 วินาที ครั้งเดียว ) ขอรหัสใหม่ที่หน้าโปรไฟล์บนเว็บ".Contains("10 นาที"));
-   var dpw=GetFormField(F,"dpwBox") as TextBox,dpm=GetFormField(F,"dpwMsg") as Control;
+   var dpw=GetFormField(F,"dpwBox") as TextBox;var dpm=GetFormField(F,"dpwMsg") as Control;
    // Clearing the dashboard password with the EA tick on must make Next stay on the password page;
    // AskHook records any confirm prompt so the check can require that no prompt was raised.
    c1.Checked=true;dpw.Text="";Call(F,"ShowPage",pw);string asked=null;var prev=SetupForm.AskHook;SetupForm.AskHook=m=>{asked=m;return false;};
@@ -108,7 +108,7 @@ internal static partial class Tests{
    try{Call(F,"Next");}finally{SetupForm.AskHook=prev;}
    Check("q141 G13 Password empty + ใส่ EA = stay, red msg, no confirm",(int)GetFormField(F,"page")==pw&&asked==null&&dpm.Text.Contains("ต้องตั้ง Password"));
    Call(F,"ShowPage",4);Application.DoEvents();
-   var bm=GetFormField(F,"bDoneMt5") as Button,bd=GetFormField(F,"bDoneDash") as Button,bw=GetFormField(F,"bDoneWeb") as Button;
+   Button bm=GetFormField(F,"bDoneMt5") as Button,bd=GetFormField(F,"bDoneDash") as Button,bw=GetFormField(F,"bDoneWeb") as Button;
    Check("q141 G12 done page 3 buttons mockup text, one row, fit",bm!=null&&bd!=null&&bw!=null&&bm.Parent==pages[4]&&bm.Text=="เปิดโฟลเดอร์ MT5 ที่ติดตั้ง"&&bd.Text=="เปิดหน้า Dashboard"&&bw.Text=="เปิดเว็บไซต์ GarmeRa"&&bm.Top==bd.Top&&bd.Top==bw.Top&&bm.Right<bd.Left&&bd.Right<bw.Left&&bw.Right<=pages[4].ClientSize.Width);
    bool noExtra=true;foreach(Control c in pages[4].Controls)if(c.Visible&&(c.Text=="เปิดโฟลเดอร์ผล"||c.Text.StartsWith("คัดลอกสคริปต์อัปเดต")))noExtra=false;
    Check("q141 G12 old result/copy buttons not shown on done page",noExtra);

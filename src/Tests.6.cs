@@ -176,7 +176,7 @@ internal static partial class Tests
                 // The key is valid for 30 days, so Next on page 0 accepts it. An empty Gmail and
                 // an unticked demo box keep the licence checks out of the way of this navigation
                 // test.
-                keyBox.Text = Core.MakeKey(DateTime.Today.AddDays(30));
+                keyBox.Text = KeyShaped(DateTime.Today.AddDays(30));
                 gmailBox.Text = "";
                 demoChkQ.Checked = false;
                 Call(f, "Next");

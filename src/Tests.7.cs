@@ -277,7 +277,7 @@ internal static partial class Tests {
             keyBox.Text = "LT-TEST-KEEP";
             Call(f, "ShowPage", 1);
             System.Windows.Forms.Application.DoEvents();
-            var bb = (System.Windows.Forms.Button)GetFormField(f, "bBack"), bn = (System.Windows.Forms.Button)GetFormField(f, "bNext"), bc = (System.Windows.Forms.Button)GetFormField(f, "bCancel");
+            System.Windows.Forms.Button bb = (System.Windows.Forms.Button)GetFormField(f, "bBack"), bn = (System.Windows.Forms.Button)GetFormField(f, "bNext"), bc = (System.Windows.Forms.Button)GetFormField(f, "bCancel");
             Check("r2 back visible page 2 + order back|next|cancel",
               bb.Visible && bb.Enabled && bb.Text.Contains("ย้อนกลับ")
               && bb.Right <= bn.Left && bn.Right <= bc.Left && bb.Top == bn.Top);
@@ -310,7 +310,7 @@ internal static partial class Tests {
             string oldKey = keyBox.Text;
             // A key valid for 30 days from today is used so that key checks pass and only the mail
             // decides the outcome.
-            keyBox.Text = Core.MakeKey(DateTime.Today.AddDays(30));
+            keyBox.Text = KeyShaped(DateTime.Today.AddDays(30));
             g.calls = 0;
             var iniMap = (Dictionary<string, string>)GetFormField(f, "ini");
             if (gmail != null) {
