@@ -109,10 +109,10 @@ partial class SetupForm : Form {
             bUninst.Location = new Point(bGuide.Right + 12, t);
         };
         Controls.Add(foot);
-        headP = new Panel { Dock = DockStyle.Top, Height = 80, BackColor = Background };
+        headP = new Panel { Dock = DockStyle.Top, Size = new Size(558, 80), BackColor = Background };
         hTitle = new Label { AutoSize = true, Left = PX, Top = 10, Font = UiFonts.Body(15f, FontStyle.Bold), ForeColor = InkColor };
         hSub = new Label { AutoSize = true, Left = PX, Top = 48, Font = UiFonts.Body(10f, FontStyle.Regular), ForeColor = Muted };
-        verLbl = new Label { AutoSize = true, Top = 12, Text = "ตัวติดตั้ง VPS v" + Core.AppVersion, ForeColor = Muted, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+        verLbl = new Label { AutoSize = true, Top = 12, Text = "ตัวติดตั้ง VPS v" + Core.AppVersion, Font = UiFonts.Body(10f, FontStyle.Regular), ForeColor = Muted, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         swBox = new Panel { Size = new Size(274, 36), Top = 40, BackColor = Background, Anchor = AnchorStyles.Top | AnchorStyles.Right, Visible = false };
         headP.Controls.AddRange(new Control[] { hTitle, hSub, verLbl, swBox });
         verLbl.Left = 558 - 12 - verLbl.PreferredWidth; swBox.Left = 558 - 12 - swBox.Width;

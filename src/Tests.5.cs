@@ -51,7 +51,7 @@ internal static partial class Tests{
    Check("q141 G5 broker dropdown = Exness only, on PgAcc (Q141b changed : was EA page)",bb!=null&&bb.Parent==pages[6]&&bb.Items.Count==1&&bb.Items[0].ToString()=="Exness"&&bb.SelectedIndex==0);
    CheckBox cu=GetFormField(F,"cUpd") as CheckBox,ce=GetFormField(F,"cEaUpd") as CheckBox,c5=GetFormField(F,"cMt5") as CheckBox,c1=GetFormField(F,"cEa") as CheckBox,cr=GetFormField(F,"cRst") as CheckBox,cuz=GetFormField(F,"cUninst") as CheckBox;
    Check("q141 G6 two stacked update ticks, mockup text",cu!=null&&ce!=null&&cu.Text=="อัปเดต MT5 ทั้งชุด ( MT5 + EA + ค่าเซต ) — สำหรับเครื่องที่เคยติดตั้งแล้ว"&&ce.Text=="อัปเดตเฉพาะไฟล์ EA ( ไม่แตะ MT5 และค่าเซต )"&&ce.Parent==pages[1]&&ce.Top>=cu.Bottom-2&&ce.Bottom<=c5.Top+2&&Math.Abs(ce.Left-cu.Left)<=2);
-   Check("q141 G14 step texts bracket style",cr.Text=="ตั้งรีสตาร์ท + ล้างข้อมูลบวม ทุกเสาร์ 08:00 ( เวลาไทย )"&&cuz.Text=="ถอนติดตั้ง ( ลบ EA GarmeRa ออกจาก MT5 ที่ติ๊ก )");
+   Check("q141 G14 step texts bracket style",cr.Text=="ตั้งรีสตาร์ท + ล้างข้อมูลบวม ทุกเสาร์ 08:00 ( เวลาไทย )"&&cuz.Text=="ถอนติดตั้ง ( ลบ EA LazyTrader ออกจาก MT5 ที่ติ๊ก )");
    (GetFormField(F,"ini") as Dictionary<string,string>)["installed"]="1";Call(F,"ShowPage",1);Application.DoEvents();
    var bue=GetFormField(F,"bUpdEa") as Control;
    Check("q141 G6 yellow update-EA button not shown (replaced by tick)",bue==null||!bue.Visible);
