@@ -30,7 +30,7 @@ static partial class Tests
    RunSetupWizardChecks, RunKeyAndAccountTests, PortTemplateAndPayloadTests, PickArgAndSetupUiTests,
    StartedMt5JudgeTests, VerifySheetConnectionPages, VerifySheetLinkBehavior, TestCountSelectionAndPayloadFilter,
    TestPayloadEmbeddingAndExtraction, TestUninstallFlow, TestReleaseArtifacts, RunInstallStopAndCloseTests,
-   RunRollbackTests, RunDashCheckTests, RunUpdateTests, CheckFamilySetup, CheckUpdateFlow }) {
+   RunRollbackTests, RunDashCheckTests, RunUpdateTests, CheckFamilySetup, CheckUpdateFlow, RunWholeInstallCheck }) {
    group = g.Method.Name;
    try { g(); Application.DoEvents(); }
    catch (Exception e) {
