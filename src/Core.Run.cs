@@ -46,7 +46,9 @@ static partial class Core {
                     if (File.Exists(o) && string.Equals(File.ReadAllText(o, Encoding.Unicode).Trim(), dir, StringComparison.OrdinalIgnoreCase)) return h;
                 }
         } catch { }
-        return Directory.Exists(Path.Combine(dir, "MQL5")) && Directory.Exists(Path.Combine(dir, "logs")) ? dir : null;
+        // Full path: off Windows "C:\..." is relative, and MONO_IOMAP maps backslashes in full paths only.
+        string full = Path.GetFullPath(dir);
+        return Directory.Exists(Path.Combine(full, "MQL5")) && Directory.Exists(Path.Combine(full, "logs")) ? full : null;
     }
     internal static List<string> MissingMarkers(List<string> expect, string basePath, string termRoot) {
         return expect.Where(t => { string d = DataDir(basePath + t, termRoot); return d == null || !File.Exists(Path.Combine(d, @"MQL5\Files\" + Marker)); }).ToList();
@@ -143,7 +145,7 @@ static partial class Core {
         var r = new List<string[]>();
         // Split by hand: basePath is a Windows path, which Path does not split off Windows.
         int i = basePath.LastIndexOfAny(new[] { '\\', '/' });
-        string parent = basePath.Substring(0, i + 1), pre = basePath.Substring(i + 1);
+        string parent = Path.GetFullPath(basePath.Substring(0, i + 1)), pre = basePath.Substring(i + 1);
         if (!Directory.Exists(parent)) return r;
         var tags = Directory.GetDirectories(parent, pre + "*").Select(x => Path.GetFileName(x).Substring(pre.Length));
         foreach (string tag in tags.OrderBy(t => t.PadLeft(3, '0')).ThenBy(t => -t.Length)) {
