@@ -143,7 +143,7 @@ static partial class Core {
     // Every MT5 under basePath that got our EAs (MQL5\Experts\LazyTrader), rows prefixed "MT5 <tag>: ".
     internal static List<string[]> DashCheckAll(string termRoot, string basePath, DateTime now) {
         var r = new List<string[]>();
-        // Split by hand: basePath is a Windows path, which Path does not split off Windows.
+        // Split by hand at the last separator, so a Windows basePath splits the same off Windows.
         int i = basePath.LastIndexOfAny(new[] { '\\', '/' });
         string parent = Path.GetFullPath(basePath.Substring(0, i + 1)), pre = basePath.Substring(i + 1);
         if (!Directory.Exists(parent)) return r;
