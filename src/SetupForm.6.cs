@@ -117,8 +117,8 @@ partial class SetupForm : Form {
         Button b = (Button)s;
         float cx = b.Width / 2f, cy = b.Height / 2f;
         float ow = b.Width * 0.70f, oh = ow * 0.56f;
-        // One handler draws both eye buttons; any button other than the demo one is tied to pwBox.
-        TextBox t = (b == DemoPasswordEye) ? DemoPasswordBox : pwBox;
+        // One handler draws all three eye buttons; each follows the box it toggles.
+        TextBox t = (b == DemoPasswordEye) ? DemoPasswordBox : (b == tgEye) ? tgToken : pwBox;
         // PasswordChar of zero means the text is visible, drawn in yellow and struck through.
         Color ink = t.PasswordChar != 0 ? InkColor : Yellow;   // yellow = password shown
         using (Pen pen = new Pen(ink, 1.8f))
