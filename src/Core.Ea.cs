@@ -59,6 +59,12 @@ static partial class Core {
     internal static List<string[]> PlanSteps(bool mt5, bool ea, bool rst, int vps, string fams, string extra, string dropDir) { throw Todo(5); }
     internal static string ConfirmText(int vps, int mtCount, string fams, List<string[]> plan) { throw Todo(5); }
     internal static string Mt5OpenNote(string[] runningTags) { throw Todo(5); }
-    internal static List<string> UninstTags(bool[] picked, int vps) { throw Todo(5); }
-    internal static IEnumerable<string[]> UninstFams { get { throw Todo(5); } }
+    // The VPS's own MT5 ("0N") first, then the global number of each ticked MT5.
+    internal static List<string> UninstTags(bool[] picked, int vps) {
+        List<string> t = new List<string> { vps.ToString("D2") };
+        for (int i = 0; i < 10; i++) if (picked[i]) t.Add(((vps - 1) * 10 + i + 1).ToString());
+        return t;
+    }
+    // {family, course folder under Experts\LazyTrader and Presets\LazyTrader}; A/C/D plug in later.
+    internal static string[][] UninstFams = { new[] { "B", "B_คอร์ส" } };
 }
