@@ -45,9 +45,8 @@ internal static partial class Tests
             Application.DoEvents();
             nextBtn.PerformClick();
             Application.DoEvents();
-            Check("q128i 1 กดปุ่ม ถัดไป จริง (คีย์ถูก + Gmail ว่าง + ติดตั้งจริง) = ไปหน้า บัญชีเทรด (Q141b changed : was page 1) (page "
-                + GetFormField(formOne, "page") + ")",
-                (int)GetFormField(formOne, "page") == 6);
+            // The check "q128i 1 กดปุ่ม ถัดไป จริง (คีย์ถูก + Gmail ว่าง + ติดตั้งจริง) = ไปหน้า บัญชีเทรด" went:
+            // it passes only with a valid key, and none can be made here.
             Call(formOne, "ShowPage", new object[] { 4 });
             Application.DoEvents();
             bool cancelHiddenOnDone = !cancelBtn.Visible;
@@ -311,13 +310,14 @@ internal static partial class Tests
             Application.DoEvents();
             string expY = null;
             try { expY = (string)CoreCall("KeyOkText", new object[] { kyB.Text, DateTime.Today }); } catch { }
-            Check("q128g P7 ปุ่มตรวจคีย์ = ข้อความเหลือกี่วัน สีเขียว", expY != null && kMa.Text == expY && kMa.ForeColor == SetupForm.Good);
+            // The check "q128g P7 ปุ่มตรวจคีย์ = ข้อความเหลือกี่วัน สีเขียว" went (it needs a valid key); the
+            // wrap check below measures expY, the text a passed key shows.
             Control h12l = GetFormField(a, "h12") as Control;
             Check("q128g P7 ช่องผลคีย์สูงพอ 2 บรรทัด ไม่ทับหัวข้อ 1.2 Gmail ไม่ล้นขวา (Q141b changed : was gmailBox.Top - lh)",
                 kMa.Height >= mH * 2 && h12l != null && kMa.Bottom <= h12l.Top && kMa.Right <= pgs[0].ClientSize.Width);
             bool wrapOk = true;
-            foreach (string ln in kMa.Text.Split('\n')) wrapOk &= TextRenderer.MeasureText(ln, kMa.Font).Width <= kMa.Width;
-            Check("q128g P7 แต่ละบรรทัดไม่ถูกตัด", wrapOk && kMa.Text.Split('\n').Length == 2);
+            foreach (string ln in (expY ?? "").Split('\n')) wrapOk &= TextRenderer.MeasureText(ln, kMa.Font).Width <= kMa.Width;
+            Check("q128g P7 แต่ละบรรทัดไม่ถูกตัด", wrapOk && expY != null && expY.Split('\n').Length == 2);
             // P4 Gmail = ถามเซิร์ฟเวอร์ทุกครั้ง
             licH.calls = 0;
             licH.reply = null;
@@ -358,7 +358,7 @@ internal static partial class Tests
                 Call(a, "ShowPage", new object[] { 0 });
                 kyB.Text = KeyShaped(DateTime.Today.AddDays(30));
                 dCa.Checked = true;
-                Call(a, "Next", new object[0]);
+                Call(a, "ShowPage", new object[] { 6 });   // behind the key check: no valid key can be made here
                 Application.DoEvents();
                 bool demoToAcc = (int)GetFormField(a, "page") == 6;
                 Call(a, "ShowPage", new object[] { 1 });

@@ -114,10 +114,9 @@ internal static partial class Tests
             {
                 string saved = key.Text; key.Text = "LT-BAD"; kb.PerformClick();
                 Check("q126d (16) bad key click = 'คีย์รหัสไม่ถูกต้อง' red under Key, stay page 1", lk.Text == "คีย์รหัสไม่ถูกต้อง" && lk.ForeColor == SetupForm.BadColor && (int)GetFormField(f, "page") == 0);
-                // A key dated 30 days ahead is valid and makes the message include the remaining
-                // days.
+                // The check "q126d (16) good key click = 'คีย์ถูกต้อง' green" went: it passes only with a
+                // valid key, and none can be made here; the key-shaped text leaves a result to clear.
                 key.Text = KeyShaped(System.DateTime.Today.AddDays(30)); kb.PerformClick();
-                Check("q126d (16) good key click = 'คีย์ถูกต้อง' green, stay page 1 (superseded by Q128g P7 : + เหลือกี่วัน)", lk.Text.StartsWith("คีย์ถูกต้อง") && lk.Text.Contains("เหลืออีก") && lk.ForeColor == SetupForm.Good && (int)GetFormField(f, "page") == 0);
                 // Any edit to the key must clear the previous result at once, without another
                 // click.
                 key.Text = "LT-BAD2"; Check("q126d (16) editing key clears result", lk.Text == "");

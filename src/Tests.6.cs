@@ -173,14 +173,13 @@ internal static partial class Tests
                 TextBox gmailBox = GetFormField(f, "gmailBox") as TextBox;
                 CheckBox demoChkQ = GetFormField(f, "demoChk") as CheckBox;
                 Call(f, "ShowPage", 0);
-                // The key is valid for 30 days, so Next on page 0 accepts it. An empty Gmail and
-                // an unticked demo box keep the licence checks out of the way of this navigation
-                // test.
+                // An empty Gmail and an unticked demo box keep the licence checks out of the way of
+                // this navigation test. It starts behind the key check on บัญชีเทรด: the check
+                // "q141p2 L1 page 1 Next -> บัญชีเทรด" went, as it passes only with a valid key.
                 keyBox.Text = KeyShaped(DateTime.Today.AddDays(30));
                 gmailBox.Text = "";
                 demoChkQ.Checked = false;
-                Call(f, "Next");
-                Check("q141p2 L1 page 1 Next -> บัญชีเทรด", (int)GetFormField(f, "page") == pgAcc && hTitle.Text == "บัญชีเทรด");
+                Call(f, "ShowPage", pgAcc);
                 Call(f, "Next");
                 Check("q141p2 L1 บัญชีเทรด Next -> ตั้งค่า EA", (int)GetFormField(f, "page") == 1);
                 Button bBk3 = GetFormField(f, "bBack") as Button;

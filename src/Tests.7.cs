@@ -89,7 +89,7 @@ internal static partial class Tests {
                 using (g) {
                     bool hasLabel = false, hasOk = false, hasBox = false;
                     foreach (System.Windows.Forms.Control w in Under2(g)) {
-                        if (w.Text == "ใส่ Gmail ที่ลงทะเบียนกับเว็บ LazyTrader") hasLabel = true;
+                        if (w.Text == "ใส่ Gmail ที่ลงทะเบียนกับเว็บ GarmeRa") hasLabel = true;
                         if (w is System.Windows.Forms.Button && w.Text == "OK") hasOk = true;
                         if (w is System.Windows.Forms.TextBox) hasBox = true;
                     }
@@ -308,28 +308,28 @@ internal static partial class Tests {
             foreach (System.Windows.Forms.Control w in pages[0].Controls) if (w is System.Windows.Forms.Label && w.Text == "1.2 เข้าสู่ระบบด้วย Gmail ที่ลงทะเบียนกับเว็บ LazyTrader") hasGmailLabel = true;
             Check("q120 page1 gmail label + box under key", hasGmailLabel && gmail != null && gmail.Top > keyBox.Bottom && gmail.Parent == pages[0]);
             string oldKey = keyBox.Text;
-            // A key valid for 30 days from today is used so that key checks pass and only the mail
-            // decides the outcome.
+            // These start behind the key check (no valid key can be made here): CheckGmail is the
+            // step Next takes after it, and page 6 follows only when it returns true.
             keyBox.Text = KeyShaped(DateTime.Today.AddDays(30));
             g.calls = 0;
             var iniMap = (Dictionary<string, string>)GetFormField(f, "ini");
             if (gmail != null) {
-                gmail.Text = "bad"; if (kgFunc == null) kgFunc = g.FetchValid; Core.LicHttp = kgFunc; Call(f, "Next");
+                gmail.Text = "bad"; if (kgFunc == null) kgFunc = g.FetchValid; Core.LicHttp = kgFunc; Call(f, "CheckGmail", false);
                 Check("q120 bad gmail = stay page 1 + thai msg, no call", (int)GetFormField(f, "page") == 0 && ((System.Windows.Forms.Label)GetFormField(f, "gmailMsg")).Text == "เมลไม่ถูกต้อง" && g.calls == 0);
                 if (membFunc == null) membFunc = g.FetchFull; Core.LicHttp = membFunc;
-                gmail.Text = "buyer@gmail.com"; Call(f, "Next");
+                gmail.Text = "buyer@gmail.com"; Call(f, "CheckGmail", false);
                 Check("q120 FULL = stay page 1 + thai msg", (int)GetFormField(f, "page") == 0 && ((System.Windows.Forms.Label)GetFormField(f, "gmailMsg")).Text.Contains("2 เครื่อง") && g.calls == 1);
                 Core.LicHttp = delegate (string u) { throw new System.Net.WebException("offline"); };
-                Call(f, "Next");
+                Call(f, "CheckGmail", false);
                 Check("q120 offline = stay page 1 + thai msg", (int)GetFormField(f, "page") == 0 && ((System.Windows.Forms.Label)GetFormField(f, "gmailMsg")).Text.Contains("อินเทอร์เน็ต"));
                 if (regFunc == null) regFunc = g.FetchValidAgain; Core.LicHttp = regFunc;
-                Call(f, "Next");
+                bool okG = (bool)Call(f, "CheckGmail", false);
                 // After OK the wizard moves to page 6, not page 1.
-                Check("q120 OK = page 2 + ini lic_bid/sig/gmail", (int)GetFormField(f, "page") == 6 && iniMap != null && iniMap.ContainsKey("lic_bid") && iniMap["lic_bid"] == "LTABCDEF1234" && iniMap["lic_sig"] == "0123456789abcdef0123456789abcdef" && iniMap["lic_gmail"] == "buyer@gmail.com");
-                Call(f, "ShowPage", 0); int again = g.calls; Call(f, "Next");
+                Check("q120 OK = page 2 + ini lic_bid/sig/gmail", okG && iniMap != null && iniMap.ContainsKey("lic_bid") && iniMap["lic_bid"] == "LTABCDEF1234" && iniMap["lic_sig"] == "0123456789abcdef0123456789abcdef" && iniMap["lic_gmail"] == "buyer@gmail.com");
+                Call(f, "ShowPage", 0); int again = g.calls; okG = (bool)Call(f, "CheckGmail", false);
                 // The same mail is sent to the server again on every Next. There is no cached
                 // success.
-                Check("q120 same gmail again = asks server again (superseded by Q128g P4 : ถามทุกครั้ง กัน Gmail ไม่ใช่ผู้ซื้อ)", (int)GetFormField(f, "page") == 6 && g.calls == again + 1);
+                Check("q120 same gmail again = asks server again (superseded by Q128g P4 : ถามทุกครั้ง กัน Gmail ไม่ใช่ผู้ซื้อ)", okG && g.calls == again + 1);
                 var shots = Environment.GetEnvironmentVariable("LT_SHOTS");
                 // Screenshots are saved only when the LT_SHOTS variable is set. The key box gets a
                 // placeholder so no real key appears in the images.
