@@ -89,6 +89,7 @@ function J-Task($name) {
     if ($LASTEXITCODE -ne 0) { J-Add "TASK`t$name" }
 }
 function J-Reg($key, $name) {
+    if (-not (Get-PSDrive ($key -replace ':.*') -ErrorAction SilentlyContinue)) { return }   # no such drive (HKCU: off Windows): nothing to change
     $v = (Get-ItemProperty -LiteralPath $key -Name $name -ErrorAction SilentlyContinue).$name
     if ($null -eq $v) { J-Add "REG`t$key`t$name`tnew" } else { J-Add "REG`t$key`t$name`told`t$v" }
 }
