@@ -10,8 +10,8 @@ static partial class Core {
     internal static readonly string[] SymNames = { "ทองคำ XAUUSD", "บิตคอยน์ BTCUSD" };
     // Guide links: {link text, page file in 1_โปรแกรม\คู่มือ}.
     internal static readonly string[][] Guides = {
-        new[] { "คู่มือตั้งค่า EA", "ตั้งค่าEA.html" },
-        new[] { "วิธีเลือกเครื่อง VPS", "เลือกVPS.html" },
+        new[] { "คู่มือติดตั้ง", "ติดตั้ง.html" },
+        new[] { "คู่มือถอนติดตั้ง", "ถอนติดตั้ง.html" },
         new[] { "คู่มือเชื่อมเว็บแอป", "เชื่อมเว็บแอป.html" } };
 
     static Exception Todo(int issue) { return new NotImplementedException("issue " + issue); }

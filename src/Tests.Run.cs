@@ -25,13 +25,17 @@ static partial class Tests
   SetupForm.TestMode = true; SetupForm.ShowHook = m => { }; SetupForm.AskHook = m => false;
   // An error caught by the crash guards while a group runs is a failure of that group.
   Program.CrashHook = t => Check(group + " crash " + t, false);
+  // Forms run on the embedded kit, extracted as a packaged start does. KitRoot is set again before
+  // each group, because one (q45) leaves it on a temp kit it has deleted.
+  string kit = Path.Combine(Path.GetTempPath(), "lt_selftest_kit");
+  try { Core.EnsurePayload(kit); } catch { kit = null; }
   foreach (Action g in new Action[] { PairingRegressionChecks, RunSetupFormKeyTests, RunInstallerChecks,
    RunLicenseAndLayoutChecks, TestPasswordPingAndDemoLock, TestSetupPagesLayoutAndContrast, RunSetupWindowChecks,
    RunSetupWizardChecks, RunKeyAndAccountTests, PortTemplateAndPayloadTests, PickArgAndSetupUiTests,
    StartedMt5JudgeTests, VerifySheetConnectionPages, VerifySheetLinkBehavior, TestCountSelectionAndPayloadFilter,
    TestPayloadEmbeddingAndExtraction, TestUninstallFlow, TestReleaseArtifacts, RunInstallStopAndCloseTests,
    RunRollbackTests, RunDashCheckTests, RunUpdateTests, CheckFamilySetup, CheckUpdateFlow }) {
-   group = g.Method.Name;
+   group = g.Method.Name; SetupForm.KitRoot = kit;
    try { g(); Application.DoEvents(); }
    catch (Exception e) {
     if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
