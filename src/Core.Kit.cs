@@ -83,10 +83,11 @@ static partial class Core {
         int n = 0, kept = 0;
         using (var z = new ZipArchive(Res("payload/kit.zip"), ZipArchiveMode.Read))
             foreach (ZipArchiveEntry e in z.Entries) {
-                string to = Path.Combine(dir, e.FullName.TrimEnd('/'));
-                if (e.FullName.EndsWith("/")) { Directory.CreateDirectory(to); continue; }
+                // A folder entry ("EA/A/") has no name: its folder is made and nothing else.
+                string d = Path.GetDirectoryName(Path.Combine(dir, e.FullName)), to = Path.Combine(d, e.Name);
+                Directory.CreateDirectory(d);
+                if (e.Name == "") continue;
                 if (IsUserData(e.FullName) && File.Exists(to)) { kept++; continue; }
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
                 e.ExtractToFile(to, true); n++;
                 if ((e.ExternalAttributes >> 16 & 0x40) != 0 && Environment.OSVersion.Platform == PlatformID.Unix) chmod(to, 0x1ED);
             }
@@ -104,8 +105,8 @@ static partial class Core {
         return bad;
     }
     internal static void EnsureEaDrop(string dir) {
-        Directory.CreateDirectory(dir);
         string f = Path.Combine(dir, "อ่านก่อน.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(f));
         if (!File.Exists(f)) File.WriteAllText(f, "ใส่ EA ตระกูลที่เลือกในโฟลเดอร์นี้ (ชื่อไฟล์ขึ้นต้นด้วยตระกูลและเลข 3 หลัก เช่น B001_ชื่อ.ex5)\r\n"
             + "ตัวติดตั้งจะใช้ EA เลขเดียวกันในโฟลเดอร์นี้แทนตัวที่มากับโปรแกรม\r\n", new UTF8Encoding(true));
     }
