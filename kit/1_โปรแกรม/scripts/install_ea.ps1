@@ -5,9 +5,9 @@
 param([int]$Vps = 1, [string]$Fam = 'B', [string]$BasePath = 'C:\LazyTrader\MetaTrader 5 ', [string]$EaDrop = '', [string]$Pick = '', [int]$WaitLog = 60)
 $OutName = "ผล_ติดตั้งEA_$Fam.txt"
 . "$PSScriptRoot\common_run.ps1"
-$famDir = "$eaRoot\$Fam"; $course = "$eaRoot\$($Fam)_คอร์ส"
+$famDir = "$eaRoot\$Fam"
 if ($env:LT_DEMO -eq '1') { $Fam = 'T'; $famDir = "$eaRoot\T_เดโม" }   # demo: the Testing EAs
-$sub = Split-Path $famDir -Leaf
+$sub = Split-Path $famDir -Leaf; $course = "$($famDir)_คอร์ส"
 $sym = if ($env:LT_SYMBOL) { $env:LT_SYMBOL } else { 'XAUUSD' }
 $picks = Pick-EAsOv $famDir $EaDrop $Fam $Vps
 if ($EaDrop) { Say "EA จากโฟลเดอร์ใส่EAใหม่ที่นี่ : $(@($picks.Values | Where-Object { $_.FullName -notlike "$(Native $famDir)*" }).Count) ตัว" }
