@@ -23,7 +23,7 @@ static partial class Core {
     internal static string VersionText() { return "ตัวติดตั้ง VPS v" + AppVersion; }
     // Each VPS owns a block of ten MT5 numbers.
     internal static string RangeText(int vps) { return string.Format("MT5 {0}-{1}", (vps - 1) * 10 + 1, vps * 10); }
-    internal static int SymIndex(string code) { return code == "BTCUSD" ? 1 : 0; }
+    internal static int SymIndex(string code) { return string.Equals(code, "BTCUSD", StringComparison.OrdinalIgnoreCase) ? 1 : 0; }
     internal static string SymCode(int i) { return i == 1 ? "BTCUSD" : "XAUUSD"; }
     internal static string MaskSecret(string text, string secret) {
         if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(secret)) return text;

@@ -248,7 +248,7 @@ internal static partial class Tests
           if (qc.Text.Contains("เปลี่ยนตามโบรกเกอร์") && qc.ForeColor.ToArgb() == SetupForm.Muted.ToArgb() && qc.Bottom <= qpl.Top + 2) qexNote = true;
         }
       Check("q104 Exness link above pull link + gray note (Q141b changed : PgAcc 2.3 note, was pg[1] 'EA ทุกตัวใช้กับบัญชี Exness')",
-        qex != null && qpl != null && qex.Text == "เปิดบัญชีเทรดใช้งาน" && (qex.Tag as string) == "https://one.toexness.com/a/EXNESS_PARTNER_ID" && qex.Bottom <= qpl.Top && qex.LinkColor.ToArgb() == SetupForm.Yellow.ToArgb() && qexNote);
+        qex != null && qpl != null && qex.Text == "เปิดบัญชีเทรดใช้งาน" && (qex.Tag as string) == "https://one.toexness.com/a/AFFILIATE_ID" && qex.Bottom <= qpl.Top && qex.LinkColor.ToArgb() == SetupForm.Yellow.ToArgb() && qexNote);
       // every guide link : label + Thai path (MT5 \ VPS) ; HTML files shipped in the kit hub
       List<string> qgl = new List<string>();
       bool qgOk = true;
