@@ -10,9 +10,10 @@ static partial class Tests
  static void RunWholeInstallCheck(){
   // On Windows the scripts would install the real MT5 and a weekly reboot task.
   if (Path.DirectorySeparatorChar == '\\') { lock (ReportBuilder) ReportBuilder.AppendLine("  skip whole install: runs the MT5 stand-ins, not on Windows"); return; }
-  string tmp = Path.Combine(Path.GetTempPath(), "lt_run8_" + Guid.NewGuid().ToString("N")), cfg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+  string tmp = Path.Combine(Path.GetTempPath(), "lt_run8_" + Guid.NewGuid().ToString("N")), cfg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), home = SetupForm.Home;
   string[] tags = { "01", "1", "2" };
-  // The terminals' data folders (AppData) and the stand-in's task list go to a temp folder.
+  // setup.ini (DoInstall saves it), the terminals' data folders (AppData) and the stand-in's task list go to a temp folder.
+  SetupForm.Home = tmp;
   Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", tmp); Environment.SetEnvironmentVariable("LT_SCHTASKS", Path.Combine(tmp, "tasks.txt"));
   // Full paths: off Windows "C:\..." is relative, and MONO_IOMAP maps backslashes in full paths only.
   Func<string, string> full = t => Path.GetFullPath(SetupForm.BasePath + t);
@@ -39,8 +40,9 @@ static partial class Tests
     && made && dash.Count == 2 && dash[0][1].StartsWith("MT5 1: ") && dash[1][1].StartsWith("MT5 2: ") && done.StartsWith("✔ ติดตั้งเสร็จเรียบร้อย") && log.Contains("MT5 2 |") && log.Contains("ตั้งงาน")
     && !(log + done).Contains("FAKE_i8_URL") && !(log + done).Contains("i8SecretCode"));
   } finally {
-   SetupForm.AskHook = ask; Q128iDone(f);
+   SetupForm.AskHook = ask; SetupForm.Home = home; Q128iDone(f);
    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg); Environment.SetEnvironmentVariable("LT_SCHTASKS", null);
+   foreach (string t in tags) try { Directory.Delete(full(t), true); } catch { }
    try { Directory.Delete(tmp, true); } catch { }
   }
  }
