@@ -26,7 +26,7 @@ internal static partial class Tests{
    var pages=GetFormField(F,"pages") as Panel[];int pw=(int)typeof(SetupForm).GetField("PgPw",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance).GetValue(null);
    bool scrollable=true;foreach(var pn in pages)scrollable&=pn.AutoScroll;
    Check("q141 G16 window Sizable + every page AutoScroll",F.FormBorderStyle==FormBorderStyle.Sizable&&scrollable);
-   Control hk=null,hg=null;foreach(Control c in pages[0].Controls){if(c.Text=="1.1 รหัสใช้งาน ( Key )")hk=c;if(c.Text=="1.2 เข้าสู่ระบบด้วย Gmail ที่ลงทะเบียนกับเว็บ GarmeRa")hg=c;}
+   Control hk=null,hg=null;foreach(Control c in pages[0].Controls){if(c.Text=="1.1 รหัสใช้งาน ( Key )")hk=c;if(c.Text=="1.2 เข้าสู่ระบบด้วย Gmail ที่ลงทะเบียนกับเว็บ LazyTrader")hg=c;}
    Check("q141 G2 page-1 headings 1.1 / 1.2 mockup text",hk!=null&&hg!=null);
    var gb=GetFormField(F,"gmailBtn") as Button;
    Check("q141 G1 Gmail pill: text ล็อกอินด้วย Gmail, white, #1f1f1f",gb!=null&&gb.Text=="ล็อกอินด้วย Gmail"&&gb.BackColor.ToArgb()==Color.White.ToArgb()&&gb.ForeColor.ToArgb()==Color.FromArgb(31,31,31).ToArgb());
@@ -36,7 +36,7 @@ internal static partial class Tests{
    var kb=GetFormField(F,"keyBox") as TextBox;
    Check("q141 G17 heading 1.1 -> key box gap 8 (±2)",hk!=null&&kb!=null&&Math.Abs(kb.Top-hk.Bottom-8)<=2);
    Button webb=GetFormField(F,"webBtn") as Button,manb=GetFormField(F,"manBtn") as Button;
-   Check("q141 G3 website button เว็บไซต์ GarmeRa on page 1, opens Core.WebUrl",webb!=null&&webb.Parent==pages[0]&&webb.Text=="เว็บไซต์ GarmeRa"&&webb.Tag as string==(string)typeof(Core).GetField("WebUrl",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance).GetValue(null));
+   Check("q141 G3 website button เว็บไซต์ GarmeRa on page 1, opens Core.WebUrl",webb!=null&&webb.Parent==pages[0]&&webb.Text=="เว็บไซต์ LazyTrader"&&webb.Tag as string==(string)typeof(Core).GetField("WebUrl",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance).GetValue(null));
    // The button width may be at most the measured text width plus 40, so a fixed width of 250
    // fails for short text.
    Check("q141 G3 PDF button fits its text (not 250)",manb!=null&&manb.Width<=TextRenderer.MeasureText(manb.Text,manb.Font).Width+40);
@@ -109,7 +109,7 @@ internal static partial class Tests{
    Check("q141 G13 Password empty + ใส่ EA = stay, red msg, no confirm",(int)GetFormField(F,"page")==pw&&asked==null&&dpm.Text.Contains("ต้องตั้ง Password"));
    Call(F,"ShowPage",4);Application.DoEvents();
    Button bm=GetFormField(F,"bDoneMt5") as Button,bd=GetFormField(F,"bDoneDash") as Button,bw=GetFormField(F,"bDoneWeb") as Button;
-   Check("q141 G12 done page 3 buttons mockup text, one row, fit",bm!=null&&bd!=null&&bw!=null&&bm.Parent==pages[4]&&bm.Text=="เปิดโฟลเดอร์ MT5 ที่ติดตั้ง"&&bd.Text=="เปิดหน้า Dashboard"&&bw.Text=="เปิดเว็บไซต์ GarmeRa"&&bm.Top==bd.Top&&bd.Top==bw.Top&&bm.Right<bd.Left&&bd.Right<bw.Left&&bw.Right<=pages[4].ClientSize.Width);
+   Check("q141 G12 done page 3 buttons mockup text, one row, fit",bm!=null&&bd!=null&&bw!=null&&bm.Parent==pages[4]&&bm.Text=="เปิดโฟลเดอร์ MT5 ที่ติดตั้ง"&&bd.Text=="เปิดหน้า Dashboard"&&bw.Text=="เปิดเว็บไซต์ LazyTrader"&&bm.Top==bd.Top&&bd.Top==bw.Top&&bm.Right<bd.Left&&bd.Right<bw.Left&&bw.Right<=pages[4].ClientSize.Width);
    bool noExtra=true;foreach(Control c in pages[4].Controls)if(c.Visible&&(c.Text=="เปิดโฟลเดอร์ผล"||c.Text.StartsWith("คัดลอกสคริปต์อัปเดต")))noExtra=false;
    Check("q141 G12 old result/copy buttons not shown on done page",noExtra);
    // Clearing running first lets the Back click act on the done page; the check then expects to

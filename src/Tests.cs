@@ -20,7 +20,7 @@ static partial class Tests
         {
             var defF = hub.GetField("HubDefault", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
             Check("v1331 hub url starts https://hub.<vps host> (label w/o host = single-source count intact)",
-                defF != null && ((string)defF.GetValue(null)).StartsWith("https://hub.203-0-113-10.example"));
+                defF != null && ((string)defF.GetValue(null)).StartsWith("https://hub.example"));
         }
         // Members are found by reflection with both public and non-public flags, so these checks
         // keep working whatever their visibility is.
