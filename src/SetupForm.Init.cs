@@ -115,17 +115,14 @@ partial class SetupForm : Form {
         verLbl = new Label { AutoSize = true, Top = 12, Text = "ตัวติดตั้ง VPS v" + Core.AppVersion, Font = UiFonts.Body(10f, FontStyle.Regular), ForeColor = Muted, Anchor = AnchorStyles.Top | AnchorStyles.Right };
         swBox = new Panel { Size = new Size(274, 36), Top = 40, BackColor = Background, Anchor = AnchorStyles.Top | AnchorStyles.Right, Visible = false };
         headP.Controls.AddRange(new Control[] { hTitle, hSub, verLbl, swBox });
+        verLbl.Left = 558 - 12 - verLbl.PreferredWidth; swBox.Left = 558 - 12 - swBox.Width;
         Controls.Add(headP);
-        side = new Panel { Dock = DockStyle.Left, Width = 200, BackColor = Side };
+        side = new Panel { Dock = DockStyle.Left, Size = new Size(200, 600), BackColor = Side };   // the window's height, for glb's anchor
         typeof(Panel).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(side, true, null);
         side.Paint += PaintSteps;
-        glb = new Brand { Left = 12, Width = 176, Height = 40, BackColor = Side, Font = UiFonts.Marker(16), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+        glb = new Brand { Left = 12, Width = 176, Height = 40, Top = 600 - 68 - 48, BackColor = Side, Font = UiFonts.Marker(16), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
         side.Controls.Add(glb);
         Controls.Add(side);
-        // Placed once the chrome is docked, so the anchors keep these distances: the header has its
-        // final width and the label the window's font.
-        verLbl.Left = headP.ClientSize.Width - 12 - verLbl.PreferredWidth; swBox.Left = headP.ClientSize.Width - 12 - swBox.Width;
-        glb.Top = side.ClientSize.Height - 68 - 48;
 
         BuildPages();
         // BuildPages' copy link holds a placeholder sheet id; the real template is Core's.
