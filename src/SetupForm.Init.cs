@@ -104,7 +104,9 @@ partial class SetupForm : Form {
         foot.Controls.AddRange(new Control[] { bGuide, bUninst, bBack, bNext, bCancel });
         foot.Layout += delegate {
             int x = foot.ClientSize.Width - 16, t = (foot.Height - bNext.Height) / 2;
-            foreach (Button b in new[] { bCancel, bNext, bBack }) { x -= b.Width; b.Location = new Point(x, t); x -= 8; }
+            // Hidden buttons leave no gap (ShowPage lays the footer out again after it hides some);
+            // before the window shows, every button reads hidden, so all are placed.
+            foreach (Button b in new[] { bCancel, bNext, bBack }) { if (!b.Visible && foot.Visible) continue; x -= b.Width; b.Location = new Point(x, t); x -= 8; }
             bGuide.Location = new Point(16, (foot.Height - bGuide.Height) / 2);
             bUninst.Location = new Point(bGuide.Right + 12, t);
         };
