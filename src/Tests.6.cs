@@ -147,10 +147,10 @@ internal static partial class Tests
                 // The trailing space stops "2.1" from also matching a label such as "2.10". Each
                 // heading's Top must be strictly greater than the previous one, so equal or
                 // reversed positions count as out of order.
-                foreach (string hs in new string[] { "2.1", "2.2", "2.3", "2.4", "2.5" })
+                foreach (string hs in new string[] { "2.1 ", "2.2 ", "2.3 ", "2.4 ", "2.5 " })
                 {
                     string want = hs;
-                    Control lb = Under(pgs[pgAcc], (x) => (x is Label) && x.Text.StartsWith(want));
+                    Control lb = Under(pgs[pgAcc], (x) => (x is Label) && (x.Text + " ").StartsWith(want));
                     if (lb == null || lb.Top <= last) headBad += hs + ";";
                     else last = lb.Top;
                 }
