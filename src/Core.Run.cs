@@ -36,16 +36,17 @@ static partial class Core {
         return m.Success && m.Groups[2].Value == "ERROR" && !m.Groups[3].Value.Contains("ไม่พบโฟลเดอร์ข้อมูล");
     }
 
-    // The data folder of the MT5 installed in dir: Terminal\<hash> whose origin.txt (UTF-16) names dir,
-    // else dir itself when it holds MQL5 and logs (portable); null when it never started.
+    // The Terminal\<hash> data folders whose origin.txt (UTF-16) names the MT5 installed in dir.
+    static IEnumerable<string> OriginDirs(string termRoot, string dir) {
+        if (!Directory.Exists(termRoot)) return new string[0];
+        return Directory.GetDirectories(termRoot).Where(h => { string o = Path.Combine(h, "origin.txt");
+            return File.Exists(o) && string.Equals(Slash(File.ReadAllText(o, Encoding.Unicode).Trim()), Slash(dir), StringComparison.OrdinalIgnoreCase); }).ToList();
+    }
+    static string Slash(string p) { return p.Replace('/', '\\').TrimEnd('\\'); }
+    // The data folder of the MT5 installed in dir: the first of its OriginDirs, else dir itself when
+    // it holds MQL5 and logs (portable); null when it never started.
     static string DataDir(string dir, string termRoot) {
-        try {
-            if (Directory.Exists(termRoot))
-                foreach (string h in Directory.GetDirectories(termRoot)) {
-                    string o = Path.Combine(h, "origin.txt");
-                    if (File.Exists(o) && string.Equals(File.ReadAllText(o, Encoding.Unicode).Trim(), dir, StringComparison.OrdinalIgnoreCase)) return h;
-                }
-        } catch { }
+        try { string h = OriginDirs(termRoot, dir).FirstOrDefault(); if (h != null) return h; } catch { }
         // Full path: off Windows "C:\..." is relative, and MONO_IOMAP maps backslashes in full paths only.
         string full = Path.GetFullPath(dir);
         return Directory.Exists(Path.Combine(full, "MQL5")) && Directory.Exists(Path.Combine(full, "logs")) ? full : null;

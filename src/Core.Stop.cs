@@ -127,9 +127,7 @@ static partial class Core {
         string k = e[0].Trim().ToUpperInvariant(), p = e.Length > 1 ? e[1] : "";
         if (k == "NEW") RbRemove(p, say);
         else if (k == "FILE" && File.Exists(e[2])) { Directory.CreateDirectory(Path.GetDirectoryName(p)); File.Copy(e[2], p, true); say("คืน " + p); }
-        else if (k == "MT5" && Directory.Exists(termRoot)) {
-            foreach (string d in Directory.GetDirectories(termRoot)) { string o = Path.Combine(d, "origin.txt");
-                if (File.Exists(o) && RbSame(File.ReadAllText(o, Encoding.Unicode), p)) RbRemove(d, say); } }
+        else if (k == "MT5") foreach (string d in OriginDirs(termRoot, p)) RbRemove(d, say);
         else if (k == "DIR" && Directory.Exists(e[2])) {
             string bak = e[2];
             if (Directory.Exists(p)) foreach (string f in Directory.GetFiles(p))
@@ -147,7 +145,6 @@ static partial class Core {
                 if (e[3] == "old") { r.SetValue(e[2], e.Length > 4 ? e[4] : ""); say("คืน " + p + " " + e[2]); }
                 else if (r.GetValue(e[2]) != null) { r.DeleteValue(e[2], false); say("ลบ " + p + " " + e[2]); } } }
     }
-    static bool RbSame(string a, string b) { Func<string, string> n = s => s.Trim().Replace('/', '\\').TrimEnd('\\'); return string.Equals(n(a), n(b), StringComparison.OrdinalIgnoreCase); }
     static void RbRemove(string p, Action<string> say) {
         if (File.Exists(p)) { File.Delete(p); say("ลบ " + p); }
         else if (!Directory.Exists(p)) return;

@@ -21,10 +21,7 @@ static partial class Core {
             // Data lives in the install folder (portable) and in every Terminal\<hash> whose origin.txt
             // names that folder.
             List<string> dds = new List<string> { dir };
-            if (Directory.Exists(termRoot)) foreach (string h in Directory.GetDirectories(termRoot)) {
-                string o = Path.Combine(h, "origin.txt");
-                if (File.Exists(o) && string.Equals(Slash(File.ReadAllText(o, Encoding.Unicode).Trim()), Slash(dir), StringComparison.OrdinalIgnoreCase)) dds.Add(h);
-            }
+            dds.AddRange(OriginDirs(termRoot, dir));
             int n = 0;
             foreach (string dd in dds) n += CourseDel(dd, "LazyTrader", UninstFams);
             r.Add("MT5 " + t + ": ลบ " + n + " ไฟล์");
@@ -42,8 +39,6 @@ static partial class Core {
     internal static int UninstallCourse(string dataDir, IList<string> fams) {
         return CourseDel(dataDir, "GarmeRa", UninstFamsFor(new List<string>(fams)));
     }
-
-    static string Slash(string p) { return p.Replace('/', '\\').TrimEnd('\\'); }
 
     // Removes *.ex5 in MQL5\Experts\<brand>\<folder> and *.set in MQL5\Presets\<brand>\<folder>, then
     // the folder once empty; the brand parents and any other file stay. Returns the files removed.
