@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -45,11 +44,7 @@ static partial class Core {
             return "ต้องใส่ลิงก์ที่ขึ้นต้น https://script.google.com/macros/s/ และลงท้าย /exec (กด Deploy > New deployment > Web app แล้วก๊อปลิงก์)";
         return (code ?? "").Trim() == "" ? "ต้องใส่ Code ( ตัวเดียวกับ CODE ที่ตั้งใน Apps Script )" : null;
     }
-    static string DashSig(string s) {
-        StringBuilder b = new StringBuilder();
-        using (SHA256 h = SHA256.Create()) foreach (byte x in h.ComputeHash(Encoding.UTF8.GetBytes(s))) b.Append(x.ToString("x2"));
-        return b.ToString();
-    }
+    static string DashSig(string s) { return ShaBytes(Encoding.UTF8.GetBytes(s)); }
     // The read-only command poll the EA makes, as a test EA (login 0, magic 0); Code.gs checks the
     // same signature, so the Code proves itself without travelling in the URL.
     internal static string PingUrl(string url, string code, long ts) {

@@ -60,9 +60,7 @@ static partial class Core {
     // Names this PC to the licence web app (1 Gmail = 2 PCs). Built from the computer name, so it
     // needs neither the registry nor WMI and is the same on every run.
     internal static string LicMachineId() {
-        using (var h = SHA256.Create())
-            return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes("LT|" + Environment.MachineName.ToUpperInvariant())))
-                .Replace("-", "").Substring(0, 16).ToLowerInvariant();
+        return ShaBytes(Encoding.UTF8.GetBytes("LT|" + Environment.MachineName.ToUpperInvariant())).Substring(0, 16);
     }
     // {status, buyer id, signature, Thai message}; no reply or any failure is "NET".
     internal static string[] LicRegister(string gmail, string ver) {
