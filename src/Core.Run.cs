@@ -80,14 +80,11 @@ static partial class Core {
             if (line.Contains("0xC000001D")) v.Hint = "MT5 เปิดแล้วดับเอง (0xC000001D): CPU ของ VPS เครื่องนี้ไม่มีชุดคำสั่ง AVX ที่ MT5 ต้องใช้ แก้ได้โดยแจ้งผู้ให้บริการ VPS ให้ย้ายไปเครื่องที่ CPU รองรับ AVX หรือเปลี่ยนแพ็กเกจ VPS";
         }
         foreach (string e in errs ?? new List<string>()) v.Bad.Add(e);
-        Func<string, bool> up = t => started == null || started.Contains(t);
+        // A missing marker weighs like a soft failure, after them.
+        foreach (string t in noMarker ?? new List<string>()) soft.Add(new KeyValuePair<string, string>(t, "MT5 " + t + " | ไม่ได้เปิด: ไม่พบโฟลเดอร์ข้อมูลและไม่ได้ทำงานอยู่"));
         foreach (var s in soft) {
             if (red.Contains(s.Key) || v.Wait.Contains(s.Key)) continue;
-            if (up(s.Key)) v.Wait.Add(s.Key); else { v.Bad.Add(s.Value); red.Add(s.Key); }
-        }
-        foreach (string t in noMarker ?? new List<string>()) {
-            if (red.Contains(t) || v.Wait.Contains(t)) continue;
-            if (up(t)) v.Wait.Add(t); else { v.Bad.Add("MT5 " + t + " | ไม่ได้เปิด: ไม่พบโฟลเดอร์ข้อมูลและไม่ได้ทำงานอยู่"); red.Add(t); }
+            if (started == null || started.Contains(s.Key)) v.Wait.Add(s.Key); else { v.Bad.Add(s.Value); red.Add(s.Key); }
         }
         v.Fail = v.Bad.Count;
         v.Ok = v.Fail == 0;
