@@ -12,7 +12,7 @@ static partial class Core {
     internal static Func<string, string, string> PwHttp;
     // Telegram Bot API GET seam: URL -> reply body; null means the real request.
     internal static Func<string, string> TgHttp;
-    internal const string DashCopyUrl = "https://docs.google.com/spreadsheets/d/EXAMPLE_DASHBOARD_SHEET_ID/copy";
+    internal const string DashCopyUrl = "https://docs.google.com/spreadsheets/d/SHEET_ID/copy";   // the copy link's own target
     // The deploy steps after pasting both files; the last page shows it under the copy buttons.
     public const string UpdHint = "วางทับใน Apps Script → บันทึก → ทำให้ใช้งานได้ → จัดการการทำให้ใช้งานได้ → ดินสอ → เวอร์ชันใหม่ → ทำให้ใช้งานได้ (ลิงก์เดิม)";
 

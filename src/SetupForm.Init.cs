@@ -127,8 +127,6 @@ partial class SetupForm : Form {
         Controls.Add(side);
 
         BuildPages();
-        // BuildPages' copy link holds a placeholder sheet id; the real template is Core's.
-        copyLink.Tag = Core.DashCopyUrl;
         bNext.Click += delegate { Next(); };
         bBack.Click += delegate { Back(); };
         bCancel.Click += delegate { Close(); };

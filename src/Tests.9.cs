@@ -102,7 +102,7 @@ internal static partial class Tests
   }
 
   private static void VerifySheetLinkBehavior(){
-    const string dashCopyUrl="https://docs.google.com/spreadsheets/d/EXAMPLE_DASHBOARD_SHEET_ID/copy";
+    const string dashCopyUrl="https://docs.google.com/spreadsheets/d/SHEET_ID/copy";
     const string sheetEditUrl="https://docs.google.com/spreadsheets/d/FAKE_q97_SHEET/edit#gid=0";
     const string execUrl="https://script.google.com/macros/s/FAKE_q97_URL/exec";
     const string devUrl="https://script.google.com/macros/s/FAKE_q97_URL/dev";
