@@ -11,16 +11,18 @@ static partial class Core {
     internal static List<string> UninstallRun(List<string> tags, string basePath, string termRoot, List<string> runningExes) {
         List<string> r = new List<string>();
         foreach (string t in tags) {
-            string dir = basePath + t;
+            // dir keeps the Windows form that origin.txt names; full is where the files are (off Windows
+            // "C:\..." is relative, and Mono finds it by its backslashes only as a full path).
+            string dir = basePath + t, full = Path.GetFullPath(dir);
             // Folder plus separator, so that MT5 1 is not taken for MT5 10.
             string pre = Slash(dir) + "\\";
-            if (!Directory.Exists(dir)) { r.Add("MT5 " + t + ": ไม่พบโฟลเดอร์ MT5 ข้าม"); continue; }
+            if (!Directory.Exists(full)) { r.Add("MT5 " + t + ": ไม่พบโฟลเดอร์ MT5 ข้าม"); continue; }
             if (runningExes.Exists(x => Slash(x).StartsWith(pre, StringComparison.OrdinalIgnoreCase))) {
                 r.Add("MT5 " + t + ": เปิดอยู่ ไม่ได้ลบ — ปิด MT5 ตัวนี้แล้วถอนใหม่"); continue;
             }
             // Data lives in the install folder (portable) and in every Terminal\<hash> whose origin.txt
             // names that folder.
-            List<string> dds = new List<string> { dir };
+            List<string> dds = new List<string> { full };
             dds.AddRange(OriginDirs(termRoot, dir));
             int n = 0;
             foreach (string dd in dds) n += CourseDel(dd, "LazyTrader", UninstFams);

@@ -66,7 +66,7 @@ static class Program {
   try { SetProcessDpiAwarenessContext(new IntPtr(-4)); } catch { try { SetProcessDPIAware(); } catch { } }
   Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
   // login ผ่าน = ยืนยันสิทธิ์ แล้วเปิดตัวติดตั้ง
-  if(!Hub.Gate("C:\\LazyTrader\\setup.ini",delegate(){ using(var h=new HubLoginForm("C:\\LazyTrader\\setup.ini")){ Application.Run(h); return h.Proceed; }})) return 0;
+  if(!Hub.Gate(Path.Combine(SetupForm.Home,"setup.ini"),delegate(){ using(var h=new HubLoginForm(Path.Combine(SetupForm.Home,"setup.ini"))){ Application.Run(h); return h.Proceed; }})) return 0;
   Application.Run(new SetupForm(args.Length==2 && args[0]=="--only" ? " -Only "+args[1] : ""));
   return 0;
  }

@@ -12,7 +12,9 @@ partial class SetupForm : Form {
     internal const int MarkerWaitSec = 300;         // marker wait: polled every 5 s up to this
     internal const string ProgressUrl = "https://learn.trading-hub.example/optimize-progress/";
     internal static string BasePath = @"C:\LazyTrader\MetaTrader 5 ";   // + tag = one MT5 folder
-    internal static string Home = @"C:\LazyTrader";                     // setup.ini lives here
+    // setup.ini, the kit and the drop folder live here. A full path (the same on Windows): off Windows
+    // "C:\..." is relative, and Mono finds such a path by its backslashes only once it is full.
+    internal static string Home = Path.GetFullPath(@"C:\LazyTrader");
     internal static int PgPw = 5, PgAcc = 6, PgTg = 7;
     internal static TextFormatFlags ComboFlags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter;
     internal static bool TestMode;
