@@ -43,14 +43,17 @@ static partial class Tests
    // The dashboard watch reads the logs the stand-ins left: MT5 1 and 2 have the EA, 01 has none.
    string term = Path.Combine(tmp, "MetaQuotes", "Terminal");
    var dash = Core.DashCheckAll(term, SetupForm.BasePath, DateTime.Now);
+   // The preset MT5 1's EA starts with carries the dashboard link and Code (issue 15).
+   string dd = (string)CoreCall("DataDir", SetupForm.BasePath + "1", term), mq = Path.Combine(dd ?? tmp, "MQL5"), set = Path.Combine(mq, "Presets", "LazyTrader", "B", "LT_B001_EMAPrice_Free.set");
+   string preset = File.Exists(set) ? File.ReadAllText(set) : "";
    lock (ReportBuilder) ReportBuilder.AppendLine("  whole install log:\n" + log + "  done page:\n" + done + "  dashboard: " + string.Join(" ; ", dash.ConvertAll(x => x[0] + " " + x[1]).ToArray()));
-   Check("i8 whole install MT5+EA+restart VPS 1, 3 MT5 -> page เสร็จสิ้น, bar full, MT5 01/1/2 made, dropped EA to MT5 2, green verdict, dashboard rows MT5 1/2, no link/Code in log",
+   Check("i8 whole install MT5+EA+restart VPS 1, 3 MT5 -> page เสร็จสิ้น, bar full, MT5 01/1/2 made, dropped EA to MT5 2, green verdict, dashboard rows MT5 1/2, no link/Code in log but in MT5 1's preset",
     (int)GetFormField(f, "page") == 4 && ((Label)GetFormField(f, "hTitle")).Text == "เสร็จสิ้น" && bar.Value == bar.Maximum && bar.Maximum == 300
     && made && dash.Count == 2 && dash[0][1].StartsWith("MT5 1: ") && dash[1][1].StartsWith("MT5 2: ") && done.StartsWith("✔ ติดตั้งเสร็จเรียบร้อย") && log.Contains("ตั้งงาน")
     && log.Contains("EA จากโฟลเดอร์ใส่EAใหม่ที่นี่ : 1 ตัว") && log.Contains("MT5 2 | B002.ex5 | PASS | ใส่ B002_Mine.ex5")
-    && !(log + done).Contains("FAKE_i8_URL") && !(log + done).Contains("i8SecretCode"));
+    && !(log + done).Contains("FAKE_i8_URL") && !(log + done).Contains("i8SecretCode")
+    && preset.Contains("Script_URL=https://script.google.com/macros/s/FAKE_i8_URL/exec") && preset.Contains("Code=i8SecretCode"));
    // Uninstall of the same MT5s takes the course EA and its preset out of MT5 1's data folder, nothing else.
-   string dd = (string)CoreCall("DataDir", SetupForm.BasePath + "1", term), mq = Path.Combine(dd ?? tmp, "MQL5");
    foreach (string k in new[] { "Experts", "Presets" }) { Directory.CreateDirectory(Path.Combine(mq, k, "LazyTrader", "B_คอร์ส")); File.WriteAllText(Path.Combine(mq, k, "LazyTrader", "B_คอร์ส", "LT_B050_X." + (k == "Experts" ? "ex5" : "set")), ""); }
    string[] un = (string[])Call(f, "DoUninstall", SetupForm.BasePath, term);
    Check("i14 uninstall MT5 01/1/2 after the install: MT5 1's course EA + preset go, its B EA stays (" + string.Join(" ; ", un ?? new string[0]) + ")",

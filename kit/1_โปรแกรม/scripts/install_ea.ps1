@@ -10,6 +10,12 @@ if ($env:LT_DEMO -eq '1') { $Fam = 'T'; $famDir = "$eaRoot\T_เดโม" }   #
 $sub = Split-Path $famDir -Leaf; $course = "$($famDir)_คอร์ส"
 $sym = if ($env:LT_SYMBOL) { $env:LT_SYMBOL } else { 'XAUUSD' }
 $picks = Pick-EAsOv $famDir $EaDrop $Fam $Vps
+# What the EA would otherwise ask the user for: the dashboard link and Code and the licence (the setup's
+# environment), the Telegram bot (setup.ini, saved beside the MT5 folders before the run). Never printed.
+$setup = @{}; $f = "$(Split-Path $BasePath)\setup.ini"
+if (Test-Path -LiteralPath $f) { foreach ($l in Get-Content -LiteralPath $f -Encoding UTF8) { if ($l -match '^([^=]+)=(.*)$') { $setup[$Matches[1]] = $Matches[2] } } }
+$all = [ordered]@{ Script_URL = $env:LT_SCRIPT_URL; Code = $env:LT_CODE; tg_token = $setup['tg_token']; tg_chat = $setup['tg_chat']; LT_BUYER_ID = $env:LT_BUYER_ID; LT_LIC_SIG = $env:LT_LIC_SIG }
+$inputs = [ordered]@{}; foreach ($k in $all.Keys) { if ($all[$k]) { $inputs[$k] = $all[$k] } }
 if ($EaDrop) { Say "EA จากโฟลเดอร์ใส่EAใหม่ที่นี่ : $(@($picks.Values | Where-Object { $_.FullName -notlike "$(Native $famDir)*" }).Count) ตัว" }
 $started = @()
 foreach ($tag in Tags $Pick) {
@@ -29,14 +35,16 @@ foreach ($tag in Tags $Pick) {
     if (Test-Path -LiteralPath $course) { $to += "$($exp)_คอร์ส", "$($pre)_คอร์ส" }
     foreach ($x in $to) { J-Dir $x; New-Item -ItemType Directory -Force $x | Out-Null }
     Copy-Item -LiteralPath $ea.FullName $exp -Force
-    if (Test-Path -LiteralPath $set) { Copy-Item -LiteralPath $set $pre -Force }
     if (Test-Path -LiteralPath $course) { Copy-Item "$course\*.ex5" "$($exp)_คอร์ส" -Force; Copy-Item "$course\*.set" "$($pre)_คอร์ส" -Force }
     Set-WebRequest $d
     # the EA writes its marker once it runs; an old one must not count for this run
     $mk = "$d\MQL5\Files\GarmeRa_ok.txt"; J-Path $mk; Remove-Item -LiteralPath $mk -ErrorAction SilentlyContinue
     $ini = "$dir\config\lt_start.ini"; J-Path $ini
     $c = '[StartUp]', "Expert=LazyTrader\$sub\$($ea.BaseName)", "Symbol=$sym", 'Period=H1'
-    if (Test-Path -LiteralPath $set) { $c += "ExpertParameters=LazyTrader\$sub\$(Split-Path $set -Leaf)" }
+    # The preset the EA starts with: the kit's lines, the values above in place of its own
+    $p = @(); if (Test-Path -LiteralPath $set) { $p = @(Get-Content -LiteralPath $set | Where-Object { $inputs.Keys -notcontains ($_ -split '=')[0].Trim() }) }
+    $p += @($inputs.Keys | ForEach-Object { "$_=$($inputs[$_])" })
+    if ($p) { Set-Content -LiteralPath "$pre\$($ea.BaseName).set" $p -Encoding Unicode; $c += "ExpertParameters=LazyTrader\$sub\$($ea.BaseName).set" }
     New-Item -ItemType Directory -Force "$dir\config" | Out-Null
     Set-Content -LiteralPath $ini $c -Encoding Unicode
     $pat = "*expert $($ea.BaseName) (*loaded successfully*"
