@@ -509,7 +509,13 @@ function menuPrune() {
 }
 
 function menuCleanCmds() {
-  const n = locked_(function () {
+  SpreadsheetApp.getUi().alert('ล้างคำสั่งเก่าแล้ว ' + cleanCmds() + ' แถว');
+}
+
+// Finished commands older than CMD_KEEP_DAYS go; from the menu, and daily from the trigger that
+// setupTriggers sets, with no alert (a trigger has no sheet open). Returns the rows removed.
+function cleanCmds() {
+  return locked_(function () {
     const sh = cmdSheet_();
     const vals = rows_(sh);
     const limit = Date.now() - CMD_KEEP_DAYS * 86400000;
@@ -520,5 +526,11 @@ function menuCleanCmds() {
     }
     return c;
   });
-  SpreadsheetApp.getUi().alert('ล้างคำสั่งเก่าแล้ว ' + n + ' แถว');
+}
+
+// Run once from the Apps Script editor (▶ Run) before deploying: the run asks for the script's
+// permissions, and the daily trigger for cleanCmds is set. Running it again keeps one trigger.
+function setupTriggers() {
+  const has = ScriptApp.getProjectTriggers().some(function (t) { return t.getHandlerFunction() === 'cleanCmds'; });
+  if (!has) ScriptApp.newTrigger('cleanCmds').timeBased().everyDays(1).create();
 }

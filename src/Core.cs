@@ -14,8 +14,6 @@ static partial class Core {
         new[] { "คู่มือถอนติดตั้ง", "ถอนติดตั้ง.html" },
         new[] { "คู่มือเชื่อมเว็บแอป", "เชื่อมเว็บแอป.html" } };
 
-    static Exception Todo(int issue) { return new NotImplementedException("issue " + issue); }
-
     internal static string CrashText(Exception ex) {
         return "เกิดข้อผิดพลาดที่ไม่คาดคิด: " + (ex == null ? "ไม่ทราบสาเหตุ" : ex.Message)
             + "\nบันทึกรายละเอียดไว้ที่ LazyTrader_setup_error.log ในโฟลเดอร์ Temp\nกด ตกลง แล้วปิดโปรแกรมเปิดใหม่ได้";
