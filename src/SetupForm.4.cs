@@ -61,7 +61,7 @@ partial class SetupForm : Form {
   }
 
   private List<string[]> Plan() {
-    return Core.PlanSteps(cMt5.Checked, cEa.Checked, cRst.Checked, vpsBox.SelectedIndex + 1, Fam(), only + PickArg(), Directory.Exists(Path.Combine(Home, "ใส่EAใหม่ที่นี่")) ? Path.Combine(Home, "ใส่EAใหม่ที่นี่") : "");
+    return Core.PlanSteps(cMt5.Checked, cEa.Checked, cRst.Checked, vpsBox.SelectedIndex + 1, Fam(), only + PickArg(), Directory.Exists(DropDir) ? DropDir : "");
   }
 
   private string Fam() {
@@ -173,7 +173,7 @@ partial class SetupForm : Form {
     int n = vpsBox.SelectedIndex + 1;
     for (int i = 0; i < famChk.Length; i++) {
       famChk[i].Text = Core.FamEnabled(famKeys[i])
-        ? Core.FamLabel(famKeys[i], Core.CountEaAll(eaRoot, famKeys[i], Path.Combine(Home, "ใส่EAใหม่ที่นี่")), Core.CountEaDrop(eaRoot, famKeys[i], n, Path.Combine(Home, "ใส่EAใหม่ที่นี่")))
+        ? Core.FamLabel(famKeys[i], Core.CountEaAll(eaRoot, famKeys[i], DropDir), Core.CountEaDrop(eaRoot, famKeys[i], n, DropDir))
         : Core.FamLabel(famKeys[i], 0, 0);
     }
     FamLayout();

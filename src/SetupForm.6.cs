@@ -162,7 +162,7 @@ partial class SetupForm : Form {
 
     void Prepare() {
         // Creating the drop folder is best effort and must not block preparation.
-        try { Core.EnsureEaDrop(Path.Combine(Home, "ใส่EAใหม่ที่นี่")); } catch { }
+        try { Core.EnsureEaDrop(DropDir); } catch { }
         if (ready) { CountFams(); return; }
         bNext.Enabled = false;
         hSub.Text = "กำลังเตรียมไฟล์ติดตั้ง ( ครั้งแรกประมาณ 1-2 นาที )…";

@@ -15,6 +15,7 @@ partial class SetupForm : Form {
     // setup.ini, the kit and the drop folder live here. A full path (the same on Windows): off Windows
     // "C:\..." is relative, and Mono finds such a path by its backslashes only once it is full.
     internal static string Home = Path.GetFullPath(@"C:\LazyTrader");
+    static string DropDir { get { return Path.Combine(Home, "ใส่EAใหม่ที่นี่"); } }   // the user's own EAs
     internal static int PgPw = 5, PgAcc = 6, PgTg = 7;
     internal static TextFormatFlags ComboFlags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter;
     internal static bool TestMode;
