@@ -422,7 +422,7 @@ partial class SetupForm : Form {
     pTg.Controls.Add(tgToken);pTg.Controls.Add(tgEye);
     int swT=tgToken.PreferredHeight;
     // The eye button is a near-square swT+2 by swT, placed 3 px right of the token box.
-    tgToken.Bounds=new Rectangle(PX,y,MarkerWaitSec,swT);
+    tgToken.Bounds=new Rectangle(PX,y,300,swT);
     tgEye.Bounds=new Rectangle(tgToken.Right+3,y,swT+2,swT);
     y+=swT+16;
     var hS3=new HLabel("4.3 Chat ID"){Left=PX,Top=y};pTg.Controls.Add(hS3);
