@@ -473,7 +473,7 @@ partial class SetupForm : Form {
           pwBox.Bounds = new Rectangle(accX, y2, accW - eye - 6, pwBox.Height);
           // The eye button is centred on the password box and placed 6 px to its right. Both share
           // accW.
-          eyeBtn.Bounds = new Rectangle(pwBox.Right + 6, y2 + (pwBox.Height - eye) / 2, eye + 6, eye);
+          eyeBtn.Bounds = new Rectangle(pwBox.Right + 6, y2 + (pwBox.Height - eye) / 2, eye, eye);
           y2 = Math.Max(pwBox.Bottom, eyeBtn.Bottom) + 6;
           continue;
         }

@@ -162,7 +162,7 @@ partial class SetupForm : Form
         // GDI+ quietly swaps in another family when the named font is not installed. Checking Name
         // afterwards is how the swap is detected, so Tahoma can be used as the fallback.
         Drawing.Font f = new Drawing.Font("Leelawadee UI", 9F);
-        if (f.Name != "Leelawadee UI") f = new Drawing.Font("Tahoma", 9F);
+        if (f.Name != "Leelawadee UI") { f.Dispose(); f = new Drawing.Font("Tahoma", 9F); }
         Drawing.Size tsz;
         using (Drawing.Bitmap bz = new Drawing.Bitmap(1, 1))
         using (Drawing.Graphics gz = Drawing.Graphics.FromImage(bz))
@@ -224,6 +224,7 @@ partial class SetupForm : Form
             using (Drawing.Pen pb = new Drawing.Pen(Drawing.Color.FromArgb(136, 136, 136)))
                 g.DrawRectangle(pb, 0, 0, W - 1, H - 1);
         }
+        f.Dispose();
         return bmp;
     }
 
@@ -241,7 +242,7 @@ partial class SetupForm : Form
         string output = sb.ToString().Trim();
         // The pulled list and its timestamp are stored only when the script exits with 0. On any
         // other code, the previous accounts stay as they were.
-        if (code == 0) { accounts = Core.ParsePulled(output); SavedPorts(DateTime.Now.ToString("dd/MM/yyyy HH:mm")); }
+        if (code == 0) { accounts = Core.ParsePulled(output); SavedPorts(DateTime.Now.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture)); }
         // The output is shown with the entered password masked. When there is no output, only the
         // exit code is reported.
         MessageBox.Show(output == "" ? "เสร็จ ( รหัส " + code + " )" : Core.MaskSecret(output, pwBox.Text),
@@ -333,7 +334,7 @@ partial class SetupForm : Form
         string p = GuidePath(f);
         if (p == null) { Say("ไม่พบไฟล์คู่มือ " + f); return; }
         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(p) { UseShellExecute = true }); }
-        catch { }
+        catch (Exception ex) { Say("เปิดคู่มือไม่ได้ : " + ex.Message); }
     }
 
     /// <summary>
@@ -362,7 +363,7 @@ partial class SetupForm : Form
         f.BackColor = Card; f.ForeColor = InkColor; f.Font = this.Font;
         // Each QR module is drawn 6 px wide.
         bmp = m != null ? QrCode.Render(m, 6) : null;
-        int y = 16, wantW = MarkerWaitSec;
+        int y = 16, wantW = 300;
         if (bmp != null)
         {
             PictureBox pb = new PictureBox(); pb.Image = bmp; pb.SizeMode = PictureBoxSizeMode.AutoSize;

@@ -146,13 +146,13 @@ partial class SetupForm : Form {
             catch (Exception ex) { MessageBox.Show("เตรียมไฟล์ไม่สำเร็จ: " + ex.Message, Text); return false; }
         }
         try {
-            // The presence of test_lib.ps1 is taken as proof of a full extraction; a run that
-            // stopped partway after writing it would never be redone.
+            // The presence of test_lib.ps1 is taken as proof of a full extraction, so it is
+            // written last; a run that stopped partway is redone at the next call.
             if (File.Exists(Path.Combine(scripts, "test_lib.ps1"))) return true;   // already extracted
             DirectoryInfo di = Directory.CreateDirectory(scripts);
             di.Attributes |= FileAttributes.Hidden;
             Assembly asm = Assembly.GetExecutingAssembly();
-            foreach (string rn in asm.GetManifestResourceNames())
+            foreach (string rn in System.Linq.Enumerable.OrderBy(asm.GetManifestResourceNames(), n => n == "scripts/test_lib.ps1"))
                 if (rn.StartsWith("scripts/"))
                     using (Stream s = asm.GetManifestResourceStream(rn), o = File.Create(Path.Combine(scripts, rn.Substring(8))))
                         s.CopyTo(o);

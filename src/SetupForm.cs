@@ -34,7 +34,7 @@ internal partial class SetupForm : Form
                 TextRenderer.DrawText(g, (i + 1).ToString(CultureInfo.InvariantCulture), num, dot,
                     i == cur ? Background : i < cur ? Yellow : Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 // Titles start at x = 64, which is 10 px right of the dot's edge at 54.
-                TextRenderer.DrawText(g, titles[i], num, new Rectangle(64, y - 4, side.Width - 70, 38),
+                TextRenderer.DrawText(g, titles[i], lab, new Rectangle(64, y - 4, side.Width - 70, 38),
                     i == cur ? InkColor : Muted, TextFormatFlags.VerticalCenter);
             }
         }

@@ -24,9 +24,9 @@ internal static partial class Tests
         // chars; any change to field order or separators on either side breaks the match.
         using (System.Security.Cryptography.SHA256 sh = System.Security.Cryptography.SHA256.Create()) { foreach (byte b in sh.ComputeHash(System.Text.Encoding.UTF8.GetBytes("0|LT_SETUP_TEST|0|1700000000|1234"))) wantSig += b.ToString("x2"); }
         Check("q126f 21 ping sig = sha256(login|ea|magic|ts|CODE) same as Code.gs sigOk_", pu.EndsWith("&sig=" + wantSig));
-        // Any exception from PingVerdict becomes null, so a throwing verdict fails the checks
-        // below instead of aborting the whole test run.
-        System.Func<string, string[]> verdict = delegate(string body) { try { return (string[])CoreCall("PingVerdict", new object[] { body }); } catch { return null; } };
+        // Any exception or null from PingVerdict becomes an empty pair, so such a verdict fails the
+        // checks below instead of aborting the whole test run.
+        System.Func<string, string[]> verdict = delegate(string body) { try { return (string[])CoreCall("PingVerdict", new object[] { body }) ?? new string[2]; } catch { return new string[2]; } };
         // A null body stands for no reply at all; it must still give a "bad" verdict with a
         // non-empty message so the user sees something.
         string[] vNone = verdict("NONE"), vBad = verdict("ERR|bad_sig"), vNoCode = verdict("ERR|no_code"), vBadJson = verdict("<!DOCTYPE html><html>"), vEmpty = verdict(null);

@@ -98,7 +98,7 @@ internal static partial class Tests{
     }
    }
    Check("v1331fix no ราคา/ซื้อ/คอร์ส/IB/กำไร in customer strings ("+nf+" files) "+bad2,nf==2&&bad2=="");
-   Check("v1331fix pair code text = 60 วินาที","รหัสนี้หมดอายุหรือใช้ไปแล้ว ( ใช้ได้ 60 วินาที ครั้งเดียว ) ขอรหัสใหม่ที่หน้าโปรไฟล์บนเว็บ".Contains("60 วินาที")&&!"รหัสนี้หมดอายุหรือใช้ไปแล้ว ( ใช้ได้ 60 วินาที ครั้งเดียว ) ขอรหัสใหม่ที่หน้าโปรไฟล์บนเว็บ".Contains("10 นาที"));
+   Check("v1331fix pair code text = 60 วินาที",Hub.BadCode.Contains("60 วินาที")&&!Hub.BadCode.Contains("10 นาที"));
    var dpw=GetFormField(F,"dpwBox") as TextBox;var dpm=GetFormField(F,"dpwMsg") as Control;
    // Clearing the dashboard password with the EA tick on must make Next stay on the password page;
    // AskHook records any confirm prompt so the check can require that no prompt was raised.
