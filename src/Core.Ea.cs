@@ -37,7 +37,7 @@ static partial class Core {
     internal static bool[] StepDefaults(bool update) { return update ? new[] { false, true, false, false } : new[] { true, true, true, false }; }
     // Step ticks {upd, eaUpd, mt5, ea, rst, uninst}: EA-only update and uninstall stand alone; a full
     // update replaces the MT5 install; any other tick clears the two that stand alone.
-    internal static bool[] Rel36(int i, bool on, bool[] cur) {
+    internal static bool[] TickStep(int i, bool on, bool[] cur) {
         var r = (bool[])cur.Clone(); r[i] = on;
         if (!on) return r;
         if (i == 1 || i == 5) { for (int k = 0; k < r.Length; k++) r[k] = k == i; return r; }

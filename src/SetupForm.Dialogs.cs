@@ -6,7 +6,9 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Drawing = System.Drawing;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
 
 /// <summary>
 /// ตัวติดตั้ง.
@@ -41,7 +43,7 @@ partial class SetupForm : Form
                 return true;
             case 4:
             {
-                ShowPage(6);
+                ShowPage(PgAcc);
                 portBox.Text = "12345678";
                 portMsg.ForeColor = Good;
                 portMsg.Text = "✔ ผ่าน — พอร์ตนี้ใช้หุ่นยนต์เทรดได้ ไปขั้นที่ 2.4 ได้เลย";
@@ -55,10 +57,10 @@ partial class SetupForm : Form
                 return true;
             }
             case 5:
-                bool dc = demoChk.Checked; demoChk.Checked = dc; DemoLock();
+                DemoLock();
                 TabSync(); ShowPage(1); EaFlow();
                 return true;
-            case 6: tier = 0; ShowPage(7); return true;
+            case 6: tier = 0; ShowPage(PgTg); return true;
             case 7:
             case 8:
             case 9:
@@ -76,8 +78,8 @@ partial class SetupForm : Form
             case 11:
             case 12:
                 tier = 3;
-                ShowPage(5);
-                DemoPasswordBox.Text = "1234";
+                ShowPage(PgPw);
+                dpwBox.Text = "1234";
                 if (nn == 11) DpwSay(BadColor, "✖ ต้องตั้ง Password ก่อนติดตั้ง");
                 if (nn == 12) DpwSay(Good, "✔ ตั้ง Password แล้ว");
                 return true;
@@ -157,21 +159,21 @@ partial class SetupForm : Form
     /// พรีวิว Dialog Win11 เต็ม (ไตเติ้ล+✕ / ไอคอน / ปุ่มมุมขวา) — GDI ภาพเดียว.
     /// yn=true → ปุ่ม ใช่/ไม่.
     /// </summary>
-    static Drawing.Bitmap MsgShot(string title, string text, bool yn, string ic)
+    static Bitmap MsgShot(string title, string text, bool yn, string ic)
     {
         // GDI+ quietly swaps in another family when the named font is not installed. Checking Name
         // afterwards is how the swap is detected, so Tahoma can be used as the fallback.
-        Drawing.Font f = new Drawing.Font("Leelawadee UI", 9F);
-        if (f.Name != "Leelawadee UI") { f.Dispose(); f = new Drawing.Font("Tahoma", 9F); }
-        Drawing.Size tsz;
-        using (Drawing.Bitmap bz = new Drawing.Bitmap(1, 1))
-        using (Drawing.Graphics gz = Drawing.Graphics.FromImage(bz))
+        Font f = new Font("Leelawadee UI", 9F);
+        if (f.Name != "Leelawadee UI") { f.Dispose(); f = new Font("Tahoma", 9F); }
+        Size tsz;
+        using (Bitmap bz = new Bitmap(1, 1))
+        using (Graphics gz = Graphics.FromImage(bz))
         {
-            gz.TextRenderingHint = Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+            gz.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             // Text wraps at 470 px. The measured size is rounded up and given 2 px of slack, so
             // the later DrawString into a box of that size does not clip the last line.
-            Drawing.SizeF want = gz.MeasureString(text, f, 470);
-            tsz = new Drawing.Size((int)Math.Ceiling(want.Width) + 2, (int)Math.Ceiling(want.Height) + 2);
+            SizeF want = gz.MeasureString(text, f, 470);
+            tsz = new Size((int)Math.Ceiling(want.Width) + 2, (int)Math.Ceiling(want.Height) + 2);
         }
         int icon = 32, btnW = 88, btnH = PX, BR = 8;
         int btns = yn ? 2 : 1;
@@ -183,24 +185,24 @@ partial class SetupForm : Form
         // 191.
         int barH = 31, contentH = Math.Max(icon, tsz.Height) + 52, btnH2 = 48;
         int H = barH + contentH + btnH2;
-        Drawing.Bitmap bmp = new Drawing.Bitmap(W, H, Drawing.Imaging.PixelFormat.Format24bppRgb);
-        using (Drawing.Graphics g = Drawing.Graphics.FromImage(bmp))
+        Bitmap bmp = new Bitmap(W, H, PixelFormat.Format24bppRgb);
+        using (Graphics g = Graphics.FromImage(bmp))
         {
-            g.Clear(Drawing.Color.White);
-            g.TextRenderingHint = Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-            using (Drawing.StringFormat s = new Drawing.StringFormat
-                { LineAlignment = Drawing.StringAlignment.Center, Trimming = Drawing.StringTrimming.EllipsisCharacter, FormatFlags = Drawing.StringFormatFlags.NoWrap })
-                g.DrawString(title, f, Drawing.Brushes.Black, new Drawing.RectangleF(10, 0, W - 50, barH), s);
-            Drawing.Rectangle xr = new Drawing.Rectangle(W - 40, 0, 40, barH);
-            TextRenderer.DrawText(g, "✕", f, xr, Drawing.Color.Black,
+            g.Clear(Color.White);
+            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+            using (StringFormat s = new StringFormat
+                { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
+                g.DrawString(title, f, Brushes.Black, new RectangleF(10, 0, W - 50, barH), s);
+            Rectangle xr = new Rectangle(W - 40, 0, 40, barH);
+            TextRenderer.DrawText(g, "✕", f, xr, Color.Black,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            Drawing.Icon si = ic == "?" ? Drawing.SystemIcons.Question : ic == "!" ? Drawing.SystemIcons.Warning
-                : Drawing.SystemIcons.Information;
-            g.DrawIcon(si, new Drawing.Rectangle(24, barH + PX, icon, icon));
-            g.TextRenderingHint = Drawing.Text.TextRenderingHint.AntiAliasGridFit;
-            g.DrawString(text, f, Drawing.Brushes.Black,
-                new Drawing.RectangleF(24 + icon + 12, barH + PX, tsz.Width + 4, tsz.Height + 8));
-            using (Drawing.Brush bg2 = new Drawing.SolidBrush(Drawing.Color.FromArgb(240, 240, 240)))
+            Icon si = ic == "?" ? SystemIcons.Question : ic == "!" ? SystemIcons.Warning
+                : SystemIcons.Information;
+            g.DrawIcon(si, new Rectangle(24, barH + PX, icon, icon));
+            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+            g.DrawString(text, f, Brushes.Black,
+                new RectangleF(24 + icon + 12, barH + PX, tsz.Width + 4, tsz.Height + 8));
+            using (Brush bg2 = new SolidBrush(Color.FromArgb(240, 240, 240)))
                 g.FillRectangle(bg2, 0, barH + contentH, W, btnH2);
             string[] labs = yn ? new[] { "ใช่", "ไม่" } : new[] { "OK" };
             for (int i = 0; i < btns; i++)
@@ -208,20 +210,20 @@ partial class SetupForm : Form
                 // Buttons are right-aligned, and the last one ends 12 px from the right edge. With
                 // W = 298 and yes/no buttons, "ใช่" starts at 298-12-192+8 = 102 and "ไม่" starts
                 // at 198, ending at 286.
-                Drawing.Rectangle br = new Drawing.Rectangle(W - 12 - (btns - i) * (BR + btnW) + BR, barH + contentH + (btnH2 - btnH) / 2, btnW, btnH);
+                Rectangle br = new Rectangle(W - 12 - (btns - i) * (BR + btnW) + BR, barH + contentH + (btnH2 - btnH) / 2, btnW, btnH);
                 // The blue 2 px border marks the default button: the second button ("ไม่") when
                 // yes/no, otherwise the only "OK".
                 bool p = !yn || i == 1;
-                using (Drawing.Brush b = new Drawing.SolidBrush(Drawing.Color.FromArgb(225, 225, 225))) g.FillRectangle(b, br);
-                using (Drawing.Pen pn = new Drawing.Pen(p ? Drawing.Color.FromArgb(0, 120, 215) : Drawing.Color.FromArgb(173, 173, 173), p ? 2 : 1))
+                using (Brush b = new SolidBrush(Color.FromArgb(225, 225, 225))) g.FillRectangle(b, br);
+                using (Pen pn = new Pen(p ? Color.FromArgb(0, 120, 215) : Color.FromArgb(173, 173, 173), p ? 2 : 1))
                     g.DrawRectangle(pn, br);
-                using (Drawing.StringFormat s = new Drawing.StringFormat
-                    { Alignment = Drawing.StringAlignment.Center, LineAlignment = Drawing.StringAlignment.Center })
-                    g.DrawString(labs[i], f, Drawing.Brushes.Black, br, s);
+                using (StringFormat s = new StringFormat
+                    { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                    g.DrawString(labs[i], f, Brushes.Black, br, s);
             }
             // The 1 px border is drawn at W-1/H-1, so its right and bottom edges stay inside the
             // bitmap.
-            using (Drawing.Pen pb = new Drawing.Pen(Drawing.Color.FromArgb(136, 136, 136)))
+            using (Pen pb = new Pen(Color.FromArgb(136, 136, 136)))
                 g.DrawRectangle(pb, 0, 0, W - 1, H - 1);
         }
         f.Dispose();
@@ -280,10 +282,10 @@ partial class SetupForm : Form
     {
         LinkLabel l = new LinkLabel();
         l.Text = Core.Guides[i][0]; l.AutoSize = true;
-        l.Font = UiFonts.Body(10f, Drawing.FontStyle.Bold);
+        l.Font = UiFonts.Body(10f, FontStyle.Bold);
         l.LinkColor = Yellow; l.ActiveLinkColor = YellowHi; l.VisitedLinkColor = Yellow;
         l.Tag = Core.Guides[i][1];
-        l.Location = new Drawing.Point(x, y);
+        l.Location = new Point(x, y);
         l.Click += delegate { OpenGuide(l.Tag as string); };
         p.Controls.Add(l);
         return l;
@@ -347,14 +349,14 @@ partial class SetupForm : Form
         // When encoding throws, m stays null. The window still opens, with no picture and only the
         // copy button.
         try { m = QrCode.Encode(url); } catch { Say("ลิงก์ยาวเกินกว่าจะทำ QR — ใช้ปุ่มคัดลอกลิงก์แทน"); m = null; }
-        Drawing.Bitmap bmp; // ภาพ QR ต้อง dispose เองหลังปิดหน้าต่าง
+        Bitmap bmp; // ภาพ QR ต้อง dispose เองหลังปิดหน้าต่าง
         // The PictureBox does not dispose its Image when the form is disposed, so the bitmap is
         // released here after the dialog closes.
         using (Form f = QrForm(url, m, out bmp)) { f.ShowDialog(this); if (bmp != null) bmp.Dispose(); }
     }
 
     /// <summary>หน้าต่างรูป QR + คำแนะนำสแกน + ปุ่มคัดลอกลิงก์</summary>
-    Form QrForm(string u, bool[,] m, out Drawing.Bitmap bmp)
+    Form QrForm(string u, bool[,] m, out Bitmap bmp)
     {
         Form f = new Form();
         f.Text = "ส่งเข้ามือถือ"; f.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -381,7 +383,7 @@ partial class SetupForm : Form
         f.Controls.Add(cp);
         // The window is as wide as the wider of the QR image and the hint label, plus 20 px of
         // margin on each side.
-        f.ClientSize = new Drawing.Size(Math.Max(wantW, lb.PreferredSize.Width) + 40, cp.Bottom + 16);
+        f.ClientSize = new Size(Math.Max(wantW, lb.PreferredSize.Width) + 40, cp.Bottom + 16);
         return f;
     }
 
@@ -499,7 +501,7 @@ partial class SetupForm : Form
     }
 
     /// <summary>แสดงข้อความใต้ช่อง Password ของ Dashboard</summary>
-    void DpwSay(Drawing.Color c, string m) { dpwMsg.ForeColor = c; dpwMsg.Text = m; }
+    void DpwSay(Color c, string m) { dpwMsg.ForeColor = c; dpwMsg.Text = m; }
 
     /// <summary>
     /// ตั้ง Password ของ Dashboard ผ่านเว็บแอป — POST body จาก Core.SetPwBody.
@@ -507,10 +509,10 @@ partial class SetupForm : Form
     /// </summary>
     void SetDashPw(bool thenNext)
     {
-        string pw = DemoPasswordBox.Text, u = urlBox.Text.Trim(), code = codeBox.Text.Trim();
+        string pw = dpwBox.Text, u = urlBox.Text.Trim(), code = codeBox.Text.Trim();
         string bad = Core.PwRuleError(pw);
         // The rule check runs first, so a rejected password never leaves the machine.
-        if (bad != null) { DpwSay(BadColor, bad); DemoPasswordBox.Focus(); return; }
+        if (bad != null) { DpwSay(BadColor, bad); dpwBox.Focus(); return; }
         if (!Core.IsWebUrl(u) || !Core.EndsWithExec(u)) { DpwSay(BadColor, "✖ ใส่ลิงก์เว็บแอป ( ลงท้าย /exec ) ในหน้าแดชบอร์ดก่อน ( กด ย้อนกลับ ) หรือเว้นช่องนี้ว่างแล้วตั้งทีหลังที่ชีต ช่อง G4"); return; }
         if (code == "") { DpwSay(BadColor, "✖ ใส่ Code ในหน้าแดชบอร์ดก่อน ( กด ย้อนกลับ )"); return; }
         long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
@@ -526,12 +528,12 @@ partial class SetupForm : Form
             if (!ok) pwOkFor = null;
             // The confirmation is recorded only if the box still holds the password that was sent.
             // Text typed while the request was in flight stays unconfirmed.
-            if (ok && DemoPasswordBox.Text == pw)
+            if (ok && dpwBox.Text == pw)
             {
                 pwOkFor = pw;
                 // Moving on is allowed only while the user is still on page 5 and no install is
                 // running, because the reply arrives later and the page may have changed.
-                if (thenNext && page == 5 && !running) Next();
+                if (thenNext && page == PgPw && !running) Next();
             }
         };
         string res;

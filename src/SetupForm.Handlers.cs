@@ -118,7 +118,7 @@ partial class SetupForm : Form {
         float cx = b.Width / 2f, cy = b.Height / 2f;
         float ow = b.Width * 0.70f, oh = ow * 0.56f;
         // One handler draws all three eye buttons; each follows the box it toggles.
-        TextBox t = (b == DemoPasswordEye) ? DemoPasswordBox : (b == tgEye) ? tgToken : pwBox;
+        TextBox t = (b == dpwEye) ? dpwBox : (b == tgEye) ? tgToken : pwBox;
         // PasswordChar of zero means the text is visible, drawn in yellow and struck through.
         Color ink = t.PasswordChar != 0 ? InkColor : Yellow;   // yellow = password shown
         using (Pen pen = new Pen(ink, 1.8f))
@@ -264,7 +264,7 @@ partial class SetupForm : Form {
     // ---------- login card layout + upgrade box frame ----------
     sealed class CardLayoutContext {
         public RBox card;
-        public CheckBox[] Rel36Checks;
+        public CheckBox[] StepChecks;
         public Label UpgradeTitle;
         public Label UpgradeExplain;
         public SetupForm Setup;
@@ -302,28 +302,28 @@ partial class SetupForm : Form {
         }
     }
 
-    sealed class Mt5Toggle {
+    sealed class StepToggle {
         public CardLayoutContext Context;
         public int Index;
 
-        public void OnRel36Click(object s, EventArgs e) {
-            // rel36Busy guards against re-entry, because setting Checked below raises click and
+        public void OnStepTick(object s, EventArgs e) {
+            // stepTicking guards against re-entry, because setting Checked below raises click and
             // check handlers again.
-            if (Context.Setup.rel36Busy) return;
-            Context.Setup.rel36Busy = true;
+            if (Context.Setup.stepTicking) return;
+            Context.Setup.stepTicking = true;
             try {
                 bool[] cur = new bool[6];
-                for (int i = 0; i < 6; i++) cur[i] = Context.Rel36Checks[i].Checked;
+                for (int i = 0; i < 6; i++) cur[i] = Context.StepChecks[i].Checked;
                 // Index 0 first resets the four step boxes, positions 2 to 5, to their defaults
-                // before Rel36 computes the new state.
+                // before TickStep computes the new state.
                 if (Index == 0) {
                     bool[] def = Core.StepDefaults(Context.Setup.cUpd.Checked);
                     cur[2] = def[0]; cur[3] = def[1]; cur[4] = def[2]; cur[5] = def[3];
                 }
-                bool[] next = Core.Rel36(Index, Context.Rel36Checks[Index].Checked, cur);
+                bool[] next = Core.TickStep(Index, Context.StepChecks[Index].Checked, cur);
                 for (int i = 0; i < 6; i++)
-                    if (Context.Rel36Checks[i].Checked != next[i]) Context.Rel36Checks[i].Checked = next[i];
-            } finally { Context.Setup.rel36Busy = false; }
+                    if (Context.StepChecks[i].Checked != next[i]) Context.StepChecks[i].Checked = next[i];
+            } finally { Context.Setup.stepTicking = false; }
         }
     }
 
@@ -415,7 +415,7 @@ partial class SetupForm : Form {
             OwnerForm.running = false;
             if (!stopped) {
                 Core.RollbackClean(OwnerForm.journal);
-                OwnerForm.InvokeOnUi(fin.Finish2);
+                OwnerForm.InvokeOnUi(fin.ShowFinish);
             }
         }
 
@@ -425,7 +425,7 @@ partial class SetupForm : Form {
             public List<string> miss;
             public List<string> started;
 
-            public void Finish2() {
+            public void ShowFinish() {
                 if (Run.OwnerForm.bStop != null) Run.OwnerForm.bStop.Visible = false;
                 Run.OwnerForm.Finish(errs, miss, started);
             }

@@ -33,8 +33,7 @@ partial class SetupForm : Form {
     Label hTitle, hSub, verLbl; Label bGuide; Button bBack, bNext, bCancel, bUninst;
     // page 0
     TextBox keyBox, gmailBox; Button keyBtn, gmailBtn, chgBtn, webBtn, manBtn; Label keyMsg, loginLbl, gmailMsg, demoNo, demoHint;
-    Control h12; CheckBox demoChk;
-    Control extraControl { get { return h12; } set { h12 = value; } }
+    Control gmailHeading; CheckBox demoChk;
     // page 1
     Button tabDemo, tabReal, progBtn, bUpdEa; ComboBox vpsBox, symBox, cntBox; Label tierLbl, demoLock, demoTime, mtLbl, modeLbl, modeHint;
     RBox famBox; string[] famKeys; CheckBox[] famChk; int famY, famRowH, updY;
@@ -49,10 +48,9 @@ partial class SetupForm : Form {
     LinkLabel copyLink, dashLink, dashShare, qrLink; TextBox urlBox, codeBox; Button sheetLink, bRef, bPing, bDelTest, bUpdGs;
     Label sheetHint, sheetMsg, pingMsg;
     // page 3, 4, 5
-    HLabel step6Header, step7Header, step7SubHeader; Label stepLbl, updHint, dpwMsg; ProgressBar bar; TextBox logBox; Button bStop;
+    HLabel installHeader, resultHeader, resultSubHeader; Label stepLbl, updHint, dpwMsg; ProgressBar bar; TextBox logBox; Button bStop;
     RichTextBox doneLbl; Button bDoneMt5, bDoneDash, bDoneWeb, bSetPw; Button[] bCopy = new Button[2];
-    TextBox dpwBox; Button DemoPasswordEye;
-    TextBox DemoPasswordBox { get { return dpwBox; } set { dpwBox = value; } }
+    TextBox dpwBox; Button dpwEye;
 
     // state
     Dictionary<string, string> ini = new Dictionary<string, string>();
@@ -62,7 +60,7 @@ partial class SetupForm : Form {
     Process cur; Core.ProcJob job; string journal, envUrl, envCode, envSym, pwOkFor, only;
     Dictionary<string, string> results = new Dictionary<string, string>(), resLines = new Dictionary<string, string>();
     List<string> expect = new List<string>(), accounts = new List<string>();
-    bool lastDemo, lockHooked, demoLocked, rel36Busy, cntSync;
+    bool lastDemo, lockHooked, demoLocked, stepTicking, cntSync;
     Dictionary<Control, int> lockVal = new Dictionary<Control, int>();
     string root, prog, scripts, eaRoot;
 

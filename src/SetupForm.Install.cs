@@ -124,7 +124,7 @@ partial class SetupForm : Form {
     cUpd.Width = ss.Width + PX;
     bUpdEa.Size = new Size(bs.Width + 20, cUpd.Height);
     int bx = cUpd.Left + ss.Width + PX;
-    int right = 532;
+    int right = PX + PW;
     if (bx + bUpdEa.Width > right) {
       // When the button would pass the right edge at 532, it is pulled left to fit, but never
       // nearer than 20 px to the checkbox text.

@@ -11,8 +11,8 @@ using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 partial class SetupForm : Form {
   void BuildPages(){
-    var wa=new CardLayoutContext();
-    wa.Setup=this;
+    var ctx=new CardLayoutContext();
+    ctx.Setup=this;
     // Height of one line of Thai text that includes tall and low marks. Row heights below are
     // built from this, so Thai vowel and tone marks are not clipped.
     int a=TextRenderer.MeasureText("ทดสอบ Ag",Font).Height;
@@ -23,7 +23,7 @@ partial class SetupForm : Form {
       "ยินดีต้อนรับสู่ตัวติดตั้ง LazyTrader VPS\n\nโปรแกรมนี้จะติดตั้ง MT5 ตั้งค่าพอร์ต ใส่ EA และตั้งรีสตาร์ททุกเสาร์ ให้ครบในครั้งเดียว ไม่ต้องใช้สิทธิ์แอดมิน",
       PX,14,PW);
     int y=wel.Bottom+16;
-    var l1=new HLabel("1.1 รหัสใช้งาน ( Key )"); l1.Left=PX; l1.Top=y; var hL1=l1; pWel.Controls.Add(hL1);
+    var hL1=new HLabel("1.1 รหัสใช้งาน ( Key )"); hL1.Left=PX; hL1.Top=y; pWel.Controls.Add(hL1);
     y=hL1.Bottom+8;
     keyBox=new TextBox{Left=PX,Top=y,Width=320,CharacterCasing=CharacterCasing.Upper};
     // The key is taken from a key file in the override folder, or else the program's own folder.
@@ -42,8 +42,8 @@ partial class SetupForm : Form {
     y=keyMsg.Bottom;
     // --- 1.2 Gmail login ---
     y+=16;
-    var l12=new HLabel("1.2 เข้าสู่ระบบด้วย Gmail ที่ลงทะเบียนกับเว็บ LazyTrader"); l12.Left=PX; l12.Top=y; extraControl=l12; pWel.Controls.Add(extraControl);
-    y=extraControl.Bottom+8;
+    gmailHeading=new HLabel("1.2 เข้าสู่ระบบด้วย Gmail ที่ลงทะเบียนกับเว็บ LazyTrader"); gmailHeading.Left=PX; gmailHeading.Top=y; pWel.Controls.Add(gmailHeading);
+    y=gmailHeading.Bottom+8;
     gmailBox=new TextBox{Left=PX,Top=y,Width=320}; gmailBox.Text=Get("lic_gmail")??"";
     gmailBox.Visible=false;  // ช่องพิมพ์ซ่อนไว้ — กรอกผ่านปุ่ม "ล็อกอินด้วย Gmail" แทน
     pWel.Controls.Add(gmailBox);
@@ -55,23 +55,23 @@ partial class SetupForm : Form {
     // the pill's rounded ends.
     gmailBtn.Size=new Size(szG.Width+16+18+10+18,szG.Height+16);   // โลโก้ G + pill สีขาว
     // Centred under the 1.2 heading, not left-aligned at PX.
-    gmailBtn.Location=new Point(extraControl.Left+(extraControl.Width-gmailBtn.Width)/2,y);
+    gmailBtn.Location=new Point(gmailHeading.Left+(gmailHeading.Width-gmailBtn.Width)/2,y);
     gmailBtn.Paint+=PaintGPill;
     gmailBtn.Click+=delegate{GmailLogin();};
     pWel.Controls.Add(gmailBtn);
     y=gmailBtn.Bottom+6;
     var hint=CreateLabel(pWel,"กดแล้วใส่ Gmail ที่ลงทะเบียนหน้าเว็บไซต์ หรือที่ใช้ปลดล็อก",PX,y+14,PW); hint.ForeColor=Muted;
     y=hint.Bottom;
-    wa.card=new RBox{Left=PX,Top=y+14,Width=PW,Border=StyleKit.CardLine,Radius=4};
+    ctx.card=new RBox{Left=PX,Top=y+14,Width=PW,Border=StyleKit.CardLine,Radius=4};
     loginLbl=new Label{AutoSize=true,Left=12,Font=UiFonts.Body(9,FontStyle.Bold),ForeColor=InkColor,BackColor=Card};
     chgBtn=Btn("เปลี่ยนบัญชี",false); StyleKit.StyleLink(chgBtn);
     chgBtn.Click+=delegate{GmailLogin();};
-    wa.card.Controls.Add(loginLbl); wa.card.Controls.Add(chgBtn);
-    wa.card.Layout+=wa.OnCardLayout;
+    ctx.card.Controls.Add(loginLbl); ctx.card.Controls.Add(chgBtn);
+    ctx.card.Layout+=ctx.OnCardLayout;
     // LoginCard runs before PerformLayout, so the card lays out with the current sign-in text
     // already in place.
-    pWel.Controls.Add(wa.card); LoginCard(); wa.card.PerformLayout();
-    y=wa.card.Bottom;
+    pWel.Controls.Add(ctx.card); LoginCard(); ctx.card.PerformLayout();
+    y=ctx.card.Bottom;
     gmailMsg=new Label{Left=PX,Top=y+10,Width=PW,Height=46,AutoSize=false,ForeColor=BadColor,Font=fL};
     pWel.Controls.Add(gmailMsg);
     y=gmailMsg.Bottom;
@@ -128,7 +128,7 @@ partial class SetupForm : Form {
     tabDemo.Click+=delegate{SetDemo(true);};tabReal.Click+=delegate{SetDemo(false);};
     var tabNote=CreateLabel(p2,"แท็บสีเหลืองตอนกด ถัดไป = สิ่งที่จะติดตั้ง",PX,y,0);
     y+=a+2;
-    var l34=new HLabel("3.4 เครื่อง VPS นี้คือเครื่องที่"); l34.Left=PX; l34.Top=y; var h34=l34; p2.Controls.Add(h34);
+    var h34=new HLabel("3.4 เครื่อง VPS นี้คือเครื่องที่"); h34.Left=PX; h34.Top=y; p2.Controls.Add(h34);
     y=h34.Bottom+8;
     vpsBox=new ComboBox{Left=PX,Top=y,Width=230,DropDownStyle=ComboBoxStyle.DropDownList,
       FlatStyle=FlatStyle.Flat,BackColor=Field,ForeColor=InkColor,DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=a+6};
@@ -152,7 +152,7 @@ partial class SetupForm : Form {
     vpsBox.SelectedIndexChanged+=delegate{CountFams();MtLabels();};
     p2.Controls.Add(vpsBox);
     // Fills the space from the VPS box to the 532 px content edge, before ComboFit resizes it.
-    symBox=new ComboBox{Left=vpsBox.Right+8,Top=y,Width=532-vpsBox.Right-8,DropDownStyle=ComboBoxStyle.DropDownList,
+    symBox=new ComboBox{Left=vpsBox.Right+8,Top=y,Width=PX+PW-vpsBox.Right-8,DropDownStyle=ComboBoxStyle.DropDownList,
       FlatStyle=FlatStyle.Flat,BackColor=Field,ForeColor=InkColor,DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=a+6};
     symBox.DrawItem+=delegate(object s,DrawItemEventArgs e){
       if(e.Index<0) return;
@@ -167,7 +167,7 @@ partial class SetupForm : Form {
     y+=vpsBox.Height+8;
     var rMany=CreateLabel(p2,"เสาร์-อาทิตย์ ตลาดทองปิด ระบบรันบิตคอยน์ BTCUSD แทนให้อัตโนมัติ",PX,y,PW); y=rMany.Bottom;
     var rTwo=CreateLabel(p2,"( สแกนเครื่องก่อน: พบ 01 + MT5 1-3 จากเดโมแล้ว → ติดตั้งต่อ MT5 4-10 ให้เอง )",PX,y,PW); y=rTwo.Bottom+12;
-    var l35=new HLabel("3.5 ตระกูล EA"); l35.Left=PX; l35.Top=y; var h35=l35; p2.Controls.Add(h35);
+    var h35=new HLabel("3.5 ตระกูล EA"); h35.Left=PX; h35.Top=y; p2.Controls.Add(h35);
     y=h35.Bottom+6;
     tierLbl=CreateLabel(p2,"ระดับของคุณ: "+TierName(),PX,y,0); y=tierLbl.Bottom;
     var tyDemo=CreateLabel(p2,"ปลดล็อกหลายชุด = รวมสิทธิ์ให้อัตโนมัติ",PX,y,0);y=tyDemo.Bottom+6;
@@ -190,7 +190,7 @@ partial class SetupForm : Form {
         Text=Core.FamLabel(famKeys[i],0,0)};
       if(!avail){
         // The reset handler is attached only to unavailable families.
-        var reset=new CheckBoxResetContext{Context=wa,Checkbox=famChk[i]};
+        var reset=new CheckBoxResetContext{Context=ctx,Checkbox=famChk[i]};
         reset.Checkbox.CheckedChanged+=reset.OnCheckboxReset;
       }
       famChk[i].BackColor=Card;famBox.Controls.Add(famChk[i]);
@@ -215,7 +215,7 @@ partial class SetupForm : Form {
     demoLock.AutoSize=true;demoLock.MaximumSize=new Size(PW,0);
     demoTime=CreateLabel(p2,"ใช้เวลาติดตั้งประมาณ 10-15 นาที",PX,y,0);demoTime.Font=fL;demoTime.ForeColor=BadColor;
     y+=8;
-    var l36=new HLabel("3.6 ขั้นที่จะทำ"); l36.Left=PX; l36.Top=y; var h36=l36; p2.Controls.Add(h36);
+    var h36=new HLabel("3.6 ขั้นที่จะทำ"); h36.Left=PX; h36.Top=y; p2.Controls.Add(h36);
     y=h36.Bottom+6;
     cUpd=new CheckBox{Text="อัปเดต MT5 ทั้งชุด ( MT5 + EA + ค่าเซต ) — สำหรับเครื่องที่เคยติดตั้งแล้ว",Left=PX,Top=y,Height=cbH,ForeColor=InkColor,Checked=false};
     p2.Controls.Add(cUpd);cUpd.Width=Math.Min(PW,TextRenderer.MeasureText(cUpd.Text,cUpd.Font).Width+34);
@@ -265,12 +265,12 @@ partial class SetupForm : Form {
   cUninst=new CheckBox{Text="ถอนติดตั้ง ( ลบ EA LazyTrader ออกจาก MT5 ที่ติ๊ก )",Left=PX,Top=by2+2*cbH,Width=PW,Height=cbH,ForeColor=InkColor};
   p2.Controls.AddRange(new Control[]{cMt5,cEa,cRst,cUninst});
   y=by2+3*cbH+4;
-  // The array position becomes each Mt5Toggle's Index, so reordering this array changes which
+  // The array position becomes each StepToggle's Index, so reordering this array changes which
   // option each index means.
-  wa.Rel36Checks=new CheckBox[]{cUpd,cEaUpd,cMt5,cEa,cRst,cUninst};
-  for(int i=0;i<wa.Rel36Checks.Length;i++){
-    var toggle=new Mt5Toggle{Context=wa,Index=i};
-    wa.Rel36Checks[i].CheckedChanged+=toggle.OnRel36Click;
+  ctx.StepChecks=new CheckBox[]{cUpd,cEaUpd,cMt5,cEa,cRst,cUninst};
+  for(int i=0;i<ctx.StepChecks.Length;i++){
+    var toggle=new StepToggle{Context=ctx,Index=i};
+    ctx.StepChecks[i].CheckedChanged+=toggle.OnStepTick;
   }
   // The scan is skipped in TestMode. BasePath is trimmed before taking its parent folder.
   if(!TestMode){Preselect(Core.FoundInstall(Path.GetDirectoryName(BasePath.TrimEnd()),Get("installed")));}
@@ -314,11 +314,11 @@ partial class SetupForm : Form {
     // already placed.
     demoChk.CheckedChanged+=delegate{TabSync();};TabSync();
   // --- หน้า 3: บัญชีเทรด (โบรกเกอร์ + พอร์ต + รหัส) ---
-    var p3=pages[6];
+    var p3=pages[PgAcc];
     y=14;
     Font fS=UiFonts.Body(9.5f,FontStyle.Regular);
     // Text column starts after the badge plus 12 px and runs to the 532 px edge.
-    var bB21=new Badge("2.1"){Left=PX,Top=y};p3.Controls.Add(bB21);int bx2=PX+bB21.Width+12,bw2=532-bx2;
+    var bB21=new Badge("2.1"){Left=PX,Top=y};p3.Controls.Add(bB21);int bx2=PX+bB21.Width+12,bw2=PX+PW-bx2;
     var l21=CreateLabel(p3,"เลือกโบรกเกอร์ที่ใช้เปิดบัญชีเทรด",bx2,y+2,0);y=l21.Bottom+6;
     brokerBox=new ComboBox{Left=bx2,Top=y,DropDownStyle=ComboBoxStyle.DropDownList,FlatStyle=FlatStyle.Flat,
       BackColor=Field,ForeColor=InkColor,DrawMode=DrawMode.OwnerDrawFixed,ItemHeight=a+6};
@@ -391,10 +391,10 @@ partial class SetupForm : Form {
     accX=bx2;accW=bw2;accTop=portMsg;
     // Runs once now; later runs come from portMsg.SizeChanged.
     AccFlow();
-    int pw=532,sw=pwBox.PreferredHeight;
+    int pw=PX+PW,sw=pwBox.PreferredHeight;
 
   // --- หน้า 7: Telegram (ข้ามได้) ---
-    var pTg=pages[7];
+    var pTg=pages[PgTg];
     y=10;
     var tg0=CreateLabel(pTg,"ไม่บังคับ — ใช้หรือไม่ใช้ก็ได้ ถ้าไม่ใช้ กด ติดตั้ง ผ่านไปได้เลย",PX,y,PW);tg0.ForeColor=Yellow;
     y=tg0.Bottom+6;
@@ -564,8 +564,8 @@ partial class SetupForm : Form {
     bUpdGs.Top=upd.Bottom+6;bUpdGs.Click+=delegate{UpdGs();};p4.Controls.Add(bUpdGs);
     var upd2=CreateLabel(p4,"คัดลอกโค้ดใหม่ → วางทับใน Apps Script → บันทึก → ทำให้ใช้งานได้ → จัดการการทำให้ใช้งานได้ → เวอร์ชันใหม่ ( ลิงก์เดิม ไม่ต้องเปลี่ยน )",36,bUpdGs.Bottom+6,486);
     upd2.ForeColor=Muted;
-    wa.UpgradeTitle=upd;wa.UpgradeExplain=upd2;
-    p4.Paint+=wa.OnCardPaint;
+    ctx.UpgradeTitle=upd;ctx.UpgradeExplain=upd2;
+    p4.Paint+=ctx.OnCardPaint;
     y=upd2.Bottom+8;
     // Saved values are loaded before the TextChanged handlers are added, so loading does not reset
     // sheetTested.
@@ -578,14 +578,13 @@ partial class SetupForm : Form {
     // Grows the window if the sheet page content is taller than the usable area, which is the
     // client height minus 68, the title bar's parent height and 60. Example: need 700 and room 640
     // adds 60 px.
-    int bottom=y+8;
-    int need=bottom;
+    int need=y+8;
     int room=ClientSize.Height-68-hTitle.Parent.Height-60;
     if(need>room) ClientSize=new Size(ClientSize.Width,ClientSize.Height+(need-room));
   // --- หน้า 4: ติดตั้ง ---
     var p5=pages[3];
-    step6Header=new HLabel("6.1 รอติดตั้งจนครบทุกขั้น"){Left=PX,Top=10};p5.Controls.Add(step6Header);
-    stepLbl=CreateLabel(p5,"",PX,step6Header.Bottom+8,0);stepLbl.AutoSize=false;stepLbl.Size=new Size(PW,Math.Max(44,2*a+4));
+    installHeader=new HLabel("6.1 รอติดตั้งจนครบทุกขั้น"){Left=PX,Top=10};p5.Controls.Add(installHeader);
+    stepLbl=CreateLabel(p5,"",PX,installHeader.Bottom+8,0);stepLbl.AutoSize=false;stepLbl.Size=new Size(PW,Math.Max(44,2*a+4));
     bar=new ProgressBar{Left=PX,Top=stepLbl.Bottom+2,Width=PW,Height=12};p5.Controls.Add(bar);
     logBox=new TextBox{Left=PX,Top=bar.Bottom+12,Width=PW,Height=226,Multiline=true,ReadOnly=true,
       ScrollBars=ScrollBars.Vertical,BackColor=Background,ForeColor=Color.FromArgb(205,213,235),
@@ -597,8 +596,8 @@ partial class SetupForm : Form {
     bStop.Click+=delegate{CancelInstall();};p5.Controls.Add(bStop);
   // --- หน้า 5: เสร็จสิ้น (สรุป + ปุ่มเปิดไฟล์) ---
     var p6=pages[4];
-    step7Header=new HLabel("7.1 อ่านผลสรุป"){Left=PX,Top=10};p6.Controls.Add(step7Header);
-    doneLbl=new RichTextBox{Left=PX,Top=step7Header.Bottom+8,Width=PW,Height=180,Multiline=true,ReadOnly=true,
+    resultHeader=new HLabel("7.1 อ่านผลสรุป"){Left=PX,Top=10};p6.Controls.Add(resultHeader);
+    doneLbl=new RichTextBox{Left=PX,Top=resultHeader.Bottom+8,Width=PW,Height=180,Multiline=true,ReadOnly=true,
       BorderStyle=BorderStyle.None,BackColor=Card,ForeColor=InkColor,Font=UiFonts.Body(10.5f,FontStyle.Regular),
       ScrollBars=RichTextBoxScrollBars.Vertical,TabStop=false,DetectUrls=false};
     p6.Controls.Add(doneLbl);
@@ -614,8 +613,8 @@ partial class SetupForm : Form {
     // Padding per finish button is what is left of PW after two 6 px gaps and the text widths,
     // split three ways and kept within 12-24. Example: PW 500 and dsum 420 give 68/3 = 22.
     int dg=6,dp=Math.Max(12,Math.Min(24,(PW-2*dg-dsum)/3));
-    step7SubHeader=new HLabel("7.2 เลือกเปิดได้เลย"){Left=PX,Top=doneLbl.Bottom+16};p6.Controls.Add(step7SubHeader);
-    int dy=step7SubHeader.Bottom+8,dx2=PX;
+    resultSubHeader=new HLabel("7.2 เลือกเปิดได้เลย"){Left=PX,Top=doneLbl.Bottom+16};p6.Controls.Add(resultSubHeader);
+    int dy=resultSubHeader.Bottom+8,dx2=PX;
     foreach(var db in dbs){db.Width=TextRenderer.MeasureText(db.Text,db.Font).Width+dp;
       db.Left=dx2;db.Top=dy;dx2=db.Right+dg;p6.Controls.Add(db);}
     var ny=CreateLabel(p6,"เห็นเฉพาะโฟลเดอร์ MT5 01 และ MT5 1-10 ; ไฟล์ระบบซ่อนไว้",PX,bDoneMt5.Bottom+6,PW);ny.ForeColor=Muted;
@@ -628,7 +627,7 @@ partial class SetupForm : Form {
       if(u!="") OpenUrl(u);else Say("ยังไม่ได้ใส่ลิงก์ Dashboard");};
     bDoneWeb.Click+=OpenSiteFromGuide;
     for(int ci=0;ci<2;ci++){
-      var cp=new CopyScriptContext{Context=wa,Index=ci,ScriptName=Core.UpdFiles[ci]};
+      var cp=new CopyScriptContext{Context=ctx,Index=ci,ScriptName=Core.UpdFiles[ci]};
       bCopy[ci]=Btn(Core.UpdBtnText(cp.ScriptName),false);
       // The width allows room for a " ✔" mark added to the text later.
       bCopy[ci].Width=Math.Min(PW,TextRenderer.MeasureText(bCopy[ci].Text+" ✔",bCopy[ci].Font).Width+32);
@@ -638,40 +637,39 @@ partial class SetupForm : Form {
       p6.Controls.Add(bCopy[ci]);
     }
     updHint=CreateLabel(p6,"วางทับใน Apps Script → บันทึก → ทำให้ใช้งานได้ → จัดการการทำให้ใช้งานได้ → ดินสอ → เวอร์ชันใหม่ → ทำให้ใช้งานได้ (ลิงก์เดิม)",PX,bCopy[1].Bottom+8,PW);updHint.ForeColor=Muted;
-    var bU1=bCopy[0];var bU2=bCopy[1];var uH=updHint;
-    uH.Visible=bU2.Visible=bU1.Visible=false;
+    updHint.Visible=bCopy[1].Visible=bCopy[0].Visible=false;
   // --- หน้า 6: ตั้งรหัสผ่าน Dashboard ---
-    var p7=pages[5];
+    var p7=pages[PgPw];
     y=10;
     var pwH=new HLabel("5.1 ตั้ง Dashboard Password"){Left=PX,Top=y};p7.Controls.Add(pwH);
     y=pwH.Bottom+8;
     var pwIn=CreateLabel(p7,"ต้องตั้ง Password สำหรับเปิดดู Dashboard ก่อน จึงจะกด ติดตั้ง ได้",PX,y,PW);pwIn.ForeColor=Muted;
     y=pwIn.Bottom+8;
     var dpL=new Label{Text="Dashboard Password",AutoSize=true,ForeColor=InkColor,BackColor=Card,Font=UiFonts.Body(9,FontStyle.Regular)};
-    DemoPasswordBox=new TextBox{PasswordChar='•',BackColor=Field,ForeColor=InkColor,BorderStyle=BorderStyle.FixedSingle,
+    dpwBox=new TextBox{PasswordChar='•',BackColor=Field,ForeColor=InkColor,BorderStyle=BorderStyle.FixedSingle,
       Font=UiFonts.Body(10,FontStyle.Regular),MaxLength=32};
-    DemoPasswordEye=new Button{Text="",FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand,UseVisualStyleBackColor=false,
+    dpwEye=new Button{Text="",FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand,UseVisualStyleBackColor=false,
       BackColor=Field,TabStop=false};
-    DemoPasswordEye.FlatAppearance.BorderSize=1;DemoPasswordEye.FlatAppearance.BorderColor=Line;
-    DemoPasswordEye.FlatAppearance.MouseOverBackColor=Line;DemoPasswordEye.FlatAppearance.MouseDownBackColor=Side;
-    DemoPasswordEye.Paint+=PaintEye;
-    DemoPasswordEye.Click+=delegate{DemoPasswordBox.PasswordChar=(DemoPasswordBox.PasswordChar==0)?'•':'\0';DemoPasswordEye.Invalidate();};
-    int te=DemoPasswordBox.PreferredHeight;
+    dpwEye.FlatAppearance.BorderSize=1;dpwEye.FlatAppearance.BorderColor=Line;
+    dpwEye.FlatAppearance.MouseOverBackColor=Line;dpwEye.FlatAppearance.MouseDownBackColor=Side;
+    dpwEye.Paint+=PaintEye;
+    dpwEye.Click+=delegate{dpwBox.PasswordChar=(dpwBox.PasswordChar==0)?'•':'\0';dpwEye.Invalidate();};
+    int te=dpwBox.PreferredHeight;
     bSetPw=Btn("ตั้ง Password",false);
     Size ss=TextRenderer.MeasureText(bSetPw.Text,bSetPw.Font);
     bSetPw.Size=new Size(ss.Width+30,Math.Max(te+2,ss.Height+10));
     bSetPw.Click+=delegate{SetDashPw(false);};
-    DemoPasswordBox.TextChanged+=delegate{dpwMsg.Text="";};
-    p7.Controls.AddRange(new Control[]{dpL,DemoPasswordBox,DemoPasswordEye,bSetPw});
-    int innerW=532;
+    dpwBox.TextChanged+=delegate{dpwMsg.Text="";};
+    p7.Controls.AddRange(new Control[]{dpL,dpwBox,dpwEye,bSetPw});
+    int innerW=PX+PW;
     Size sT=dpL.PreferredSize;
     int rowP=Math.Max(sT.Height,bSetPw.Height);
     dpL.Location=new Point(PX,y+(rowP-sT.Height)/2);
     // The button is right-aligned to 532. The eye sits 8 px left of it, and the password box fills
     // the space between the label and the eye.
     bSetPw.Location=new Point(innerW-bSetPw.Width,y+(rowP-bSetPw.Height)/2);
-    DemoPasswordEye.Bounds=new Rectangle(bSetPw.Left-8-(te+2),y+(rowP-te)/2,te+2,te);
-    DemoPasswordBox.Bounds=new Rectangle(dpL.Left+sT.Width+6,y+(rowP-te)/2,DemoPasswordEye.Left-3-(dpL.Left+sT.Width+6),te);
+    dpwEye.Bounds=new Rectangle(bSetPw.Left-8-(te+2),y+(rowP-te)/2,te+2,te);
+    dpwBox.Bounds=new Rectangle(dpL.Left+sT.Width+6,y+(rowP-te)/2,dpwEye.Left-3-(dpL.Left+sT.Width+6),te);
     y+=rowP+8;
     var pwEx=CreateLabel(p7,"ตัวอย่าง 1234 ( 4-32 ตัว ไม่มีช่องว่าง ) ใช้เลขเดียวกับ Code ได้",PX,y,PW);pwEx.ForeColor=Muted;
     y=pwEx.Bottom+2;

@@ -83,7 +83,7 @@ partial class SetupForm : Form
             "แจ้งเตือนผลเทรดเข้า Telegram ( ไม่บังคับ )" };
         hTitle.Text = ht[n]; hSub.Text = hs[n];
         bBack.Visible = n>=1; bBack.Enabled=!running;
-        bNext.Visible = n!=3; bNext.Text = n==5||n==7 ? "ติดตั้ง" : (n==4 ? "เสร็จ" : "ถัดไป >");
+        bNext.Visible = n!=3; bNext.Text = n==PgPw||n==PgTg ? "ติดตั้ง" : (n==4 ? "เสร็จ" : "ถัดไป >");
         if (n==4 && bDoneDash!=null) bDoneDash.Text = DashMode() ? "เปิดหน้า Dashboard" : "เปิด Telegram";
         bCancel.Visible = n!=4;
         if (bStop!=null) { bStop.Visible = (n==3 && running); bStop.Enabled = true; }
@@ -92,7 +92,7 @@ partial class SetupForm : Form
         if (side!=null) side.Invalidate();
         // Dashboard mode has one more page, so the step numbers shift: 6.1 and 7.1 in that mode,
         // 5.1 and 6.1 otherwise.
-        if (step6Header!=null && step7Header!=null && step7SubHeader!=null) { int n61 = DashMode()?6:5; step6Header.Text = n61+".1 รอติดตั้งจนครบทุกขั้น"; step7Header.Text = (n61+1)+".1 อ่านผลสรุป"; step7SubHeader.Text = (n61+1)+".2 เลือกเปิดได้เลย"; }
+        if (installHeader!=null && resultHeader!=null && resultSubHeader!=null) { int installNo = DashMode()?6:5; installHeader.Text = installNo+".1 รอติดตั้งจนครบทุกขั้น"; resultHeader.Text = (installNo+1)+".1 อ่านผลสรุป"; resultSubHeader.Text = (installNo+1)+".2 เลือกเปิดได้เลย"; }
         if (glb!=null) glb.Visible = (n==0);
         if (swBox!=null) swBox.Visible = (n==1);
         if (n==1) EaFlow();
@@ -118,8 +118,8 @@ partial class SetupForm : Form
             if (!CheckGmail(false)) return;
             IniValues["demo"] = demoChk.Checked ? "1" : "0";
             if (!TestMode) SaveIni();
-            ShowPage(6); return;
-        } else if (page==6) { ShowPage(1); return;
+            ShowPage(PgAcc); return;
+        } else if (page==PgAcc) { ShowPage(1); return;
         } else if (page==1) {
             // Demo can be ticked from saved settings without a registration; this sends the user
             // back to page 0 to unlock Gmail before going on.
@@ -129,13 +129,13 @@ partial class SetupForm : Form
             bool any = cMt5.Checked || cEa.Checked || cRst.Checked;
             // Password and account checks also run when nothing is ticked and Uninstall is off, so
             // that case reports the real problem before the "pick a step" message.
-            if (any || !cUninst.Checked) { string err = Core.PreInstall(cMt5.Checked, cEa.Checked, cRst.Checked, pwBox.Text, accounts.Count); pwMsg.Text = err??""; if (err!=null) { ShowPage(6); pwBox.Focus(); return; } }
+            if (any || !cUninst.Checked) { string err = Core.PreInstall(cMt5.Checked, cEa.Checked, cRst.Checked, pwBox.Text, accounts.Count); pwMsg.Text = err??""; if (err!=null) { ShowPage(PgAcc); pwBox.Focus(); return; } }
             if (!any && !cUninst.Checked) { MessageBox.Show("เลือกอย่างน้อย 1 ขั้น",Text,MessageBoxButtons.OK,MessageBoxIcon.Information); return; }
             // Uninstall alone stops here; if steps are also ticked, installation continues only
             // when the uninstall returns a result.
             if (cUninst.Checked) { if (DoUninstall(BasePath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"MetaQuotes\\Terminal"))==null || !any) return; }
-            ShowPage(DashMode() ? 2 : 7); return;
-        } else if (page==7) {
+            ShowPage(DashMode() ? 2 : PgTg); return;
+        } else if (page==PgTg) {
             string tgt=tgToken.Text.Trim(), tgc=tgChat.Text.Trim();
             // Token and Chat ID must both be filled or both be empty; filling only one is
             // rejected.
@@ -151,10 +151,10 @@ partial class SetupForm : Form
                 bool badUrl = urlBox.Text.Trim()=="" || dg=="ต้องใส่ลิงก์ที่ขึ้นต้น https://script.google.com/macros/s/ และลงท้าย /exec (กด Deploy > New deployment > Web app แล้วก๊อปลิงก์)";
                 (badUrl ? urlBox : codeBox).Focus(); return;
             }
-            ShowPage(5); return;
-        } else if (page==5) {
-            string pw = DemoPasswordBox.Text;
-            if (pw=="") { dpwMsg.ForeColor=BadColor; dpwMsg.Text="ต้องตั้ง Password ก่อนติดตั้ง"; DemoPasswordBox.Focus(); return; }
+            ShowPage(PgPw); return;
+        } else if (page==PgPw) {
+            string pw = dpwBox.Text;
+            if (pw=="") { dpwMsg.ForeColor=BadColor; dpwMsg.Text="ต้องตั้ง Password ก่อนติดตั้ง"; dpwBox.Focus(); return; }
             // Until the typed password matches the one last confirmed, Next only saves the
             // password; a second click installs.
             if (pw!=pwOkFor) { SetDashPw(true); return; }
@@ -167,7 +167,7 @@ partial class SetupForm : Form
         if (!ConfirmRun()) return;
         // If the ports must be saved and saving the password fails, the user is sent back to the
         // account page instead of installing.
-        if (Core.SavesPorts(cMt5.Checked, pwBox.Text) && !SavePassword()) { ShowPage(6); return; }
+        if (Core.SavesPorts(cMt5.Checked, pwBox.Text) && !SavePassword()) { ShowPage(PgAcc); return; }
         // The VPS number is stored 1-based, so the first item is "1".
         IniValues["vps"]=(vpsBox.SelectedIndex+1).ToString(); IniValues["fam"]=Fam();
         KeepSheet(); KeepPicks();

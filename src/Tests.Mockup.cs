@@ -7,13 +7,13 @@ using System.Windows.Forms;
 internal static partial class Tests{
  static void RunSetupWindowChecks(){
   bool[] r;
-  // Rel36 takes the index of the tick just changed, its new state and all six ticks, and returns
+  // TickStep takes the index of the tick just changed, its new state and all six ticks, and returns
   // the ticks after the exclusion rules; each case feeds all-on or mixed input to show which ticks
   // get cleared.
-  try{r=(bool[])CoreCall("Rel36",1,true,new bool[]{true,true,true,true,true,true});Check("q141 G7 eaupd on -> all others off",!r[0]&&r[1]&&!r[2]&&!r[3]&&!r[4]&&!r[5]);}catch(Exception e){Check("q141 G7 Rel36 missing "+e.Message,false);}
-  try{r=(bool[])CoreCall("Rel36",5,true,new bool[]{true,false,true,true,true,true});Check("q141 G7 un on -> upd/mt5/ea/rst off",!r[0]&&!r[1]&&!r[2]&&!r[3]&&!r[4]&&r[5]);}catch{Check("q141 G7 un",false);}
-  try{r=(bool[])CoreCall("Rel36",3,true,new bool[]{false,true,false,true,false,true});Check("q141 G7 other on -> un + eaupd off",!r[1]&&r[3]&&!r[5]);}catch{Check("q141 G7 other",false);}
-  try{r=(bool[])CoreCall("Rel36",0,true,new bool[]{true,true,true,true,true,true});Check("q141 G7 upd on -> mt5 off, eaupd/un off, ea on",r[0]&&!r[1]&&!r[2]&&r[3]&&!r[5]);}catch{Check("q141 G7 upd",false);}
+  try{r=(bool[])CoreCall("TickStep",1,true,new bool[]{true,true,true,true,true,true});Check("q141 G7 eaupd on -> all others off",!r[0]&&r[1]&&!r[2]&&!r[3]&&!r[4]&&!r[5]);}catch(Exception e){Check("q141 G7 Rel36 missing "+e.Message,false);}
+  try{r=(bool[])CoreCall("TickStep",5,true,new bool[]{true,false,true,true,true,true});Check("q141 G7 un on -> upd/mt5/ea/rst off",!r[0]&&!r[1]&&!r[2]&&!r[3]&&!r[4]&&r[5]);}catch{Check("q141 G7 un",false);}
+  try{r=(bool[])CoreCall("TickStep",3,true,new bool[]{false,true,false,true,false,true});Check("q141 G7 other on -> un + eaupd off",!r[1]&&r[3]&&!r[5]);}catch{Check("q141 G7 other",false);}
+  try{r=(bool[])CoreCall("TickStep",0,true,new bool[]{true,true,true,true,true,true});Check("q141 G7 upd on -> mt5 off, eaupd/un off, ea on",r[0]&&!r[1]&&!r[2]&&r[3]&&!r[5]);}catch{Check("q141 G7 upd",false);}
   var fi=typeof(Core).GetField("TierTable",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance);
   var tt=fi==null?null:fi.GetValue(null) as string[][];
   Check("q141 G15 TierTable 4 rows แรง 0 ( ฟรี )..แรง 3 ; 0-2 Telegram, 3 Dashboard",tt!=null&&tt.Length==4&&tt[0][1]=="แรง 0 ( ฟรี )"&&tt[1][1]=="แรง 1"&&tt[2][1]=="แรง 2"&&tt[3][1]=="แรง 3"&&tt[0][2]=="Telegram"&&tt[2][2]=="Telegram"&&tt[3][2]=="Dashboard");

@@ -312,7 +312,7 @@ internal static partial class Tests
             try { expY = (string)CoreCall("KeyOkText", new object[] { kyB.Text, DateTime.Today }); } catch { }
             // The check "q128g P7 ปุ่มตรวจคีย์ = ข้อความเหลือกี่วัน สีเขียว" went (it needs a valid key); the
             // wrap check below measures expY, the text a passed key shows.
-            Control h12l = GetFormField(a, "h12") as Control;
+            Control h12l = GetFormField(a, "gmailHeading") as Control;
             Check("q128g P7 ช่องผลคีย์สูงพอ 2 บรรทัด ไม่ทับหัวข้อ 1.2 Gmail ไม่ล้นขวา (Q141b changed : was gmailBox.Top - lh)",
                 kMa.Height >= mH * 2 && h12l != null && kMa.Bottom <= h12l.Top && kMa.Right <= pgs[0].ClientSize.Width);
             bool wrapOk = true;
