@@ -122,7 +122,7 @@ static partial class Core {
         return EaNums(Sub(eaRoot, fam), fam, false).Concat(EaNums(Sub(eaRoot, fam + "_คอร์ส"), fam, false)).Concat(EaNums(dropDir, fam, true)).Distinct().Count();
     }
     // The slots of this VPS (its ten MT5 numbers) that have an EA in the kit or the drop folder.
-    internal static int CountEaDrop(string eaRoot, string fam, int vps, string dropDir) {
+    internal static int CountEaForVps(string eaRoot, string fam, int vps, string dropDir) {
         return EaNums(Sub(eaRoot, fam), fam, false).Concat(EaNums(dropDir, fam, true)).Distinct().Count(k => k > (vps - 1) * 10 && k <= vps * 10);
     }
     internal static string ExeName(string ver) { return "LazyTrader_MT5_Setup_v" + ver + ".exe"; }

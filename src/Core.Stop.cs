@@ -40,9 +40,9 @@ static partial class Core {
         [DllImport("kernel32.dll")] internal static extern bool TerminateJobObject(IntPtr job, uint code);
         [DllImport("kernel32.dll")] internal static extern bool CloseHandle(IntPtr h);
         [DllImport("kernel32.dll")] internal static extern IntPtr CreateToolhelp32Snapshot(uint flags, uint pid);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "Process32FirstW")] internal static extern bool Process32First(IntPtr snap, ref PEntry e);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "Process32NextW")] internal static extern bool Process32Next(IntPtr snap, ref PEntry e);
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] internal struct PEntry {
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "Process32FirstW")] internal static extern bool Process32First(IntPtr snap, ref PROCESSENTRY32 e);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "Process32NextW")] internal static extern bool Process32Next(IntPtr snap, ref PROCESSENTRY32 e);
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] internal struct PROCESSENTRY32 {
             public uint size, usage, pid; public IntPtr heap; public uint module, threads, ppid; public int prio; public uint flags;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string exe; }
     }
@@ -52,7 +52,7 @@ static partial class Core {
         if (StopApi.Win) {
             IntPtr s = StopApi.CreateToolhelp32Snapshot(2, 0);   // TH32CS_SNAPPROCESS
             if (s == new IntPtr(-1)) return m;
-            try { StopApi.PEntry e = new StopApi.PEntry { size = (uint)Marshal.SizeOf(typeof(StopApi.PEntry)) };
+            try { StopApi.PROCESSENTRY32 e = new StopApi.PROCESSENTRY32 { size = (uint)Marshal.SizeOf(typeof(StopApi.PROCESSENTRY32)) };
                 for (bool ok = StopApi.Process32First(s, ref e); ok; ok = StopApi.Process32Next(s, ref e)) m[(int)e.pid] = (int)e.ppid; }
             finally { StopApi.CloseHandle(s); }
         } else foreach (string d in Directory.GetDirectories("/proc")) {

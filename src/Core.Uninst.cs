@@ -58,14 +58,14 @@ static partial class Core {
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    struct ShFileOp { public IntPtr hwnd; public uint func; public string from, to; public ushort flags; public bool aborted; public IntPtr maps; public string title; }
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern int SHFileOperation(ref ShFileOp op);
+    struct SHFILEOPSTRUCT { public IntPtr hwnd; public uint func; public string from, to; public ushort flags; public bool aborted; public IntPtr maps; public string title; }
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)] static extern int SHFileOperation(ref SHFILEOPSTRUCT op);
 
     // The ask text promises the recycle bin: one shell call per folder keeps hundreds of files fast.
     static void Recycle(string[] files) {
         if (files.Length == 0) return;
         // FO_DELETE with ALLOWUNDO | NOCONFIRMATION | SILENT | NOERRORUI; the list is double-null ended.
-        ShFileOp op = new ShFileOp { func = 3, from = string.Join("\0", files) + "\0\0", flags = 0x40 | 0x10 | 0x4 | 0x400 };
+        SHFILEOPSTRUCT op = new SHFILEOPSTRUCT { func = 3, from = string.Join("\0", files) + "\0\0", flags = 0x40 | 0x10 | 0x4 | 0x400 };
         try { SHFileOperation(ref op); }
         // No shell recycle bin off Windows: plain delete.
         catch (DllNotFoundException) { foreach (string x in files) File.Delete(x); }

@@ -69,7 +69,7 @@ internal static class Hub
             req.Method = "POST";
             req.Timeout = 10000;
             req.ReadWriteTimeout = 10000;
-            req.UserAgent = "GarmeRa-Setup/1.0.13.1";
+            req.UserAgent = "GarmeRa-Setup/" + Core.AppVersion;
             req.ContentType = "application/json";
             if (pcToken != null) req.Headers[HttpRequestHeader.Authorization] = "Bearer " + pcToken;
             var b = Encoding.UTF8.GetBytes(json);
@@ -112,7 +112,7 @@ internal static class Hub
         reg = null;
         string body;
         int code = Http("/api/pc/register",
-            "{\"pair_token\":\"" + Esc(pairToken) + "\",\"pc_name\":\"" + Esc(PcName()) + "\",\"loader_ver\":\"" + Esc("1.0.13.1") + "\"}",
+            "{\"pair_token\":\"" + Esc(pairToken) + "\",\"pc_name\":\"" + Esc(PcName()) + "\",\"loader_ver\":\"" + Esc(Core.AppVersion) + "\"}",
             null, out body);
         if (code == 200)
         {
@@ -286,7 +286,7 @@ internal class HubLoginForm : Form
     public HubLoginForm(string iniPath)
     {
         ini = iniPath;
-        Text = "GarmeRa Setup v" + "1.0.13.1";
+        Text = "GarmeRa Setup v" + Core.AppVersion;
         BackColor = SetupForm.Background; ForeColor = Color.White;
         ClientSize = new Size(460, 330);
         FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
@@ -301,10 +301,10 @@ internal class HubLoginForm : Form
             StartPosition = FormStartPosition.Manual;
             Location = new Point(-8000, -8000);
         }
-        try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
         var brand = new Brand { Left = 20, Top = 18, Width = 420, Height = 56, BackColor = SetupForm.Background,
-                                Font = UiFonts.Marker(24) };
+                                Font = UiFonts.Wordmark(24) };
         Controls.Add(brand);
         Lbl("เชื่อมเครื่องนี้กับบัญชีเว็บของคุณ", 84, Color.White, Font, 28);
         Lbl("คัดลอก \"รหัสเชื่อมเครื่อง\" จากหน้าโปรไฟล์บนเว็บ แล้ววางที่นี่", 112, SetupForm.Muted,
@@ -312,7 +312,7 @@ internal class HubLoginForm : Form
 
         codeBox = new TextBox { Left = 60, Top = 146, Width = 340, Font = UiFonts.Body(12, FontStyle.Regular),
                                 TextAlign = HorizontalAlignment.Center, MaxLength = 140,
-                                BackColor = Color.White, ForeColor = System.Drawing.Color.FromArgb(31, 31, 31) };
+                                BackColor = Color.White, ForeColor = Color.FromArgb(31, 31, 31) };
         Controls.Add(codeBox);
 
         bLink = new Button { Text = "เชื่อมเครื่อง", Left = 60, Top = 192, Width = 160, Height = 38,
@@ -337,7 +337,7 @@ internal class HubLoginForm : Form
     private Label Lbl(string t, int y, Color c, Font f, int h)
     {
         var l = new Label { Text = t, ForeColor = c, BackColor = SetupForm.Background, Font = f, AutoSize = false,
-                            TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Left = 20, Width = 420, Top = y, Height = h };
+                            TextAlign = ContentAlignment.MiddleCenter, Left = 20, Width = 420, Top = y, Height = h };
         Controls.Add(l);
         return l;
     }

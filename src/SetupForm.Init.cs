@@ -123,7 +123,7 @@ partial class SetupForm : Form {
         side = new Panel { Dock = DockStyle.Left, Size = new Size(200, 600), BackColor = Side };   // the window's height, for glb's anchor
         typeof(Panel).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(side, true, null);
         side.Paint += PaintSteps;
-        glb = new Brand { Left = 12, Width = 176, Height = 40, Top = 600 - 68 - 48, BackColor = Side, Font = UiFonts.Marker(16), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
+        glb = new Brand { Left = 12, Width = 176, Height = 40, Top = 600 - 68 - 48, BackColor = Side, Font = UiFonts.Wordmark(16), Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
         side.Controls.Add(glb);
         Controls.Add(side);
 

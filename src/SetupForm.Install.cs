@@ -173,7 +173,7 @@ partial class SetupForm : Form {
     int n = vpsBox.SelectedIndex + 1;
     for (int i = 0; i < famChk.Length; i++) {
       famChk[i].Text = Core.FamEnabled(famKeys[i])
-        ? Core.FamLabel(famKeys[i], Core.CountEaAll(eaRoot, famKeys[i], DropDir), Core.CountEaDrop(eaRoot, famKeys[i], n, DropDir))
+        ? Core.FamLabel(famKeys[i], Core.CountEaAll(eaRoot, famKeys[i], DropDir), Core.CountEaForVps(eaRoot, famKeys[i], n, DropDir))
         : Core.FamLabel(famKeys[i], 0, 0);
     }
     FamLayout();

@@ -434,7 +434,7 @@ internal static partial class Tests
             object countB = null;
             try
             {
-                countB = CoreCall("CountEaDrop", new object[] { eaRoot, "B", 1, drop });
+                countB = CoreCall("CountEaForVps", new object[] { eaRoot, "B", 1, drop });
             }
             catch
             {
@@ -442,7 +442,7 @@ internal static partial class Tests
             object countD = null;
             try
             {
-                countD = CoreCall("CountEaDrop", new object[] { eaRoot, "D", 1, Path.Combine(drop, "none") });
+                countD = CoreCall("CountEaForVps", new object[] { eaRoot, "D", 1, Path.Combine(drop, "none") });
             }
             catch
             {
