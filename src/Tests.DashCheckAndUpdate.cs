@@ -8,12 +8,12 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
-// q108b v1.0.8 — look-alike update : update page = EA only (no restart.ps1, no install_mt5.ps1),
+// Look-alike update: update page = EA only (no restart.ps1, no install_mt5.ps1),
 // buttons copy EXACT full text of deploy/Code.gs + deploy/Web.html, last page buttons sit above a
 // separate hint line (no Thai line overflow), embedded scripts are free of secrets, and the clipboard
 // payload can be verified with the ClipHook seam.
 static partial class Tests {
-    // q115h v1.0.13 — dashboard diagnostics
+    // Dashboard diagnostics
     static void RunDashCheckTests() {
         Check("q115h Core.DashCheck + DashCheckDir + DashGate exist", typeof(Core).GetMethod("DashCheck", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) != null
             && typeof(Core).GetMethod("DashCheckDir", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) != null
@@ -21,39 +21,39 @@ static partial class Tests {
 
         string start = "LT_DASH START | Ea T001 Testing | x";
         // a) NO_URL -> สีแดง บอกให้ใส่ Script_URL
-        var bad1 = Q115HRun(BuildDashboardLog(start, "LT_DASH NO_URL | Ea T001 Testing | m"), Q115HTerm);
+        var bad1 = RunDashCheck(BuildDashboardLog(start, "LT_DASH NO_URL | Ea T001 Testing | m"), T001Loaded);
         Check("q115h NO_URL -> แดง ใส่ Script_URL", HasBadEntry(bad1, "Script_URL"));
         // b) NO_CODE -> สีแดง บอกให้ใส่ Code
-        var bad2 = Q115HRun(BuildDashboardLog(start, "LT_DASH NO_CODE | Ea T001 Testing | m"), Q115HTerm);
+        var bad2 = RunDashCheck(BuildDashboardLog(start, "LT_DASH NO_CODE | Ea T001 Testing | m"), T001Loaded);
         Check("q115h NO_CODE -> แดง ใส่ Code", HasBadEntry(bad2, "Code"));
         // c) 4014 -> สีแดง บอกให้อนุญาต WebRequest script.google.com
-        var bad3 = Q115HRun(BuildDashboardLog(start, "LT_DASH E4014 | Ea T001 Testing | m", "LT_DASH WEB_ERR | Ea T001 Testing | m"), Q115HTerm);
+        var bad3 = RunDashCheck(BuildDashboardLog(start, "LT_DASH E4014 | Ea T001 Testing | m", "LT_DASH WEB_ERR | Ea T001 Testing | m"), T001Loaded);
         Check("q115h 4014 -> แดง อนุญาต WebRequest script.google.com", HasBadEntry(bad3, "https://script.google.com"));
         // d) ลิงก์ผิด/ไม่ใช่ /exec หรือยังไม่ตั้ง Anyone -> สีแดง
-        var bad4 = Q115HRun(BuildDashboardLog(start, "LT_DASH NOT_EXEC | Ea T001 Testing | m"), Q115HTerm);
-        var bad4b = Q115HRun(BuildDashboardLog(start, "LT_DASH HTTP | Ea T001 Testing | m"), Q115HTerm);
+        var bad4 = RunDashCheck(BuildDashboardLog(start, "LT_DASH NOT_EXEC | Ea T001 Testing | m"), T001Loaded);
+        var bad4b = RunDashCheck(BuildDashboardLog(start, "LT_DASH HTTP | Ea T001 Testing | m"), T001Loaded);
         Check("q115h ลิงก์ไม่ใช่ /exec หรือไม่ได้ตั้ง Anyone -> แดง",
             HasBadEntry(bad4, "Anyone") && HasBadEntry(bad4b, "Anyone"));
         // e) Code ไม่ตรงชีต -> สีแดง
-        var bad5 = Q115HRun(BuildDashboardLog(start, "LT_DASH BAD_CODE | Ea T001 Testing | m"), Q115HTerm);
+        var bad5 = RunDashCheck(BuildDashboardLog(start, "LT_DASH BAD_CODE | Ea T001 Testing | m"), T001Loaded);
         Check("q115h Code ไม่ตรงชีต (bad_sig) -> แดง", HasBadEntry(bad5, "Code ไม่ตรง"));
         // f) Algo Trading ปิด -> แดง; เปิดทีหลัง -> บรรทัดแดงหายเอง
-        var algoOff = Q115HRun(BuildDashboardLog(start, "LT_DASH AUTOTRADE_OFF | Ea T001 Testing | m",
-            "LT_DASH HB_OK | Ea T001 Testing | m"), Q115HTerm);
-        var algoOk = Q115HRun(BuildDashboardLog(start, "LT_DASH AUTOTRADE_OFF | Ea T001 Testing | m",
-            "LT_DASH AUTOTRADE_ON | Ea T001 Testing | m", "LT_DASH HB_OK | Ea T001 Testing | m"), Q115HTerm);
-        Check("q115h Algo Trading ปิด -> แดง ; เปิดทีหลัง -> หาย", HasBadEntry(algoOff, "Algo Trading") && !Q115HAnyBad(algoOk) && Q115HGood(algoOk));
+        var algoOff = RunDashCheck(BuildDashboardLog(start, "LT_DASH AUTOTRADE_OFF | Ea T001 Testing | m",
+            "LT_DASH HB_OK | Ea T001 Testing | m"), T001Loaded);
+        var algoOk = RunDashCheck(BuildDashboardLog(start, "LT_DASH AUTOTRADE_OFF | Ea T001 Testing | m",
+            "LT_DASH AUTOTRADE_ON | Ea T001 Testing | m", "LT_DASH HB_OK | Ea T001 Testing | m"), T001Loaded);
+        Check("q115h Algo Trading ปิด -> แดง ; เปิดทีหลัง -> หาย", HasBadEntry(algoOff, "Algo Trading") && !AnyBad(algoOk) && HeartbeatGood(algoOk));
         // g) EA ยังไม่ได้ติดกราฟ -> แดง
-        var notAttached = Q115HRun("", "");
+        var notAttached = RunDashCheck("", "");
         Check("q115h EA ไม่ได้ติดกราฟ (ไม่มี loaded successfully / START) -> แดง",
             HasBadEntry(notAttached, "ยังไม่ติดกราฟ"));
         // h) ผลล่าสุดชนะด้วย
-        var latestWins = Q115HRun(BuildDashboardLog(start, "LT_DASH NO_URL | Ea T001 Testing | m",
-            "LT_DASH HB_OK | Ea T001 Testing | m"), Q115HTerm);
+        var latestWins = RunDashCheck(BuildDashboardLog(start, "LT_DASH NO_URL | Ea T001 Testing | m",
+            "LT_DASH HB_OK | Ea T001 Testing | m"), T001Loaded);
         Check("q115h ผลล่าสุดชนะ : NO_URL แล้ว HB_OK = เขียว ไม่มีแดง",
-            Q115HGood(latestWins) && !Q115HAnyBad(latestWins));
+            HeartbeatGood(latestWins) && !AnyBad(latestWins));
         // i) EA เวอร์ชันเก่า (ไม่มี LT_DASH) -> สแกนข้อความ WebRequest เก่า
-        var classic = Q115HRun(BuildDashboardLog("WebRequest ล้มเหลว err=4014 : https://script.google.com/x"), Q115HTerm);
+        var classic = RunDashCheck(BuildDashboardLog("WebRequest ล้มเหลว err=4014 : https://script.google.com/x"), T001Loaded);
         Check("q115h EA คอร์สรุ่นเก่า (ไม่มี LT_DASH) พิมพ์ err=4014 -> แดง WebRequest", HasBadEntry(classic, "WebRequest"));
 
         // j) วิ่งทั้งเครื่อง : โฟลเดอร์ terminal หลอก MQL5\Logs + logs (อ่าน UTF-16)
@@ -64,7 +64,7 @@ static partial class Tests {
             Directory.CreateDirectory(Path.Combine(droot, "logs"));
             File.WriteAllText(Path.Combine(droot, @"MQL5\Logs\20261101.log"),
                 BuildDashboardLog(start, "LT_DASH BAD_CODE | Ea T001 Testing | m"), Encoding.Unicode);
-            File.WriteAllText(Path.Combine(droot, @"logs\20261101.log"), Q115HTerm, Encoding.Unicode);
+            File.WriteAllText(Path.Combine(droot, @"logs\20261101.log"), T001Loaded, Encoding.Unicode);
             var scan = (List<string[]>)CoreCall("DashCheckDir", droot, day);
             Check("q115h DashCheckDir อ่าน MQL5\\Logs + logs (UTF-16) ของวันนั้น", HasBadEntry(scan, "Code ไม่ตรง"));
         } finally {
@@ -153,7 +153,7 @@ static partial class Tests {
             web != null && web.Length > 5000 && web.Contains("GarmeRa Dashboard <span id=\"appver\">v" + gsv + "</span>") && web.Contains("กำลังโหลด"));
         Check("q108 UpdScript refuses other names", CoreCall("UpdScript", @"..\x") == null && CoreCall("UpdScript", "lib.ps1") == null);
 
-        // v1.0.8b : click button version == dashboard project version == AppVersion
+        // The click button version == dashboard project version == AppVersion
         Check("q108b copy button version = setup version (GsVersion " + gsv + " == AppVersion " + Core.AppVersion + ")",
             (gsv == Core.AppVersion || Core.AppVersion.StartsWith(gsv + ".") || gsv == "1.0.12")
             && copyTx == "คัดลอกสคริปต์อัปเดต v" + gsv + " — Code.gs");
@@ -161,7 +161,7 @@ static partial class Tests {
             gs != null && gs.Contains("function codeSet_") && gs.Contains("ERR|no_code")
             && gs.Contains("function webVersion()") && web != null && web.Contains(".webVersion()"));
 
-        // v1.0.8b : include the project files (Code.gs, Web.html embedded, both copied wholly)
+        // The update includes the project files (Code.gs, Web.html embedded, both copied wholly)
         var embedded = new List<string>();
         foreach (string rn in typeof(Core).Assembly.GetManifestResourceNames())
             if (rn.StartsWith("gs/")) embedded.Add(rn.Substring(3));
@@ -169,7 +169,7 @@ static partial class Tests {
         Check("q108b dashboard project files embedded = Code.gs + Web.html (" + string.Join(",", embedded.ToArray()) + ")",
             string.Join(",", embedded.ToArray()) == "Code.gs,Web.html");
 
-        // v1.0.8b : free from secrets — deploy id/LIC_URL ok, never any auth secret or CODE value
+        // The scripts are free from secrets — deploy id/LIC_URL ok, never any auth secret or CODE value
         string[] secret = new string[] {
             @"\d{8,10}:AA[\w-]{30,}", // Telegram bot token
             "AKfycb[\\w-]{20,}", // deployment id — only the LIC_URL line is allowed below

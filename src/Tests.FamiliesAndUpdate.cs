@@ -69,12 +69,12 @@ internal static partial class Tests
         // finally block removes it even when a check fails.
         try
         {
-            MkF(Path.Combine(dd, @"MQL5\Experts\GarmeRa\A_คอร์ส\LT_A001_Course.ex5"));
-            MkF(Path.Combine(dd, @"MQL5\Experts\GarmeRa\B_คอร์ส\LT_B001_Course.ex5"));
-            MkF(Path.Combine(dd, @"MQL5\Presets\GarmeRa\B_คอร์ส\LT_B001_Course.set"));
+            MakeFile(Path.Combine(dd, @"MQL5\Experts\GarmeRa\A_คอร์ส\LT_A001_Course.ex5"));
+            MakeFile(Path.Combine(dd, @"MQL5\Experts\GarmeRa\B_คอร์ส\LT_B001_Course.ex5"));
+            MakeFile(Path.Combine(dd, @"MQL5\Presets\GarmeRa\B_คอร์ส\LT_B001_Course.set"));
             // keep.ex5 lies outside every family's course folder and must survive; the expected
             // count of 3 is the three files placed under A_คอร์ส and B_คอร์ส.
-            MkF(Path.Combine(dd, @"MQL5\Experts\GarmeRa\keep.ex5"));
+            MakeFile(Path.Combine(dd, @"MQL5\Experts\GarmeRa\keep.ex5"));
             object n = null;
             try
             {
@@ -334,8 +334,8 @@ internal static partial class Tests
     private static bool IdentitySecond(bool b) { return b; }
     private static StringBuilder ReportBuilder = new StringBuilder();
 
-    // Q144: local fake pairing server for /api/pc/register and /api/pc/refresh; anything else is 404.
-    private class FakeHub144 : IDisposable
+    // A local fake pairing server for /api/pc/register and /api/pc/refresh; anything else is 404.
+    private class FakeHub : IDisposable
     {
         public HttpListener Listener;
         public string Base;
@@ -351,7 +351,7 @@ internal static partial class Tests
         /// </summary>
         public int RefreshStatus;       // 0 = token-based (200 right / 401 wrong)
         private Thread listenerThread;
-        public FakeHub144()
+        public FakeHub()
         {
             // A random port in 48000–48999 lowers the chance of a clash with a listener from an
             // earlier run still holding its port.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 internal static partial class Tests {
-    // ---------- Q141c : Elite UX (Gmail pill / sheet UX / early version guard) ----------
+    // ---------- Gmail pill, sheet UX, early version guard ----------
     private static void RunGmailDialogTests(SetupForm f, System.Windows.Forms.Panel[] pg, Dictionary<string, string> ini) {
         var drv = new ControlDriver();
         // OnClick is protected, so reflection is the only way to raise a click on a control that
@@ -41,7 +41,7 @@ internal static partial class Tests {
         try {
             var host = new DriverHost();
             host.Driver = drv;
-            // P0-a : ปุ่ม Gmail เปิด dialog , เลือกบัญชีต้อง re-verify
+            // ปุ่ม Gmail เปิด dialog , เลือกบัญชีต้อง re-verify
             Call(f, "ShowPage", 0);
             gmailBox.Text = "";
             drv.Answer = null;
@@ -88,7 +88,7 @@ internal static partial class Tests {
             else {
                 using (g) {
                     bool hasLabel = false, hasOk = false, hasBox = false;
-                    foreach (System.Windows.Forms.Control w in Under2(g)) {
+                    foreach (System.Windows.Forms.Control w in AllControls(g)) {
                         if (w.Text == "ใส่ Gmail ที่ลงทะเบียนกับเว็บ GarmeRa") hasLabel = true;
                         if (w is System.Windows.Forms.Button && w.Text == "OK") hasOk = true;
                         if (w is System.Windows.Forms.TextBox) hasBox = true;
@@ -115,11 +115,11 @@ internal static partial class Tests {
             SetFld(f, "guideHook", new Action(host.Tick));
             Call(f, "ShowPage", 7);
             System.Windows.Forms.Control tg = null;
-            foreach (System.Windows.Forms.Control w in Under2(pg[7])) if (w.Text == "คู่มือการสร้างบอท Telegram") tg = w;
+            foreach (System.Windows.Forms.Control w in AllControls(pg[7])) if (w.Text == "คู่มือการสร้างบอท Telegram") tg = w;
             if (tg != null) clickBtn(tg);
             // The guide step must be 7, the same as the page the link sits on.
             Check("q141c P1 TG guide link opens the TG guide section", tg != null && host.ClickCount == 1 && (int)Call(f, "GuideStep") == 7);
-            // P2 version guard
+            // Version guard
             var fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(typeof(SetupForm).Assembly.Location);
             Check("q141c P2 FileVersion/ProductVersion = 1.0.13.1 (" + fvi.FileVersion + "/" + fvi.ProductVersion + ")",
               fvi.FileVersion == "1.0.13.1" && fvi.ProductVersion == "1.0.13.1");
@@ -144,9 +144,9 @@ internal static partial class Tests {
     /// This is a depth-first walk over all descendants, with the parent listed before its children.
     /// The root itself is not included.
     /// </summary>
-    private static List<System.Windows.Forms.Control> Under2(System.Windows.Forms.Control r) {
+    private static List<System.Windows.Forms.Control> AllControls(System.Windows.Forms.Control r) {
         var list = new List<System.Windows.Forms.Control>();
-        foreach (System.Windows.Forms.Control w in r.Controls) { list.Add(w); list.AddRange(Under2(w)); }
+        foreach (System.Windows.Forms.Control w in r.Controls) { list.Add(w); list.AddRange(AllControls(w)); }
         return list;
     }
     /// <summary>

@@ -48,7 +48,7 @@ static partial class Tests
         Func<string, Dictionary<string, string>> rd = p => (Dictionary<string, string>)mRead.Invoke(null, new object[] { p });
         try
         {
-            using (var fake = new FakeHub144())
+            using (var fake = new FakeHub())
             {
                 hub.GetField("Base", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).SetValue(null, fake.Base);
                 // --- register: pair_token body, store the pc jwt, NO user_id anywhere ---
@@ -193,7 +193,7 @@ static partial class Tests
             hub.GetField("Base", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).SetValue(null, origBase);
             try { Directory.Delete(tmp, true); } catch { }
         }
-        // --- V1.33.1 UI: progress button in the 3.5 strip, right of the B row, on its line, Tag = url ---
+        // --- Progress button in the 3.5 strip, right of the B row, on its line, Tag = url ---
         using (var sf0 = new SetupForm(""))
         {
             var fam = GetFormField(sf0, "famBox") as Control;

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal static partial class Tests
 {
-    // v1.0.7: รหัสใช้งาน (Key) เป็นไฟล์ .txt ชื่อ "Key_รหัสใช้งาน.txt" — ต้องอ่านได้ และหน้า 1 ต้องเติมเอง
+    // รหัสใช้งาน (Key) เป็นไฟล์ .txt ชื่อ "Key_รหัสใช้งาน.txt" — ต้องอ่านได้ และหน้า 1 ต้องเติมเอง
     static void RunSetupFormKeyTests()
     {
         // Two temp folders from one GUID: the first receives key files in turn, the second stays
@@ -28,7 +28,7 @@ internal static partial class Tests
             DateTime sell = DateTime.Today;
             string chk = KeyShaped(sell.AddDays(30));
 
-            // #37 : ตัวหา key file ต้องอ่าน Key_รหัสใช้งาน.txt , *.key , คีย์*.txt
+            // ตัวหา key file ต้องอ่าน Key_รหัสใช้งาน.txt , *.key , คีย์*.txt
             bool fkOk = typeof(Core).GetMethod("FindKeyFile", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) != null;
             Check("q122 Core.FindKeyFile exists", fkOk);
             Func<string> findKey = () =>
@@ -61,14 +61,14 @@ internal static partial class Tests
             // check reads it through KeyDirOv.
             File.WriteAllText(f1, "Key : " + chk + "\r\n", new UTF8Encoding(true));
 
-            // #38.1 : DemoEnv(true) = "1" , DemoEnv(false) = "" -> LT_DEMO
+            // DemoEnv(true) = "1" , DemoEnv(false) = "" -> LT_DEMO
             object ed = null, ep = null;
             // DemoEnv failures are swallowed so ed and ep stay null and the check below fails
             // rather than throwing.
             try { ed = CoreCall("DemoEnv", new object[] { true }); ep = CoreCall("DemoEnv", new object[] { false }); } catch { }
             Check("q122 DemoEnv(true)=1 , (false)=empty -> LT_DEMO", (ed as string) == "1" && (ep as string) == "");
 
-            // #36.2 : หน้า 1 เติม key อัตโนมัติ (ชี้โฟลเดอร์ที่มีไฟล์ key ไว้ ผ่าน KeyDirOv)
+            // หน้า 1 เติม key อัตโนมัติ (ชี้โฟลเดอร์ที่มีไฟล์ key ไว้ ผ่าน KeyDirOv)
             Check("q122 SetupForm.KeyDirOv exists", ov != null);
             if (ov != null)
             {
@@ -114,7 +114,7 @@ internal static partial class Tests
                     }
                     else Check("q123 demoHint label exists", false);
 
-                    // #39 : ติ๊กเดโม + Next -> หน้าบัญชีเทรด (PgAcc) และ ini demo=1 ; ไม่ติ๊ก -> demo=0
+                    // ติ๊กเดโม + Next -> หน้าบัญชีเทรด (PgAcc) และ ini demo=1 ; ไม่ติ๊ก -> demo=0
                     if (dchk != null)
                     {
                         Dictionary<string, string> ciniD = (Dictionary<string, string>)GetFormField(f, "ini");
@@ -168,7 +168,7 @@ internal static partial class Tests
                 }
             }
 
-            // #36 v1.0.8 : EA เดโม T_เดโม = 20 ตัว + .set 20 ไฟล์ ใน payload, ไม่ใช่ family ติ๊ก
+            // EA เดโม T_เดโม = 20 ตัว + .set 20 ไฟล์ ใน payload, ไม่ใช่ family ติ๊ก
             int n1 = 0, n2 = 0;
             Regex reDemoEx5 = new Regex(@"^1_โปรแกรม/EA/T_เดโม/LT_T\d{3}_Testing\.ex5$");
             Regex reDemoSet = new Regex(@"^1_โปรแกรม/EA/T_เดโม/LT_T\d{3}_Testing\.set$");

@@ -90,7 +90,7 @@ internal static partial class Tests{
     // unset or wrong LT_SRC_KIT fails instead of passing with nothing scanned.
     string fp=System.IO.Path.Combine(srcd,f2);if(!System.IO.File.Exists(fp))continue;nf++;
     string[] lns=System.IO.File.ReadAllLines(fp,System.Text.Encoding.UTF8);
-    for(int i=0;i<lns.Length;i++)foreach(string s4 in V1331Lits(lns[i])){
+    for(int i=0;i<lns.Length;i++)foreach(string s4 in StringLiterals(lns[i])){
      // Identifiers of one capital letter plus "_คอร์ส" are removed first so they do not count as
      // the forbidden word คอร์ส.
      string t4=System.Text.RegularExpressions.Regex.Replace(s4,"[A-Z]_คอร์ส","");

@@ -694,7 +694,7 @@ internal static partial class Tests
     /// Creates any missing parent folders, then writes a one-character file, so callers can make
     /// nested paths in one call.
     /// </summary>
-    private static void MkF(string path)
+    private static void MakeFile(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, "x");

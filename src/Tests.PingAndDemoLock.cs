@@ -93,9 +93,9 @@ internal static partial class Tests
 
     private static void TestSetupPagesLayoutAndContrast()
     {
-        // (16) page 1 Key check button. Then (15) demo mode = options still ENABLED
+        // Page 1 Key check button. Then demo mode = options still ENABLED
         // (light text) but NOT changeable : tick reverts, combo choice unchanged.
-        // Then (15-fix2) every row fits its width; the form is put at (-4000,-4000)
+        // Then every row fits its width; the form is put at (-4000,-4000)
         // so no window shows on screen.
         using (SetupForm f = new SetupForm(""))
         {
@@ -125,7 +125,7 @@ internal static partial class Tests
             key.Text = KeyShaped(System.DateTime.Today.AddDays(30));
             gmail.Text = "";
 
-            // (15) every control visible + readable (clear light text on dark) in both modes
+            // Every control visible + readable (clear light text on dark) in both modes
             foreach (bool dm in new bool[] { true, false })
             {
                 demo.Checked = dm; string bad = "";
@@ -157,7 +157,7 @@ internal static partial class Tests
             Check("q126d (15) real: options tickable again, white text", cMt5.AutoCheck && cUpd.AutoCheck && mtc[9].AutoCheck && cMt5.ForeColor == SetupForm.InkColor);
             cUpd.Checked = false;
 
-            // (15-fix2) no cramming on any row: each item's text plus the
+            // No cramming on any row: each item's text plus the
             // scrollbar width and a small gap must fit the combo width.
             string mis = "";
             foreach (string cn in new string[] { "vpsBox", "symBox", "cntBox" })

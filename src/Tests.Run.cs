@@ -14,7 +14,7 @@ static partial class Tests
  // the second is pasted on the reuse path, where the stored link must win.
  const string PairCode = "q144PairA1b2C3d4", PairCode2 = "q144PairZ9y8X7w6";
  // MT5 terminal journal line for EA T001: "loaded successfully" marks the EA attached, no error.
- const string Q115HTerm = "KK\t0\t20:14:59.000\tExperts\texpert LT_T001_Testing (XAUUSDm,H1) loaded successfully\r\n";
+ const string T001Loaded = "KK\t0\t20:14:59.000\tExperts\texpert LT_T001_Testing (XAUUSDm,H1) loaded successfully\r\n";
 
  public static int Run(string file){
   runFile = file; File.WriteAllText(file, "", new UTF8Encoding(false));
@@ -68,15 +68,15 @@ static partial class Tests
  }
 
  // A wizard shown off screen: PerformClick needs a visible window, and layout runs for real.
- static SetupForm Q128iForm(){
+ static SetupForm OpenWizard(){
   var f = new SetupForm("");
   f.StartPosition = FormStartPosition.Manual; f.Location = new Point(-4000, -4000); f.ShowInTaskbar = false;
   f.Show(); Application.DoEvents();
   return f;
  }
- // Closes a form from Q128iForm whatever state a check left it in; running is cleared first so
+ // Closes a form from OpenWizard whatever state a check left it in; running is cleared first so
  // closing does not ask to stop an install.
- static void Q128iDone(SetupForm f){
+ static void CloseWizard(SetupForm f){
   if (f == null || f.IsDisposed) return;
   try { SetFld(f, "running", false); f.Close(); } catch { }
   try { f.Dispose(); } catch { }
@@ -108,7 +108,7 @@ static partial class Tests
 
  // The contents (as written) of the string literals in one C# source line: "…" with \ escapes and
  // @"…" with doubled quotes; char literals and comments are skipped, so a '"' starts no string.
- static IEnumerable<string> V1331Lits(string s){
+ static IEnumerable<string> StringLiterals(string s){
   var r = new List<string>(); int i = 0, n = s.Length;
   while (i < n) {
    char c = s[i];

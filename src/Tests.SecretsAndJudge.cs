@@ -45,7 +45,7 @@ internal static partial class Tests {
     /// </summary>
     private static string QuotePsString(string s) { return "'" + s.Replace("'", "''") + "'"; }
 
-    /// <summary>Q49 scanner verified on FAKE data: blocks stuffed files, passes
+    /// <summary>Scanner verified on FAKE data: blocks stuffed files, passes
     /// customer templates (empty values, comments, safe file names).</summary>
     public static List<string> SecretHits(string rel, string text) {
         // One hit per matching file name and one per line per pattern, formatted
@@ -85,7 +85,7 @@ internal static partial class Tests {
         Check("q49 secret scanner catches fake pw/login/key, passes template (" + bad.Count + "/" + clean.Count + ")",
             bad.Count >= 4 && clean.Count == 0);
 
-        // x) Port-file blanking (q47 intent, strengthened q49): templates +
+        // x) Port-file blanking: templates +
         //    sandbox live data lose ALL passwords, MT5 logins and row passwords,
         //    so a bad ZIP can never deliver them.
         string src =
@@ -143,7 +143,7 @@ internal static partial class Tests {
         Check("q49 payload port file = empty template (customer fills via UI)", tmpl);
     }
 
-    /// <summary>Q68: crashed-MT5 diagnosis (AVX), optional
+    /// <summary>Crashed-MT5 diagnosis (AVX), optional
     /// MT5 pick (sub-range wave), UI checkboxes, page fits or scrolls.</summary>
     private static void PickArgAndSetupUiTests() {
         // a+b) PickArg: default pick = empty (full wave unchanged); subsets = "-Pick 1,3".
@@ -245,7 +245,7 @@ internal static partial class Tests {
     /// </summary>
     private static object GetFieldValue(object v, string n) { if (v == null) return null; var fi = v.GetType().GetField(n); return fi == null ? null : fi.GetValue(v); }
 
-    /// <summary>Q96: crash-only failure policy, CpuWarning removed,
+    /// <summary>Crash-only failure policy, CpuWarning removed,
     /// started-MT5 detection, MarkerWaitSec=300.</summary>
     private static void StartedMt5JudgeTests() {
         // a) CpuWarning removed
@@ -343,7 +343,7 @@ internal static partial class Tests {
             }
             Check("q96 done page: green success headline + yellow pending line", finOk && doneLbl != null && (headGreen == true) && (stepsYellow == true) && !doneLbl.Text.Contains("AVX"));
         }
-        // k) payload unchanged by q96 code change (manifest still 100 + .set)
+        // k) payload unchanged by the crash-only policy (manifest still 100 + .set)
         int ex5 = 0, setN = 0;
         // Path is column 2. Exactly 100 course .ex5 files and 100 matching .set files are
         // expected.

@@ -15,7 +15,7 @@ internal static partial class Tests
 {
  static void RunInstallStopAndCloseTests()
  {
-  // ---- #15 Stop/Rollback/Safety ----
+  // ---- Stop/Rollback/Safety ----
   Check("q115 fallback 'WebRequest อัตโนมัติไม่ผ่าน' = แดงจริง (ไม่ใช่เหลืองรออัปเดต)",
     Core.IsRealFail("MT5 3 | Client | ERROR | ตั้ง WebRequest อัตโนมัติไม่ผ่าน: เปิด MT5 ตัวแรก > Tools > Options"));
   Type pt = typeof(Core).GetNestedType("ProcJob", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
@@ -39,17 +39,17 @@ internal static partial class Tests
     && ask.Contains("ติดตั้ง MT5") && ask.Contains("ย้อนกลับ"));
 
   // ---- KillTree test rig (helper powershell that launches a child that outlives it) ----
-  Process t1 = Q115Tree();
+  Process t1 = StartTree();
   // This waits until the helper has really spawned its child. Otherwise kids1 could be empty and
   // the test would pass without proving that descendants are killed.
-  List<int> kids1 = Q115WaitKids(t1.Id);
+  List<int> kids1 = WaitForChildren(t1.Id);
   // KillTree is expected to return how many processes it ended. The check needs at least 2, the
   // powershell host plus the child it launched. -1 marks a call that threw.
   int killed = -1; try { killed = (int)CoreCall("KillTree", t1.Id); } catch { }
-  bool killDt = Q115Gone(t1.Id, kids1, 3000);
+  bool killDt = TreeGone(t1.Id, kids1, 3000);
   // Cleanup runs whatever the result, so a failed kill leaves no stray sleeping powershell behind
   // for later tests.
-  Q115Clean(t1.Id, kids1);
+  KillAll(t1.Id, kids1);
   string nameKt = "q115 KillTree kills powershell + child it launched < 3s (kids " + kids1.Count
    + ", killed " + killed + ")";
   Check(nameKt, kids1.Count >= 1 && killed >= 2 && killDt);
@@ -73,11 +73,11 @@ internal static partial class Tests
 
    // fake in-flight job: a child that would outlive the installer if not killed
    object job = pt != null ? System.Activator.CreateInstance(pt, true) : null;
-   Process cur = Q115Tree();
+   Process cur = StartTree();
    // The process goes into the job object the same way the form's own runner would. Stop must then
    // reach it through the job as well as through cur.
    if (job != null) pt.GetMethod("Add", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(job, new object[] { cur });
-   List<int> killList = Q115WaitKids(cur.Id);
+   List<int> killList = WaitForChildren(cur.Id);
    SetFld(f, "job", job); SetFld(f, "cur", cur);
    bool dt = false;
    // stop asks first; answer Yes
@@ -88,9 +88,9 @@ internal static partial class Tests
    // If the button field cannot be found, StopInstall is called directly, so the kill path is
    // still exercised.
    try { if (bStop != null) bStop.PerformClick(); else Call(f, "StopInstall");
-     Application.DoEvents(); dt = Q115Gone(cur.Id, killList, 3000); } catch { }
+     Application.DoEvents(); dt = TreeGone(cur.Id, killList, 3000); } catch { }
    finally { SetupForm.AskHook = qh1; }
-   Q115Clean(cur.Id, killList); Application.DoEvents();
+   KillAll(cur.Id, killList); Application.DoEvents();
    Check("q115 click หยุดติดตั้ง -> script + child gone < 3s (kids " + killList.Count + ")", killList.Count >= 1 && dt);
    Check("q115 after stop: 'หยุดแล้ว — กดติดตั้งใหม่ได้' + running false + stop hidden + ปุ่ม ติดตั้งใหม่",
      stepLbl != null && stepLbl.Text.Contains("หยุดแล้ว — กดติดตั้งใหม่ได้") && !(bool)GetFormField(f, "running")
@@ -117,10 +117,10 @@ internal static partial class Tests
      && (int)GetFormField(f, "page") == 5 && !(bool)GetFormField(f, "running"));
 
    // ---- X guard: X while installing must ask; Yes kills everything and closes, No keeps going ----
-   Process t2 = Q115Tree();
+   Process t2 = StartTree();
    object job2 = pt != null ? System.Activator.CreateInstance(pt, true) : null;
    if (job2 != null) pt.GetMethod("Add", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(job2, new object[] { t2 });
-   List<int> kids2 = Q115WaitKids(t2.Id);
+   List<int> kids2 = WaitForChildren(t2.Id);
    SetFld(f, "job", job2); SetFld(f, "cur", t2); SetFld(f, "running", true);
    Call(f, "ShowPage", 3);
    // Closing while running must route through the ask hook. Declining must cancel the close, which
@@ -135,16 +135,16 @@ internal static partial class Tests
    bool dt2 = false;
    // The second Close answers Yes. The tree must be gone within 3 seconds, and only then may the
    // window close, so no process is left orphaned.
-   try { f.Close(); Application.DoEvents(); dt2 = Q115Gone(t2.Id, kids2, 3000); } finally { SetupForm.AskHook = qh; }
-   Q115Clean(t2.Id, kids2);
+   try { f.Close(); Application.DoEvents(); dt2 = TreeGone(t2.Id, kids2, 3000); } finally { SetupForm.AskHook = qh; }
+   KillAll(t2.Id, kids2);
    Check("q115 X + Yes = kill script + child < 3s then window closes (no orphan) (kids " + kids2.Count + ")",
      kids2.Count >= 1 && dt2 && (f.IsDisposed || !f.Visible));
   }
   finally { if (f != null) f.Dispose(); }
  }
 
- // ================= #15b — rollback evidence tests =================
- static bool Q115RTask(string name)
+ // ================= Rollback evidence tests =================
+ static bool TaskExists(string name)
  {
   try
   {
@@ -156,7 +156,7 @@ internal static partial class Tests
   }
   catch { return false; }
  }
- static bool Q115RSame(string f, byte[] b)
+ static bool SameBytes(string f, byte[] b)
  {
   // A missing or unreadable file counts as different, so "not restored" and "deleted" both fail. A
   // length mismatch returns early before the byte loop.
@@ -276,11 +276,11 @@ internal static partial class Tests
     // This waits at most 900 × 100 ms = 90 s for the ready marker, which is printed only after
     // every change in the script has been made.
     for (int i = 0; i < 900 && !ready; i++) { Thread.Sleep(100); Application.DoEvents(); }
-    t3 = GetFormField(f, "cur") as Process; if (t3 != null) kids3 = Q115WaitKids(t3.Id);
-    bool changed = ready && Directory.Exists(mtDir) && File.Exists(lnkPath) && Q115RTask(tName)
-     && File.Exists(journal) && !Q115RSame(prePath, pre);
+    t3 = GetFormField(f, "cur") as Process; if (t3 != null) kids3 = WaitForChildren(t3.Id);
+    bool changed = ready && Directory.Exists(mtDir) && File.Exists(lnkPath) && TaskExists(tName)
+     && File.Exists(journal) && !SameBytes(prePath, pre);
     string nameMid = "q115r mid-install: fake step created MT5 folder + shortcut + task + journal (ready " + ready
-     + ", kids " + kids3.Count + ", inst " + Directory.Exists(mtDir) + ", lnk " + File.Exists(lnkPath) + ", task " + Q115RTask(tName) + ", journal " + File.Exists(journal) + ", preChanged " + !Q115RSame(prePath, pre) + ")";
+     + ", kids " + kids3.Count + ", inst " + Directory.Exists(mtDir) + ", lnk " + File.Exists(lnkPath) + ", task " + TaskExists(tName) + ", journal " + File.Exists(journal) + ", preChanged " + !SameBytes(prePath, pre) + ")";
     Check(nameMid, changed && kids3.Count >= 1);
 
     // ---- stop while installing asks first; decline = nothing removed ----
@@ -306,7 +306,7 @@ internal static partial class Tests
     {
      if (bStop != null) bStop.PerformClick();
      Application.DoEvents();
-     treeGone = t3 != null && Q115Gone(t3.Id, kids3, 3000);
+     treeGone = t3 != null && TreeGone(t3.Id, kids3, 3000);
     }
     finally { SetupForm.AskHook = qh2; watch.Stop(); }
     Check("q115r Yes = script + child killed < 3s (kids " + kids3.Count + ")", treeGone);
@@ -316,10 +316,10 @@ internal static partial class Tests
       !Directory.Exists(Path.Combine(data, "LT")) && !Directory.Exists(hashDir) && !File.Exists(lnkPath) && !File.Exists(Path.Combine(cfgDir, "servers.dat")));
     // pre-existing originals restored BYTE-IDENTICAL; user file + old MT5 untouched
     Check("q115r rollback: pre-existing files byte-identical (pre.ini UTF-16 + config\\common.ini) ; user file + old MT5 data dir untouched",
-      Q115RSame(prePath, pre) && Q115RSame(cfgFile, cfgPre) && File.Exists(keepFile) && File.Exists(Path.Combine(oldMt, "origin.txt")));
+      SameBytes(prePath, pre) && SameBytes(cfgFile, cfgPre) && File.Exists(keepFile) && File.Exists(Path.Combine(oldMt, "origin.txt")));
     bool regOk = false; using (RegistryKey k = Registry.CurrentUser.OpenSubKey(regKey))
     { regOk = k != null && k.GetValue("LazyTrader_Bridge") == null && (k.GetValue("pre") as string) == "keep"; }
-    Check("q115r rollback: scheduled task removed + HKCU Run-style value removed + pre-existing value restored", !Q115RTask(tName) && regOk);
+    Check("q115r rollback: scheduled task removed + HKCU Run-style value removed + pre-existing value restored", !TaskExists(tName) && regOk);
     string rbLog = Path.Combine(Path.GetDirectoryName(journal), "rollback_log.txt");
     string rbLogText = File.Exists(rbLog) ? File.ReadAllText(rbLog, Encoding.UTF8) : "";
     Check("q115r progress 'กำลังลบข้อมูลที่ติดตั้งไป...' then 'ยกเลิกเรียบร้อย' + rollback_log.txt",
@@ -336,14 +336,14 @@ internal static partial class Tests
   {
    // Cleanup runs even after a crash, removing any leftover processes, the scheduled task, the
    // test registry key and the temp tree.
-   if (t3 != null) Q115Clean(t3.Id, kids3);
-   if (Q115RTask(tName)) { try { Process.Start(new ProcessStartInfo("schtasks.exe", "/Delete /TN \"" + tName + "\" /F") { UseShellExecute = false, CreateNoWindow = true }).WaitForExit(15000); } catch { } }
+   if (t3 != null) KillAll(t3.Id, kids3);
+   if (TaskExists(tName)) { try { Process.Start(new ProcessStartInfo("schtasks.exe", "/Delete /TN \"" + tName + "\" /F") { UseShellExecute = false, CreateNoWindow = true }).WaitForExit(15000); } catch { } }
    try { Registry.CurrentUser.DeleteSubKeyTree(regKey, false); } catch { }
    try { if (Directory.Exists(root)) Directory.Delete(root, true); } catch { }
   }
  }
 
- // ================= #17 — dashboard heartbeat test helpers =================
+ // ================= Dashboard heartbeat test helpers =================
  // raw dashboard rows = "KK\tB\tT\tSYM (TF)\tlevel\r\n"
  static string BuildDashboardLog(params string[] keys)
  {
@@ -352,11 +352,11 @@ internal static partial class Tests
    sb.Append("KK\t0\t20:15:0" + (k++ % 10) + ".100\tLT_T001_Testing (XAUUSDm,H1)\t" + lv + "\r\n");
   return sb.ToString();
  }
- static List<string[]> Q115HRun(string ea, string term) { return (List<string[]>)CoreCall("DashCheck", ea, term); }
+ static List<string[]> RunDashCheck(string ea, string term) { return (List<string[]>)CoreCall("DashCheck", ea, term); }
  static bool HasBadEntry(List<string[]> r, string must) { if (r == null) return false; foreach (string[] t in r) if (t[0] == "bad" && t[1].Contains(must)) return true; return false; }
  /// <summary>
  /// A null result counts as bad, so a DashCheck that produced nothing cannot pass as clean.
  /// </summary>
- static bool Q115HAnyBad(List<string[]> r) { if (r == null) return true; foreach (string[] t in r) if (t[0] == "bad") return true; return false; }
- static bool Q115HGood(List<string[]> r) { if (r == null) return false; foreach (string[] t in r) if (t[0] == "good" && t[1].Contains("hb")) return true; return false; }
+ static bool AnyBad(List<string[]> r) { if (r == null) return true; foreach (string[] t in r) if (t[0] == "bad") return true; return false; }
+ static bool HeartbeatGood(List<string[]> r) { if (r == null) return false; foreach (string[] t in r) if (t[0] == "good" && t[1].Contains("hb")) return true; return false; }
 }

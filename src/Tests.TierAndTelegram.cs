@@ -10,7 +10,7 @@ using System.Windows.Forms.VisualStyles;
 
 internal static partial class Tests
 {
-    // q141p2 items 6/L1/L5: hook-backed helper tests (lt_q141p2_* temp dirs only)
+    // Hook-backed helper tests (lt_q141p2_* temp dirs only)
     static void RunSetupWizardChecks()
     {
         string tmp = Path.GetTempPath();
@@ -22,7 +22,7 @@ internal static partial class Tests
         Directory.CreateDirectory(dir);
         string cfg = Path.Combine(dir, "tier_table.txt");
 
-        // item 6: Core.TierHttp seam + TierSource marker
+        // Core.TierHttp seam + TierSource marker
         FieldInfo fTier = typeof(Core).GetField("TierHttp", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         FieldInfo fSource = typeof(Core).GetField("TierSource", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         Check("q141p2 6 Core.TierHttp hook + TierSource exist", fTier != null && fSource != null);
@@ -85,7 +85,7 @@ internal static partial class Tests
             }
         }
 
-        // L5: Core.TgHttp seam
+        // Core.TgHttp seam
         FieldInfo fTg = typeof(Core).GetField("TgHttp", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         Check("q141p2 L5 Core.TgHttp hook exists", fTg != null);
         try
@@ -107,7 +107,7 @@ internal static partial class Tests
         }
         catch (Exception ex) { Check("q141p2 L5 TgTokenOk " + ex.Message, false); }
 
-        // items L1 + L5 on the SetupForm class: page count/order + broker/password/port moved
+        // On the SetupForm class: page count/order + broker/password/port moved
         using (SetupForm f = new SetupForm(""))
         {
             // The form is placed far off-screen and kept out of the taskbar so the checks can run
@@ -192,7 +192,7 @@ internal static partial class Tests
                 Call(f, "ShowPage", 1);
                 Application.DoEvents();
 
-                // q141p2 L2
+                // Telegram page
                 bool demoOnAnyPage = false;
                 foreach (Panel pn in pgs)
                     if (demoChkQ.Parent == pn && demoChkQ.Visible) demoOnAnyPage = true;
@@ -202,7 +202,7 @@ internal static partial class Tests
                 Check("q141p2 L2 tabs on EA page", tabDemo != null && tabReal != null && (object)tabDemo.Parent == GetFormField(f, "swBox") && tabReal.Parent == tabDemo.Parent && tabDemo.Parent.Visible && tabDemo.Text == "ตั้งค่าเดโม" && tabReal.Text == "ตั้งค่าบัญชีจริง" && tabDemo.Top == tabReal.Top && tabReal.Right <= tabDemo.Parent.ClientSize.Width);
                 if (tabDemo != null && tabReal != null && modeLbl != null)
                 {
-                    // q141c P0-b: demoLocked needs Gmail+LicBid+LicSaved sig
+                    // demoLocked needs Gmail+LicBid+LicSaved sig
                     string[] licKeys = new string[] { "lic_gmail", "lic_bid", "lic_sig" };
                     Dictionary<string, string> savedLic = new Dictionary<string, string>();
                     // Any saved licence values are taken out of ini so that demo locking sees no
@@ -243,7 +243,7 @@ internal static partial class Tests
                 // own enabled state so the install pages that follow see defaults.
                 for (int fi = 0; fi < famq.Length; fi++) famq[fi].Checked = Core.FamEnabled(famKq[fi]);
 
-                // q141p2 L5 tier 0: Telegram step between EA and Install
+                // Tier 0: Telegram step between EA and Install
                 SetFld(f, "tier", 0);
                 string[] mtT = Call(f, "Titles") as string[];
                 int[] orT = Call(f, "Order") as int[];
@@ -307,7 +307,7 @@ internal static partial class Tests
 
                 Call(f, "Next");   // EA (Install checked) -> Dashboard page (no Telegram)
                 Check("q141p2 L5 tier 3: EA Next -> Dashboard page (not Telegram)", (int)GetFormField(f, "page") == 2);
-                // item 7: page 3 step heads exist + vertical order, controls under each head
+                // page 3 step heads exist + vertical order, controls under each head
                 string[] stepHd = new string[] { "4.1 ทำสำเนาชีต Dashboard", "4.2 Code", "4.3 ลิงก์เว็บแอป + ทดสอบชีต", "4.4 เปิด Dashboard", "4.5 ทดสอบส่งข้อมูลขึ้นชีต" };
                 int[] hdY = new int[5];
                 string hdBad = "";

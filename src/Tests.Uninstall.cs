@@ -60,25 +60,25 @@ internal static partial class Tests
       Directory.CreateDirectory(idir + "01");
       // Two course names, each with an .ex5 and a .set, so MT5 01 should report 4 removed files.
       foreach (string pn in new string[] { "LT_B001_EMAPrice_Course", "LT_B002_EMACross_Course" }) {
-        MkF(Path.Combine(dd, codeSub + @"\B_คอร์ส\" + pn + ".ex5"));   // course EA
-        MkF(Path.Combine(dd, prSub + @"\B_คอร์ส\" + pn + ".set"));    // course preset
+        MakeFile(Path.Combine(dd, codeSub + @"\B_คอร์ส\" + pn + ".ex5"));   // course EA
+        MakeFile(Path.Combine(dd, prSub + @"\B_คอร์ส\" + pn + ".set"));    // course preset
       }
       // These sit outside the course family folder, or inside LazyTrader but not under B_คอร์ส;
       // all must survive the uninstall.
       string[] dataFiles = new string[] { codeSub + @"\LT_B001_Free.ex5", @"MQL5\Presets\LT_B001_Free.set",
         prSub + @"\other.set", @"MQL5\Profiles\Charts\Default\chart01.chr", @"config\common.ini", "LazyTrader_ok.txt" };
-      foreach (string f in dataFiles) MkF(Path.Combine(dd, f));
+      foreach (string f in dataFiles) MakeFile(Path.Combine(dd, f));
       // MT5 1 and MT5 2 are found by folder name
       Directory.CreateDirectory(Path.Combine(m2, "logs"));      // not running
       // One course pair in the portable install -> expect "ลบ 2 ไฟล์".
-      MkF(Path.Combine(m2, codeSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.ex5"));
-      MkF(Path.Combine(m2, prSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.set"));
+      MakeFile(Path.Combine(m2, codeSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.ex5"));
+      MakeFile(Path.Combine(m2, prSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.set"));
       // Only ex5/set course files are removed; a stray file keeps the B_คอร์ส folder itself alive
       // too.
-      MkF(Path.Combine(m2, codeSub + @"\B_คอร์ส\readme.txt"));  // not a course pair -> untouched
+      MakeFile(Path.Combine(m2, codeSub + @"\B_คอร์ส\readme.txt"));  // not a course pair -> untouched
       Directory.CreateDirectory(Path.Combine(m3, "logs"));      // running
-      MkF(Path.Combine(m3, codeSub + @"\B_คอร์ส\LT_B004_X_Course.ex5"));
-      MkF(Path.Combine(m3, prSub + @"\B_คอร์ส\LT_B004_X_Course.set"));
+      MakeFile(Path.Combine(m3, codeSub + @"\B_คอร์ส\LT_B004_X_Course.ex5"));
+      MakeFile(Path.Combine(m3, prSub + @"\B_คอร์ส\LT_B004_X_Course.set"));
       List<string> running = new List<string>();
       // A running terminal is matched by exe path inside its install folder; that MT5 must be
       // skipped with a close-MT5 message.
@@ -115,8 +115,8 @@ internal static partial class Tests
       Check("q99 second uninstall = ลบ 0 ไฟล์ (no error)", res2 != null && res2.Count == 1 && res2[0] == "MT5 01: ลบ 0 ไฟล์");
       // big batch stays < 10 s
       for (int i = 1; i <= 200; i++) {
-        MkF(Path.Combine(dd, codeSub + @"\B_คอร์ส\LT_B" + i.ToString("D3") + "_X_Course.ex5"));
-        MkF(Path.Combine(dd, prSub + @"\B_คอร์ส\LT_B" + i.ToString("D3") + "_X_Course.set"));
+        MakeFile(Path.Combine(dd, codeSub + @"\B_คอร์ส\LT_B" + i.ToString("D3") + "_X_Course.ex5"));
+        MakeFile(Path.Combine(dd, prSub + @"\B_คอร์ส\LT_B" + i.ToString("D3") + "_X_Course.set"));
       }
       Stopwatch sw = Stopwatch.StartNew();
       List<string> res3 = null;
@@ -144,7 +144,7 @@ internal static partial class Tests
         FieldInfo ah = typeof(SetupForm).GetField("AskHook", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         FieldInfo sh = typeof(SetupForm).GetField("ShowHook", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         string asked = null, shown = null;
-        MkF(Path.Combine(dd, codeSub + @"\B_คอร์ส\LT_B005_Z_Course.ex5"));     // course file to remove
+        MakeFile(Path.Combine(dd, codeSub + @"\B_คอร์ส\LT_B005_Z_Course.ex5"));     // course file to remove
         ComboBox uv1l = GetFormField(sf, "vpsBox") as ComboBox; if (uv1l != null) uv1l.SelectedIndex = 0; // first VPS entry
         CheckBox[] uv1e = GetFormField(sf, "mtBox") as CheckBox[]; if (uv1e != null) foreach (CheckBox uec in uv1e) if (uec != null) uec.Checked = true; // all MT5 ticked
         if (ah != null && sh != null) {
@@ -301,7 +301,7 @@ internal static partial class Tests
       Check("q104 install page notice", (GetFormField(sf, "hSub") as Label).Text == "MT5 จะเปิด-ปิด-เปิดใหม่เอง 1 รอบ ห้ามปิดเอง");
       Call(sf, "ShowPage", new object[] { 1 });
       CheckBox qmCb = GetFormField(sf, "cMt5") as CheckBox, qeCb = GetFormField(sf, "cEa") as CheckBox;
-      //   uninstall-only : Next never trusts the click — it asks first (Q99 Thai prompt) and stays on page 1
+      //   uninstall-only : Next never trusts the click — it asks first (the Thai prompt) and stays on page 1
       bool qAsked = false;
       // The previous hook is kept and put back in finally so other tests see their own hook.
       Func<string, bool> qahOld = SetupForm.AskHook;
@@ -324,7 +324,7 @@ internal static partial class Tests
   }
 
   // hidden powershell that starts one sleeping powershell child
-  static Process Q115Tree() {
+  static Process StartTree() {
     ProcessStartInfo psi = new ProcessStartInfo("powershell.exe",
       "-NoProfile -Command \"Start-Process powershell -ArgumentList '-NoProfile -Command Start-Sleep 120' -WindowStyle Hidden; Start-Sleep 120\"");
     psi.UseShellExecute = false;
@@ -332,7 +332,7 @@ internal static partial class Tests
     return Process.Start(psi);
   }
 
-  static List<int> Q115Kids(int pid) {
+  static List<int> ChildrenOf(int pid) {
     object found = null;
     // Any failure of Descendants gives an empty list, never null.
     try { found = CoreCall("Descendants", new object[] { pid }); } catch {}
@@ -341,7 +341,7 @@ internal static partial class Tests
   }
 
   // true once the root and every child are gone, false after ms milliseconds
-  static bool Q115Gone(int pid, List<int> kids, int ms) {
+  static bool TreeGone(int pid, List<int> kids, int ms) {
     Stopwatch waited = Stopwatch.StartNew();
     while (waited.ElapsedMilliseconds < ms) {
       bool alive = false;
@@ -359,7 +359,7 @@ internal static partial class Tests
     return false;
   }
 
-  static void Q115Clean(int pid, List<int> kids) {
+  static void KillAll(int pid, List<int> kids) {
     List<int> all = new List<int>(kids);
     all.Add(pid);
     foreach (int id in all) {
@@ -371,12 +371,12 @@ internal static partial class Tests
   }
 
   // polls up to ~10 s until the child shows up
-  static List<int> Q115WaitKids(int pid) {
+  static List<int> WaitForChildren(int pid) {
     List<int> kids = new List<int>();
     // 100 tries x 100 ms; stops at the first non-empty list.
     for (int n = 0; n < 100 && kids.Count == 0; n++) {
       Thread.Sleep(100);
-      kids = Q115Kids(pid);
+      kids = ChildrenOf(pid);
     }
     return kids;
   }

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 static partial class Tests
 {
- // Issue 8: one whole install as the program joins it (DoInstall -> StartInstall -> the kit's scripts
+ // One whole install as the program joins it (DoInstall -> StartInstall -> the kit's scripts
  // through the MT5 stand-ins): MT5 + EA + restart for VPS 1 with 3 MT5 (01, 1, 2).
  static void RunWholeInstallCheck(){
   // On Windows the scripts would install the real MT5 and a weekly reboot task.
@@ -22,7 +22,7 @@ static partial class Tests
   // Full paths: off Windows "C:\..." is relative, and MONO_IOMAP maps backslashes in full paths only.
   Func<string, string> full = t => Path.GetFullPath(SetupForm.BasePath + t);
   foreach (string t in tags) if (Directory.Exists(full(t))) Directory.Delete(full(t), true);
-  SetupForm f = Q128iForm(); Func<string, bool> ask = SetupForm.AskHook; Action<string> show = SetupForm.ShowHook;
+  SetupForm f = OpenWizard(); Func<string, bool> ask = SetupForm.AskHook; Action<string> show = SetupForm.ShowHook;
   try {
    SetupForm.AskHook = m => true; SetupForm.ShowHook = m => { };
    // As a start's Shown does: the kit is extracted and the drop folder made; an EA of the user's goes in.
@@ -43,7 +43,7 @@ static partial class Tests
    // The dashboard watch reads the logs the stand-ins left: MT5 1 and 2 have the EA, 01 has none.
    string term = Path.Combine(tmp, "MetaQuotes", "Terminal");
    var dash = Core.DashCheckAll(term, SetupForm.BasePath, DateTime.Now);
-   // The preset MT5 1's EA starts with carries the dashboard link and Code (issue 15).
+   // The preset MT5 1's EA starts with carries the dashboard link and Code.
    string dd = (string)CoreCall("DataDir", SetupForm.BasePath + "1", term), mq = Path.Combine(dd ?? tmp, "MQL5"), set = Path.Combine(mq, "Presets", "LazyTrader", "B", "LT_B001_EMAPrice_Free.set");
    string preset = File.Exists(set) ? File.ReadAllText(set) : "";
    lock (ReportBuilder) ReportBuilder.AppendLine("  whole install log:\n" + log + "  done page:\n" + done + "  dashboard: " + string.Join(" ; ", dash.ConvertAll(x => x[0] + " " + x[1]).ToArray()));
@@ -59,7 +59,7 @@ static partial class Tests
    Check("i14 uninstall MT5 01/1/2 after the install: MT5 1's course EA + preset go, its B EA stays (" + string.Join(" ; ", un ?? new string[0]) + ")",
     un != null && Array.IndexOf(un, "MT5 1: ลบ 2 ไฟล์") >= 0 && File.Exists(Path.Combine(mq, "Experts", "LazyTrader", "B", "LT_B001_EMAPrice_Free.ex5")));
   } finally {
-   SetupForm.AskHook = ask; SetupForm.ShowHook = show; Q128iDone(f);
+   SetupForm.AskHook = ask; SetupForm.ShowHook = show; CloseWizard(f);
    if (iniWas == null) File.Delete(ini); else File.WriteAllText(ini, iniWas);
    try { File.Delete(drop); } catch { }
    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg); Environment.SetEnvironmentVariable("LT_SCHTASKS", null);

@@ -26,7 +26,7 @@ internal static partial class Tests
         {
             HookProbe probe = new HookProbe();
             probe.Sink = messages;
-            formOne = Q128iForm();
+            formOne = OpenWizard();
             TextBox keyBox = (TextBox)GetFormField(formOne, "keyBox");
             TextBox gmailBox = (TextBox)GetFormField(formOne, "gmailBox");
             CheckBox demoChk = (CheckBox)GetFormField(formOne, "demoChk");
@@ -60,7 +60,7 @@ internal static partial class Tests
 
             probe.asks = 0;
             SetupForm.AskHook = probe.Confirm;
-            formTwo = Q128iForm();
+            formTwo = OpenWizard();
             typeof(SetupForm).GetField("running", AnyMember).SetValue(formTwo, true);
             formTwo.Close();
             Application.DoEvents();
@@ -74,7 +74,7 @@ internal static partial class Tests
                 stayedOpen && probe.asks == 1 && (formTwo.IsDisposed || !formTwo.Visible));
 
             SetupForm.AskHook = m => { throw new InvalidOperationException("q128i"); };
-            formThree = Q128iForm();
+            formThree = OpenWizard();
             typeof(SetupForm).GetField("running", AnyMember).SetValue(formThree, true);
             try { formThree.Close(); } catch { }
             Application.DoEvents();
@@ -141,7 +141,7 @@ internal static partial class Tests
                 manualPdf != null && manualPdf.Length > 1000 && Encoding.ASCII.GetString(manualPdf, 0, 4) == "%PDF"
                 && (!File.Exists(kitPdf) || new FileInfo(kitPdf).Length == manualPdf.Length));
 
-            formTwo = Q128iForm();
+            formTwo = OpenWizard();
             Panel[] pagesTwo = (Panel[])GetFormField(formTwo, "pages");
             Button manBtn = GetFormField(formTwo, "manBtn") as Button;
             Label guideBtn = GetFormField(formTwo, "bGuide") as Label;
@@ -258,9 +258,9 @@ internal static partial class Tests
         {
             SetupForm.AskHook = oldAsk;
             SetupForm.ShowHook = oldShow;
-            Q128iDone(formOne);
-            Q128iDone(formTwo);
-            Q128iDone(formThree);
+            CloseWizard(formOne);
+            CloseWizard(formTwo);
+            CloseWizard(formThree);
         }
     }
 
@@ -272,7 +272,7 @@ internal static partial class Tests
         Check("q128g P1 ข้อความ 1/2 บอกตั้งแต่ต้นว่ายังไม่จบ ยังมีขั้น 2/2 deploy เวอร์ชันใหม่",
             u.Contains("ยังไม่เสร็จ") && u.Contains("2/2") && u.Contains("ทำให้ใช้งานได้") && u.Contains("เวอร์ชันใหม่")
             && u.IndexOf("ยังไม่เสร็จ") < u.IndexOf("1. "));
-        /* P7 ผลคีย์ (Core.KeyOkText) */
+        /* ผลคีย์ (Core.KeyOkText) */
         DateTime now = new DateTime(2026, 11, 2);
         string key30 = KeyShaped(now.AddDays(30));
         string okTxt = null;
@@ -318,7 +318,7 @@ internal static partial class Tests
             bool wrapOk = true;
             foreach (string ln in (expY ?? "").Split('\n')) wrapOk &= TextRenderer.MeasureText(ln, kMa.Font).Width <= kMa.Width;
             Check("q128g P7 แต่ละบรรทัดไม่ถูกตัด", wrapOk && expY != null && expY.Split('\n').Length == 2);
-            // P4 Gmail = ถามเซิร์ฟเวอร์ทุกครั้ง
+            // Gmail = ถามเซิร์ฟเวอร์ทุกครั้ง
             licH.calls = 0;
             licH.reply = null;
             Core.LicHttp = (url) => licH.Fetch(url);
@@ -354,7 +354,7 @@ internal static partial class Tests
                 gBa.Text = "buyer.one@gmail.com";
                 bool r4 = (bool)Call(a, "CheckGmail", new object[] { true });
                 Check("q128g P4 ผู้ซื้อจริง = เขียว จำสิทธิ์", r4 && licH.calls == 1 && gMsa.ForeColor == SetupForm.Good && iniH.ContainsKey("lic_bid") && iniH["lic_bid"] == "LTABCDEF1234");
-                // P3 เดโม : ไปหน้าบัญชีเทรดก่อน แล้วหน้า EA ล็อกแบบเดโม
+                // เดโม : ไปหน้าบัญชีเทรดก่อน แล้วหน้า EA ล็อกแบบเดโม
                 Call(a, "ShowPage", new object[] { 0 });
                 kyB.Text = KeyShaped(DateTime.Today.AddDays(30));
                 dCa.Checked = true;
@@ -396,7 +396,7 @@ internal static partial class Tests
                 iniH.Remove("demo");
                 dCa.Checked = false;
             }
-            /* P2 ปุ่มทดสอบชีต : มีกรอบ อยู่ขวาช่อง URL แถวเดียวกัน ; ข้อความผลอยู่ใต้แถว URL */
+            /* ปุ่มทดสอบชีต : มีกรอบ อยู่ขวาช่อง URL แถวเดียวกัน ; ข้อความผลอยู่ใต้แถว URL */
             Call(a, "ShowPage", new object[] { 2 });
             Application.DoEvents();
             Button shB = GetFormField(a, "sheetLink") as Button;
