@@ -47,10 +47,10 @@ const ST_WAIT = 'รอส่ง', ST_SENT = 'ส่งแล้ว', ST_DONE = 
 // Column order of the sheets; the header row is written when a sheet is created.
 const ACC_HEAD = ['คีย์', 'Login', 'EA', 'Magic', 'สกุล', 'Balance', 'Equity', 'P/L วันนี้', 'P/L รวม',
   'ออเดอร์', 'Lots', 'Drawdown %', 'AutoTrading', 'เซิร์ฟเวอร์', 'VPS', 'อัปเดตล่าสุด'];
-const A = { key: 0, login: 1, ea: 2, magic: 3, sym: 4, bal: 5, eq: 6, pday: 7, ptot: 8, orders: 9,
+const ACC_COL = { key: 0, login: 1, ea: 2, magic: 3, sym: 4, bal: 5, eq: 6, pday: 7, ptot: 8, orders: 9,
   lots: 10, dd: 11, algo: 12, srv: 13, vps: 14, time: 15 };
 const CMD_HEAD = ['ID', 'คีย์', 'คำสั่ง', 'Lots', 'สถานะ', 'สร้างเมื่อ', 'ส่งเมื่อ', 'เสร็จเมื่อ', 'ผล'];
-const C = { id: 0, key: 1, cmd: 2, lots: 3, st: 4, made: 5, sent: 6, done: 7, note: 8 };
+const CMD_COL = { id: 0, key: 1, cmd: 2, lots: 3, st: 4, made: 5, sent: 6, done: 7, note: 8 };
 const LOG_HEAD = ['เวลา', 'คีย์', 'เหตุการณ์', 'รายละเอียด'];
 
 /* ------------------------------------------------------------------ entry points */
@@ -228,7 +228,7 @@ function hb_(p) {
     const row = [key, String(p.login), String(p.ea), String(p.magic), String(p.sym || ''),
       num_(p.bal), num_(p.eq), num_(p.pday), num_(p.ptot), num_(p.orders), num_(p.lots), num_(p.dd),
       String(p.algo) === '0' ? 'ปิด' : 'เปิด', String(p.srv || ''), String(p.vps || ''), new Date()];
-    const r = findRow_(sh, A.key, key);
+    const r = findRow_(sh, ACC_COL.key, key);
     if (r > 0) sh.getRange(r, 1, 1, row.length).setValues([row]);
     else sh.appendRow(row);
   });
@@ -250,12 +250,12 @@ function ack_(p) {
   const key = key_(p);
   return locked_(function () {
     const sh = cmdSheet_();
-    const r = findRow_(sh, C.id, String(p.id));
+    const r = findRow_(sh, CMD_COL.id, String(p.id));
     if (r < 0) return 'ERR|no_cmd';
     const v = sh.getRange(r, 1, 1, CMD_HEAD.length).getValues()[0];
-    if (String(v[C.key]) !== key) return 'ERR|no_cmd';
-    if (v[C.st] !== ST_CANCEL) {
-      v[C.st] = ST_DONE; v[C.done] = new Date(); v[C.note] = String(p.res || 'ok');
+    if (String(v[CMD_COL.key]) !== key) return 'ERR|no_cmd';
+    if (v[CMD_COL.st] !== ST_CANCEL) {
+      v[CMD_COL.st] = ST_DONE; v[CMD_COL.done] = new Date(); v[CMD_COL.note] = String(p.res || 'ok');
       sh.getRange(r, 1, 1, CMD_HEAD.length).setValues([v]);
     }
     return 'OK';
@@ -272,11 +272,11 @@ function nextCmd_(key) {
     const now = new Date();
     for (let i = 0; i < vals.length; i++) {
       const v = vals[i];
-      if (String(v[C.key]) !== key) continue;
-      const retry = v[C.st] === ST_SENT && v[C.sent] instanceof Date && (now - v[C.sent]) / 1000 > CMD_RETRY_SEC;
-      if (v[C.st] !== ST_WAIT && !retry) continue;
-      sh.getRange(i + 2, C.st + 1, 1, 2).setValues([[ST_SENT, now]]);
-      return ['CMD', v[C.id], v[C.cmd], v[C.lots]].join('|');
+      if (String(v[CMD_COL.key]) !== key) continue;
+      const retry = v[CMD_COL.st] === ST_SENT && v[CMD_COL.sent] instanceof Date && (now - v[CMD_COL.sent]) / 1000 > CMD_RETRY_SEC;
+      if (v[CMD_COL.st] !== ST_WAIT && !retry) continue;
+      sh.getRange(i + 2, CMD_COL.st + 1, 1, 2).setValues([[ST_SENT, now]]);
+      return ['CMD', v[CMD_COL.id], v[CMD_COL.cmd], v[CMD_COL.lots]].join('|');
     }
     return 'NONE';
   });
@@ -374,13 +374,13 @@ function ms_(d) {
 function webData(token) {
   try { session_(token); } catch (err) { return { ok: false, login: true }; }
   const now = Date.now();
-  const accounts = rows_(accSheet_()).filter(function (v) { return String(v[A.key]) !== ''; }).map(function (v) {
-    const t = ms_(v[A.time]);
+  const accounts = rows_(accSheet_()).filter(function (v) { return String(v[ACC_COL.key]) !== ''; }).map(function (v) {
+    const t = ms_(v[ACC_COL.time]);
     return {
-      key: String(v[A.key]), login: String(v[A.login]), ea: String(v[A.ea]), magic: String(v[A.magic]),
-      sym: String(v[A.sym]), bal: num_(v[A.bal]), eq: num_(v[A.eq]), pday: num_(v[A.pday]),
-      ptot: num_(v[A.ptot]), orders: num_(v[A.orders]), lots: num_(v[A.lots]), dd: num_(v[A.dd]),
-      algo: String(v[A.algo]) !== 'ปิด', srv: String(v[A.srv]), vps: String(v[A.vps]),
+      key: String(v[ACC_COL.key]), login: String(v[ACC_COL.login]), ea: String(v[ACC_COL.ea]), magic: String(v[ACC_COL.magic]),
+      sym: String(v[ACC_COL.sym]), bal: num_(v[ACC_COL.bal]), eq: num_(v[ACC_COL.eq]), pday: num_(v[ACC_COL.pday]),
+      ptot: num_(v[ACC_COL.ptot]), orders: num_(v[ACC_COL.orders]), lots: num_(v[ACC_COL.lots]), dd: num_(v[ACC_COL.dd]),
+      algo: String(v[ACC_COL.algo]) !== 'ปิด', srv: String(v[ACC_COL.srv]), vps: String(v[ACC_COL.vps]),
       time: t, online: t > 0 && now - t < STALE_MIN * 60000
     };
   });
@@ -397,8 +397,8 @@ function webData(token) {
 function pendingCmds_() {
   const sh = SpreadsheetApp.getActiveSpreadsheet().getSheetByName(SHEET_CMD);
   if (!sh) return [];
-  return rows_(sh).filter(function (v) { return v[C.st] === ST_WAIT || v[C.st] === ST_SENT; }).map(function (v) {
-    return { id: String(v[C.id]), key: String(v[C.key]), cmd: String(v[C.cmd]), lots: num_(v[C.lots]), st: String(v[C.st]), made: ms_(v[C.made]) };
+  return rows_(sh).filter(function (v) { return v[CMD_COL.st] === ST_WAIT || v[CMD_COL.st] === ST_SENT; }).map(function (v) {
+    return { id: String(v[CMD_COL.id]), key: String(v[CMD_COL.key]), cmd: String(v[CMD_COL.cmd]), lots: num_(v[CMD_COL.lots]), st: String(v[CMD_COL.st]), made: ms_(v[CMD_COL.made]) };
   });
 }
 
@@ -424,7 +424,7 @@ function webCommand(token, key, cmd, lots) {
     if (l < 0.01 || l > 100) return { ok: false, msg: 'Lots ต้องอยู่ระหว่าง 0.01 - 100' };
   }
   key = String(key || '');
-  if (findRow_(accSheet_(), A.key, key) < 0) return { ok: false, msg: 'ไม่พบบัญชีนี้' };
+  if (findRow_(accSheet_(), ACC_COL.key, key) < 0) return { ok: false, msg: 'ไม่พบบัญชีนี้' };
   const id = locked_(function () {
     const sh = cmdSheet_();
     const next = Number(prop_('CMD_SEQ') || '0') + 1;
@@ -439,11 +439,11 @@ function webCancel(token, id) {
   try { session_(token); } catch (err) { return { ok: false, login: true }; }
   return locked_(function () {
     const sh = cmdSheet_();
-    const r = findRow_(sh, C.id, String(id));
+    const r = findRow_(sh, CMD_COL.id, String(id));
     if (r < 0) return { ok: false, msg: 'ไม่พบคำสั่งนี้' };
-    const st = sh.getRange(r, C.st + 1).getValue();
+    const st = sh.getRange(r, CMD_COL.st + 1).getValue();
     if (st !== ST_WAIT && st !== ST_SENT) return { ok: false, msg: 'คำสั่งนี้จบไปแล้ว' };
-    sh.getRange(r, C.st + 1).setValue(ST_CANCEL);
+    sh.getRange(r, CMD_COL.st + 1).setValue(ST_CANCEL);
     return { ok: true };
   });
 }
@@ -470,7 +470,7 @@ function menuCheck() {
   lines.push(url ? '✔ ตัวติดตั้งหรือ EA เชื่อมแล้ว' : '… ยังไม่มีการเชื่อมจากตัวติดตั้งหรือ EA — ทำให้ใช้งานได้ → เว็บแอป → ทุกคน');
   const acc = rows_(accSheet_());
   const now = Date.now();
-  const online = acc.filter(function (v) { return now - ms_(v[A.time]) < STALE_MIN * 60000; }).length;
+  const online = acc.filter(function (v) { return now - ms_(v[ACC_COL.time]) < STALE_MIN * 60000; }).length;
   lines.push('EA ส่งข้อมูล ' + acc.length + ' ตัว ออนไลน์ ' + online + ' ตัว');
   SpreadsheetApp.getUi().alert('ตรวจการตั้งค่า', lines.join('\n'), SpreadsheetApp.getUi().ButtonSet.OK);
 }
@@ -486,7 +486,7 @@ function menuCancelCmds() {
     const vals = rows_(sh);
     let c = 0;
     for (let i = 0; i < vals.length; i++) {
-      if (vals[i][C.st] === ST_WAIT || vals[i][C.st] === ST_SENT) { sh.getRange(i + 2, C.st + 1).setValue(ST_CANCEL); c++; }
+      if (vals[i][CMD_COL.st] === ST_WAIT || vals[i][CMD_COL.st] === ST_SENT) { sh.getRange(i + 2, CMD_COL.st + 1).setValue(ST_CANCEL); c++; }
     }
     return c;
   });
@@ -501,7 +501,7 @@ function menuPrune() {
     let c = 0;
     // Bottom up, so deleting a row does not shift the rows still to be checked.
     for (let i = vals.length - 1; i >= 0; i--) {
-      if (ms_(vals[i][A.time]) < limit) { sh.deleteRow(i + 2); c++; }
+      if (ms_(vals[i][ACC_COL.time]) < limit) { sh.deleteRow(i + 2); c++; }
     }
     return c;
   });
@@ -521,8 +521,8 @@ function cleanCmds() {
     const limit = Date.now() - CMD_KEEP_DAYS * 86400000;
     let c = 0;
     for (let i = vals.length - 1; i >= 0; i--) {
-      const st = vals[i][C.st];
-      if ((st === ST_DONE || st === ST_CANCEL) && ms_(vals[i][C.made]) < limit) { sh.deleteRow(i + 2); c++; }
+      const st = vals[i][CMD_COL.st];
+      if ((st === ST_DONE || st === ST_CANCEL) && ms_(vals[i][CMD_COL.made]) < limit) { sh.deleteRow(i + 2); c++; }
     }
     return c;
   });
