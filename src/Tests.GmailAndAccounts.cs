@@ -187,8 +187,8 @@ internal static partial class Tests {
     /// wizard's page navigation on a form shown off-screen.
     /// </summary>
     private static void RunKeyAndAccountTests() {
-        var pg = new LicenseCapture();
-        string[] ini = new string[] {
+        var licCapture = new LicenseCapture();
+        string[] portLines = new string[] {
             "รหัสผ่านเดโม_ทุกพอร์ต = Abc12345*         <- รหัสผ่านที่ใช้ทุกพอร์ต",
             "1|01|111||",
             "1|1|222||Exness-MT5Trial17",
@@ -198,11 +198,11 @@ internal static partial class Tests {
         string[] rs = null;
         // Rows with a port number get the new password in the fourth field. The header row and the
         // row whose port is not a number must come back unchanged.
-        try { rs = (string[])CoreCall("ApplyPassword", ini, "Np9$x", new List<string> { "1", "2" }); } catch { }
+        try { rs = (string[])CoreCall("ApplyPassword", portLines, "Np9$x", new List<string> { "1", "2" }); } catch { }
         Check("r2 password -> global key", rs != null && rs[0].StartsWith("รหัสผ่านเดโม_ทุกพอร์ต = Np9$x") && rs[0].Contains("<-"));
         Check("r2 password -> every parsed account row",
           rs != null && rs[2] == "1|1|222|Np9$x|Exness-MT5Trial17" && rs[3] == "1|2|333|Np9$x|S"
-          && rs[4] == ini[4] && rs[1] == ini[1]);
+          && rs[4] == portLines[4] && rs[1] == portLines[1]);
         object parsed = null;
         // Only the lines after the summary line become accounts, in order: "1" and "12".
         try { parsed = CoreCall("ParsePulled", "เจอบนเว็บ 2 บัญชี | แถวที่มีเลขพอร์ตแล้ว 2\nMT5 1 = 222 Exness-MT5Trial17\nMT5 12 = 999 Exness-MT5Real39"); } catch { }
@@ -236,14 +236,14 @@ internal static partial class Tests {
         // though the status field says OK.
         Check("q120 parse bad bid = not OK", Core.LicParse("LIC|OK|XX|0123456789abcdef0123456789abcdef")[0] != "OK");
         // LicRegister : URL action=lic_reg ลงท้าย v= ผ่าน LicHttp ปลอม (ไม่แตะเน็ต)
-        pg.seenUrl = null;
-        Core.LicHttp = pg.Fetch;
+        licCapture.seenUrl = null;
+        Core.LicHttp = licCapture.Fetch;
         var ok = Core.LicRegister("Buyer@gmail.com", "1.0.6");
         // The mail is lower-cased and its @ is percent-encoded as %40. The v value must come last.
         Check("q120 register url action/gmail/mid/v",
-          ok[0] == "OK" && pg.seenUrl != null
-          && pg.seenUrl.StartsWith("https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec?action=lic_reg&gmail=buyer%40gmail.com&mid=" + mid)
-          && pg.seenUrl.EndsWith("&v=1.0.6"));
+          ok[0] == "OK" && licCapture.seenUrl != null
+          && licCapture.seenUrl.StartsWith("https://script.google.com/macros/s/YOUR_SCRIPT_ID/exec?action=lic_reg&gmail=buyer%40gmail.com&mid=" + mid)
+          && licCapture.seenUrl.EndsWith("&v=1.0.6"));
         // A thrown WebException must turn into the NET status rather than escape to the caller.
         Core.LicHttp = delegate (string u) { throw new System.Net.WebException("offline"); };
         Check("q120 register offline = NET", Core.LicRegister("buyer@gmail.com", "1.0.6")[0] == "NET");
@@ -289,9 +289,9 @@ internal static partial class Tests {
             // Back from page 4 leads to page 5, and the next back leads to page 2. Navigation
             // follows the wizard's own order, not index minus one.
             bb.PerformClick(); bool b5on = (int)GetFormField(f, "page") == 5 && bb.Visible && bb.Enabled;
-            bb.PerformClick(); bool b3back = (int)GetFormField(f, "page") == 2 && bb.Visible && bb.Enabled;
+            bb.PerformClick(); bool b2back = (int)GetFormField(f, "page") == 2 && bb.Visible && bb.Enabled;
             bb.PerformClick();
-            Check("r2 back page 5 -> 4 -> Password -> 3 -> 2 (Q128h)", b4on && b5on && b3back && (int)GetFormField(f, "page") == 1);
+            Check("r2 back page 5 -> 4 -> Password -> 3 -> 2 (Q128h)", b4on && b5on && b2back && (int)GetFormField(f, "page") == 1);
             Check("r2 back keeps page-2 values", vpsBox.SelectedIndex == 4 && !famChk[1].Checked && !cRst.Checked && pwBox != null && pwBox.Text == "Pw#1");
             famChk[1].Checked = true;
             bb.PerformClick();
@@ -301,7 +301,7 @@ internal static partial class Tests {
             Check("r2 back page 2 -> 1 keeps key", (int)GetFormField(f, "page") == 0 && keyBox.Text == "LT-TEST-KEEP");
             Func<string, string> kgFunc = null, membFunc = null, regFunc = null;
             var g = new LicenseScenarios();
-            g.Capture = pg;
+            g.Capture = licCapture;
             var gmail = GetFormField(f, "gmailBox") as System.Windows.Forms.TextBox;
             var keyMsg = (System.Windows.Forms.Label)GetFormField(f, "keyMsg");
             bool hasGmailLabel = false;

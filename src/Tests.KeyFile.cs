@@ -16,9 +16,9 @@ internal static partial class Tests
     {
         // Two temp folders from one GUID: the first receives key files in turn, the second stays
         // empty so the form has nothing to auto-fill from.
-        string noKeyDir = Path.Combine(Path.GetTempPath(), "lt_q122_" + Guid.NewGuid().ToString("N"));
-        string emptyDir = noKeyDir + "_e";
-        Directory.CreateDirectory(noKeyDir);
+        string keyDir = Path.Combine(Path.GetTempPath(), "lt_q122_" + Guid.NewGuid().ToString("N"));
+        string emptyDir = keyDir + "_e";
+        Directory.CreateDirectory(keyDir);
         Directory.CreateDirectory(emptyDir);
         // The binding flags cover both static and instance; the field is later set with a null
         // target, so it must be static for SetValue to work.
@@ -35,11 +35,11 @@ internal static partial class Tests
             {
                 // A thrown call maps to "ERR", which can never equal null or the key, so a
                 // crashing finder fails every check instead of aborting the test.
-                try { return CoreCall("FindKeyFile", new object[] { noKeyDir }) as string; } catch { return "ERR"; }
+                try { return CoreCall("FindKeyFile", new object[] { keyDir }) as string; } catch { return "ERR"; }
             };
             Check("q122 no key file = null", fkOk && findKey() == null);
 
-            string f1 = Path.Combine(noKeyDir, "Key_รหัสใช้งาน.txt");
+            string f1 = Path.Combine(keyDir, "Key_รหัสใช้งาน.txt");
             File.WriteAllText(f1, "รหัสใช้งาน (Key) โปรแกรมติดตั้ง LazyTrader_MT5_Setup_v1.0.7.exe\r\n\r\nKey : " + chk + "\r\nหมดอายุ : -\r\n", new UTF8Encoding(true));
             // Files are written one at a time and deleted before the next, so each check proves
             // that one name pattern alone is enough to be found.
@@ -47,12 +47,12 @@ internal static partial class Tests
             File.Delete(f1);
             // The key is written lowercase with leading space and a trailing line break, yet must
             // come back equal to the original, so the finder has to trim and upper-case it.
-            File.WriteAllText(Path.Combine(noKeyDir, "a.key"), " " + chk.ToLowerInvariant() + "\r\n");
+            File.WriteAllText(Path.Combine(keyDir, "a.key"), " " + chk.ToLowerInvariant() + "\r\n");
             Check("q122 *.key -> key (upper)", findKey() == chk);
-            File.Delete(Path.Combine(noKeyDir, "a.key"));
-            File.WriteAllText(Path.Combine(noKeyDir, "คีย์ลูกค้า.txt"), "Key: " + chk, new UTF8Encoding(false));
+            File.Delete(Path.Combine(keyDir, "a.key"));
+            File.WriteAllText(Path.Combine(keyDir, "คีย์ลูกค้า.txt"), "Key: " + chk, new UTF8Encoding(false));
             Check("q122 คีย์*.txt -> key", findKey() == chk);
-            File.Delete(Path.Combine(noKeyDir, "คีย์ลูกค้า.txt"));
+            File.Delete(Path.Combine(keyDir, "คีย์ลูกค้า.txt"));
             // The file has the right name but no valid key; "LT-123" is key-like text that must
             // not be taken, so the result is null.
             File.WriteAllText(f1, "ไม่มีรหัสในไฟล์นี้ LT-123", new UTF8Encoding(true));
@@ -72,7 +72,7 @@ internal static partial class Tests
             Check("q122 SetupForm.KeyDirOv exists", ov != null);
             if (ov != null)
             {
-                ov.SetValue(null, noKeyDir);
+                ov.SetValue(null, keyDir);
                 using (SetupForm f = new SetupForm(""))
                 {
                     f.StartPosition = FormStartPosition.Manual;
@@ -188,7 +188,7 @@ internal static partial class Tests
             // tests on the temp folder or the stub.
             if (ov != null) ov.SetValue(null, null);
             Core.LicHttp = null;
-            try { Directory.Delete(noKeyDir, true); Directory.Delete(emptyDir, true); } catch { }
+            try { Directory.Delete(keyDir, true); Directory.Delete(emptyDir, true); } catch { }
         }
     }
 }

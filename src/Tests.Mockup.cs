@@ -23,7 +23,7 @@ internal static partial class Tests{
    // The window is shown far off screen and out of the taskbar so layout runs and sizes are real
    // without appearing to the user.
    F.StartPosition=FormStartPosition.Manual;F.Location=new Point(-4000,-4000);F.ShowInTaskbar=false;F.Show();Application.DoEvents();
-   var pages=GetFormField(F,"pages") as Panel[];int pw=(int)typeof(SetupForm).GetField("PgPw",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance).GetValue(null);
+   var pages=GetFormField(F,"pages") as Panel[];int pgPw=(int)typeof(SetupForm).GetField("PgPw",BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Static|BindingFlags.Instance).GetValue(null);
    bool scrollable=true;foreach(var pn in pages)scrollable&=pn.AutoScroll;
    Check("q141 G16 window Sizable + every page AutoScroll",F.FormBorderStyle==FormBorderStyle.Sizable&&scrollable);
    Control hk=null,hg=null;foreach(Control c in pages[0].Controls){if(c.Text=="1.1 รหัสใช้งาน ( Key )")hk=c;if(c.Text=="1.2 เข้าสู่ระบบด้วย Gmail ที่ลงทะเบียนกับเว็บ LazyTrader")hg=c;}
@@ -72,7 +72,7 @@ internal static partial class Tests{
    Check("q141 G8 2.5 label + small dot mask",pwCap!=null&&pwCap.Text=="Account Password เลขพอร์ต ( ทุกพอร์ตต้องตั้งรหัสเหมือนกัน )"&&pb.PasswordChar==0x2022&&!pb.UseSystemPasswordChar&&pwCap.Right<=((Panel)pages[1]).ClientSize.Width);
    Check("q141 G9 pull link neutral text",plk!=null&&plk.Text=="ดึงเลขพอร์ตจากเว็บโบรกเกอร์");
    Label hT=GetFormField(F,"hTitle") as Label,hS=GetFormField(F,"hSub") as Label;
-   Call(F,"ShowPage",1);var t1=hT.Text;Call(F,"ShowPage",2);var t2=hT.Text;var s2=hS.Text;Call(F,"ShowPage",pw);var t3=hT.Text;var s3=hS.Text;
+   Call(F,"ShowPage",1);var t1=hT.Text;Call(F,"ShowPage",2);var t2=hT.Text;var s2=hS.Text;Call(F,"ShowPage",pgPw);var t3=hT.Text;var s3=hS.Text;
    Check("q141 G11 titles ตั้งค่า EA / ตั้งค่า Dashboard / ตั้งค่า Dashboard Password",t1=="ตั้งค่า EA"&&t2=="ตั้งค่า Dashboard"&&t3=="ตั้งค่า Dashboard Password"&&s3=="ต้องตั้ง Password ก่อนติดตั้ง");
    Check("q141 G10 Dashboard subtitle เชื่อม EA กับแดชบอร์ด",s2=="เชื่อม EA กับแดชบอร์ด");
    var bad="";var gre=new System.Text.RegularExpressions.Regex("Google Sheet|\\bIB\\b|Agent");
@@ -102,11 +102,11 @@ internal static partial class Tests{
    var dpw=GetFormField(F,"dpwBox") as TextBox;var dpm=GetFormField(F,"dpwMsg") as Control;
    // Clearing the dashboard password with the EA tick on must make Next stay on the password page;
    // AskHook records any confirm prompt so the check can require that no prompt was raised.
-   c1.Checked=true;dpw.Text="";Call(F,"ShowPage",pw);string asked=null;var prev=SetupForm.AskHook;SetupForm.AskHook=m=>{asked=m;return false;};
+   c1.Checked=true;dpw.Text="";Call(F,"ShowPage",pgPw);string asked=null;var prev=SetupForm.AskHook;SetupForm.AskHook=m=>{asked=m;return false;};
    // AskHook is static, so the previous hook is restored in finally even when Next throws;
    // otherwise later checks would keep answering every prompt with false.
    try{Call(F,"Next");}finally{SetupForm.AskHook=prev;}
-   Check("q141 G13 Password empty + ใส่ EA = stay, red msg, no confirm",(int)GetFormField(F,"page")==pw&&asked==null&&dpm.Text.Contains("ต้องตั้ง Password"));
+   Check("q141 G13 Password empty + ใส่ EA = stay, red msg, no confirm",(int)GetFormField(F,"page")==pgPw&&asked==null&&dpm.Text.Contains("ต้องตั้ง Password"));
    Call(F,"ShowPage",4);Application.DoEvents();
    Button bm=GetFormField(F,"bDoneMt5") as Button,bd=GetFormField(F,"bDoneDash") as Button,bw=GetFormField(F,"bDoneWeb") as Button;
    Check("q141 G12 done page 3 buttons mockup text, one row, fit",bm!=null&&bd!=null&&bw!=null&&bm.Parent==pages[4]&&bm.Text=="เปิดโฟลเดอร์ MT5 ที่ติดตั้ง"&&bd.Text=="เปิดหน้า Dashboard"&&bw.Text=="เปิดเว็บไซต์ LazyTrader"&&bm.Top==bd.Top&&bd.Top==bw.Top&&bm.Right<bd.Left&&bd.Right<bw.Left&&bw.Right<=pages[4].ClientSize.Width);
@@ -115,7 +115,7 @@ internal static partial class Tests{
    // Clearing running first lets the Back click act on the done page; the check then expects to
    // land on the password page rather than the one before the done page.
    SetFld(F,"running",false);((Button)GetFormField(F,"bBack")).PerformClick();
-   Check("q141 G12 Back on done page -> Password page",(int)GetFormField(F,"page")==pw);
+   Check("q141 G12 Back on done page -> Password page",(int)GetFormField(F,"page")==pgPw);
    F.Close();
   }finally{if(F!=null)F.Dispose();}
  }

@@ -171,9 +171,9 @@ internal static partial class Tests
                     if (tw + System.Windows.Forms.SystemInformation.VerticalScrollBarWidth + 10 > bx.Width) { mis += cn + ":" + o + "(" + tw + ">" + bx.Width + ");"; break; }
                 }
             }
-            ComboBox simBox = (ComboBox)GetFormField(f, "symBox"); Panel vpsRow = ((Panel[])GetFormField(f, "pages"))[1];
+            ComboBox symBox = (ComboBox)GetFormField(f, "symBox"); Panel eaPage = ((Panel[])GetFormField(f, "pages"))[1];
             Check("q126e combo items fully visible (text+arrow fit) ; VPS+symbol row inside page " + mis,
-              mis == "" && simBox.Right <= vpsRow.ClientSize.Width && simBox.Left >= vps.Right + 4);
+              mis == "" && symBox.Right <= eaPage.ClientSize.Width && symBox.Left >= vps.Right + 4);
         }
     }
 }

@@ -147,19 +147,19 @@ internal static partial class Tests {
     /// MT5 pick (sub-range wave), UI checkboxes, page fits or scrolls.</summary>
     private static void PickArgAndSetupUiTests() {
         // a+b) PickArg: default pick = empty (full wave unchanged); subsets = "-Pick 1,3".
-        Func<int, bool[]> all10 = n => { var m = new bool[10]; for (int i = 0; i < n; i++) m[i] = true; return m; };
+        Func<int, bool[]> firstN = n => { var m = new bool[10]; for (int i = 0; i < n; i++) m[i] = true; return m; };
         // The four results stay null if CoreCall throws, so every check below fails instead of
         // aborting the run.
         object def = null, one = null, second = null, none = null;
         try {
             // All 10 ticked gives no argument at all, so the default full wave stays unchanged.
-            def = CoreCall("PickArg", new object[] { all10(10), 1 });
-            one = CoreCall("PickArg", new object[] { all10(1), 1 });
+            def = CoreCall("PickArg", new object[] { firstN(10), 1 });
+            one = CoreCall("PickArg", new object[] { firstN(1), 1 });
             // The second argument is the VPS number. VPS 2 maps box 1 to port 11, so the first two
             // boxes give "11,12".
-            second = CoreCall("PickArg", new object[] { all10(2), 2 });
+            second = CoreCall("PickArg", new object[] { firstN(2), 2 });
             // Nothing ticked still yields "-Pick 0", which keeps client 01 only.
-            none = CoreCall("PickArg", new object[] { all10(0), 1 });
+            none = CoreCall("PickArg", new object[] { firstN(0), 1 });
         } catch {}
         Check("q68 pick all = no arg (default 11-port unchanged)", (def as string) == "");
         Check("q68 pick MT5 1 only = ' -Pick 1'", (one as string) == " -Pick 1");

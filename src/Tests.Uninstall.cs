@@ -48,8 +48,8 @@ internal static partial class Tests
     string dd = Path.Combine(codeA, "AAAA01");
     // Tags without a leading zero name portable installs whose data sits in the install folder
     // itself.
-    string m2 = idir + "1";    // MT5 1, not running
-    string m3 = idir + "2";    // MT5 2, running
+    string mt5One = idir + "1";    // MT5 1, not running
+    string mt5Two = idir + "2";    // MT5 2, running
     string codeSub = @"MQL5\Experts\LazyTrader";
     string prSub = @"MQL5\Presets\LazyTrader";
     try {
@@ -69,20 +69,20 @@ internal static partial class Tests
         prSub + @"\other.set", @"MQL5\Profiles\Charts\Default\chart01.chr", @"config\common.ini", "LazyTrader_ok.txt" };
       foreach (string f in dataFiles) MakeFile(Path.Combine(dd, f));
       // MT5 1 and MT5 2 are found by folder name
-      Directory.CreateDirectory(Path.Combine(m2, "logs"));      // not running
+      Directory.CreateDirectory(Path.Combine(mt5One, "logs"));      // not running
       // One course pair in the portable install -> expect "ลบ 2 ไฟล์".
-      MakeFile(Path.Combine(m2, codeSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.ex5"));
-      MakeFile(Path.Combine(m2, prSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.set"));
+      MakeFile(Path.Combine(mt5One, codeSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.ex5"));
+      MakeFile(Path.Combine(mt5One, prSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.set"));
       // Only ex5/set course files are removed; a stray file keeps the B_คอร์ส folder itself alive
       // too.
-      MakeFile(Path.Combine(m2, codeSub + @"\B_คอร์ส\readme.txt"));  // not a course pair -> untouched
-      Directory.CreateDirectory(Path.Combine(m3, "logs"));      // running
-      MakeFile(Path.Combine(m3, codeSub + @"\B_คอร์ส\LT_B004_X_Course.ex5"));
-      MakeFile(Path.Combine(m3, prSub + @"\B_คอร์ส\LT_B004_X_Course.set"));
+      MakeFile(Path.Combine(mt5One, codeSub + @"\B_คอร์ส\readme.txt"));  // not a course pair -> untouched
+      Directory.CreateDirectory(Path.Combine(mt5Two, "logs"));      // running
+      MakeFile(Path.Combine(mt5Two, codeSub + @"\B_คอร์ส\LT_B004_X_Course.ex5"));
+      MakeFile(Path.Combine(mt5Two, prSub + @"\B_คอร์ส\LT_B004_X_Course.set"));
       List<string> running = new List<string>();
       // A running terminal is matched by exe path inside its install folder; that MT5 must be
       // skipped with a close-MT5 message.
-      running.Add(Path.Combine(m3, "terminal64.exe"));          // MT5 2 is running
+      running.Add(Path.Combine(mt5Two, "terminal64.exe"));          // MT5 2 is running
       List<string> res = null;
       // Tag "3" has no folder at all, so the result should still hold a line for it, saying it was
       // skipped.
@@ -93,7 +93,7 @@ internal static partial class Tests
       Check("q99 result: one Thai line per MT5 (" + joined + ")", res != null && res.Count == 4);
       Check("q99 MT5 01 (origin.txt data dir): ลบ 4 ไฟล์", res != null && res.Count == 4 && res[0] == "MT5 01: ลบ 4 ไฟล์");
       Check("q99 MT5 1 (portable data dir): ลบ 2 ไฟล์", res != null && res.Count == 4 && res[1] == "MT5 1: ลบ 2 ไฟล์");
-      Check("q99 MT5 2 running: ask to close, nothing removed", res != null && res.Count == 4 && res[2].StartsWith("MT5 2: ") && res[2].Contains("ปิด MT5") && res[2].Contains("ไม่ได้ลบ") && File.Exists(Path.Combine(m3, codeSub + @"\B_คอร์ส\LT_B004_X_Course.ex5")) && File.Exists(Path.Combine(m3, prSub + @"\B_คอร์ส\LT_B004_X_Course.set")));
+      Check("q99 MT5 2 running: ask to close, nothing removed", res != null && res.Count == 4 && res[2].StartsWith("MT5 2: ") && res[2].Contains("ปิด MT5") && res[2].Contains("ไม่ได้ลบ") && File.Exists(Path.Combine(mt5Two, codeSub + @"\B_คอร์ส\LT_B004_X_Course.ex5")) && File.Exists(Path.Combine(mt5Two, prSub + @"\B_คอร์ส\LT_B004_X_Course.set")));
       Check("q99 MT5 3 not installed: skipped line", res != null && res.Count == 4 && res[3].StartsWith("MT5 3: ") && res[3].Contains("ข้าม"));
       // Empty course folders are deleted but the LazyTrader parents must stay, since other files
       // may live there.
@@ -104,9 +104,9 @@ internal static partial class Tests
       foreach (string f in dataFiles) if (!File.Exists(Path.Combine(dd, f))) dataOk = false;
       Check("q99 nothing else touched (free EA, other presets, chart01.chr, common.ini, marker)", dataOk);
       Check("q99 MT5 1: course ex5/set gone, other file in folder kept",
-        !File.Exists(Path.Combine(m2, codeSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.ex5")) &&
-        !File.Exists(Path.Combine(m2, prSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.set")) &&
-        File.Exists(Path.Combine(m2, codeSub + @"\B_คอร์ส\readme.txt")));
+        !File.Exists(Path.Combine(mt5One, codeSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.ex5")) &&
+        !File.Exists(Path.Combine(mt5One, prSub + @"\B_คอร์ส\LT_B003_MACDCross_Course.set")) &&
+        File.Exists(Path.Combine(mt5One, codeSub + @"\B_คอร์ส\readme.txt")));
       // second uninstall = nothing left ("ลบ 0 ไฟล์", no error)
       List<string> res2 = null;
       // Running list is empty here so nothing blocks; a repeat run must count zero, not throw on

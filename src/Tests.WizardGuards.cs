@@ -401,7 +401,7 @@ internal static partial class Tests
             Application.DoEvents();
             Button shB = GetFormField(a, "sheetLink") as Button;
             Label shH = GetFormField(a, "sheetHint") as Label;
-            TextBox ucB = (TextBox)GetFormField(a, "codeBox");
+            TextBox codeB = (TextBox)GetFormField(a, "codeBox");
             Label smL = (Label)GetFormField(a, "sheetMsg");
             TextBox usB = (TextBox)GetFormField(a, "urlBox");
             Check("q128g P2 ทดสอบชีตเพื่ออัปเดต = ปุ่มมีกรอบ ขวาช่อง URL แถวเดียวกัน (Q141b changed : was right of Code box ; mockup 4.3 row) ตัวหนังสือไม่ถูกตัด",
@@ -411,7 +411,7 @@ internal static partial class Tests
                 && shB.Right <= pgs[2].ClientSize.Width
                 && TextRenderer.MeasureText(shB.Text, shB.Font).Width + 12 <= shB.Width);
             Check("q128g P2 no hint line under box (Q141b changed : was sheetHint visible ; mockup puts it in 4.3 text) ; sheetMsg under URL row",
-                shH != null && !shH.Visible && smL.Top >= usB.Bottom && smL.Top >= ucB.Bottom);
+                shH != null && !shH.Visible && smL.Top >= usB.Bottom && smL.Top >= codeB.Bottom);
             a.Close();
         }
         finally
