@@ -104,10 +104,10 @@ internal static class Hub
         return n.Length > 64 ? n.Substring(0, 64) : n;
     }
 
-    public class Reg { public string PcId, PcToken, Expires; }
+    public class Registration { public string PcId, PcToken, Expires; }
 
     /// <summary>pair_token → pc_id + pc_token + expires</summary>
-    public static int Register(string pairToken, out Reg reg)
+    public static int Register(string pairToken, out Registration reg)
     {
         reg = null;
         string body;
@@ -116,7 +116,7 @@ internal static class Hub
             null, out body);
         if (code == 200)
         {
-            reg = new Reg { PcId = ExtractJsonValue(body, "pc_id"), PcToken = ExtractJsonValue(body, "pc_token"), Expires = ExtractJsonValue(body, "expires_at") };
+            reg = new Registration { PcId = ExtractJsonValue(body, "pc_id"), PcToken = ExtractJsonValue(body, "pc_token"), Expires = ExtractJsonValue(body, "expires_at") };
             // A 200 reply without pc_id or pc_token is rewritten as 502, so Login counts it as a
             // soft failure and never stores half a record.
             if (string.IsNullOrEmpty(reg.PcId) || string.IsNullOrEmpty(reg.PcToken)) { reg = null; return 502; }
@@ -211,7 +211,7 @@ internal static class Hub
         string tok = PairToken(code);
         if (tok == null) { note = NeedCode; return false; }
 
-        Reg reg;
+        Registration reg;
         int c = Register(tok, out reg);
         if (c == 200 && reg != null)
         {

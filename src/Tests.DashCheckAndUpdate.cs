@@ -194,8 +194,7 @@ static partial class Tests {
         Check("q120 Code.gs deploy id = LIC_URL only (1 line)",
             gs != null && gs.Contains("const LIC_URL = 'https://script.google.com/macros/s/YOUR_DEPLOYMENT_ID/exec';") && !Regex.IsMatch(gsNoLic, "AKfycb[\\w-]{20,}"));
         foreach (string pat in secret) {
-            string scanGs = gsNoLic;
-            if (scanGs != null && Regex.IsMatch(scanGs, pat)) hits.Add("Code.gs~" + pat);
+            if (gsNoLic != null && Regex.IsMatch(gsNoLic, pat)) hits.Add("Code.gs~" + pat);
             if (web != null && Regex.IsMatch(web, pat)) hits.Add("Web.html~" + pat);
         }
         if (!string.IsNullOrEmpty(S)) {

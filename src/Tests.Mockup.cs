@@ -69,7 +69,7 @@ internal static partial class Tests{
     ce.Checked=false;cu.Checked=false;
    }
    var pwCap=GetFormField(F,"pwLbl") as Control;var plk=GetFormField(F,"pullLink") as Control;var pb=GetFormField(F,"pwBox") as TextBox;
-   Check("q141 G8 2.5 label + small dot mask",pwCap!=null&&pwCap.Text=="Account Password เลขพอร์ต ( ทุกพอร์ตต้องตั้งรหัสเหมือนกัน )"&&pb.PasswordChar==0x2022&&!pb.UseSystemPasswordChar&&pwCap.Right<=((Panel)pages[1]).ClientSize.Width);
+   Check("q141 G8 2.5 label + small dot mask",pwCap!=null&&pwCap.Text=="Account Password เลขพอร์ต ( ทุกพอร์ตต้องตั้งรหัสเหมือนกัน )"&&pb.PasswordChar==0x2022&&!pb.UseSystemPasswordChar&&pwCap.Right<=pages[1].ClientSize.Width);
    Check("q141 G9 pull link neutral text",plk!=null&&plk.Text=="ดึงเลขพอร์ตจากเว็บโบรกเกอร์");
    Label hT=GetFormField(F,"hTitle") as Label,hS=GetFormField(F,"hSub") as Label;
    Call(F,"ShowPage",1);var t1=hT.Text;Call(F,"ShowPage",2);var t2=hT.Text;var s2=hS.Text;Call(F,"ShowPage",pgPw);var t3=hT.Text;var s3=hS.Text;

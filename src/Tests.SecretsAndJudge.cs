@@ -302,7 +302,7 @@ internal static partial class Tests {
         if (s != null) foreach (var line in (List<string[]>)s) { ss = ss + line[1] + "\n"; if (line[0] == "warn" && line[1].Contains("MT5 5 กำลังอัปเดตครั้งแรก — เปิดเองได้ปกติ")) sawWarn = true;
             if (line[0] == "bad") hasBadLine = true; }
         Check("q96 summary: success headline + 'ผ่าน 2   รอ 3   ไม่ผ่าน 0   ข้าม 1' + yellow per MT5, no red, no AVX",
-            s != null && ss.StartsWith("✔ ติดตั้งเสร็จเรียบร้อย") && ss.Contains("ผ่าน 2   รอ 3   ไม่ผ่าน 0   ข้าม 1") && (sawWarn == true) && !hasBadLine && !ss.Contains("AVX"));
+            s != null && ss.StartsWith("✔ ติดตั้งเสร็จเรียบร้อย") && ss.Contains("ผ่าน 2   รอ 3   ไม่ผ่าน 0   ข้าม 1") && sawWarn && !hasBadLine && !ss.Contains("AVX"));
         // g) StartedTags: data dir | running process | origin.txt, not just exe
         string wavRoot = Path.Combine(Path.GetTempPath(), "lt_q96_" + Guid.NewGuid().ToString("N"));
         string t1 = Path.Combine(wavRoot, "MetaTrader 5 ");
@@ -341,7 +341,7 @@ internal static partial class Tests {
                 doneLbl.Select(0, 3);
                 headGreen = doneLbl.Text.StartsWith("✔ ติดตั้งเสร็จเรียบร้อย") && doneLbl.SelectionColor.ToArgb() == SetupForm.Good.ToArgb();
             }
-            Check("q96 done page: green success headline + yellow pending line", finOk && doneLbl != null && (headGreen == true) && (stepsYellow == true) && !doneLbl.Text.Contains("AVX"));
+            Check("q96 done page: green success headline + yellow pending line", finOk && doneLbl != null && headGreen && stepsYellow && !doneLbl.Text.Contains("AVX"));
         }
         // k) payload unchanged by the crash-only policy (manifest still 100 + .set)
         int ex5 = 0, setN = 0;

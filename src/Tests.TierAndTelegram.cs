@@ -149,8 +149,7 @@ internal static partial class Tests
                 // reversed positions count as out of order.
                 foreach (string hs in new string[] { "2.1 ", "2.2 ", "2.3 ", "2.4 ", "2.5 " })
                 {
-                    string want = hs;
-                    Control lb = Under(pgs[pgAcc], (x) => (x is Label) && (x.Text + " ").StartsWith(want));
+                    Control lb = Under(pgs[pgAcc], (x) => (x is Label) && (x.Text + " ").StartsWith(hs));
                     if (lb == null || lb.Top <= last) headBad += hs + ";";
                     else last = lb.Top;
                 }
