@@ -661,13 +661,12 @@ partial class SetupForm : Form {
     bSetPw.Click+=delegate{SetDashPw(false);};
     dpwBox.TextChanged+=delegate{dpwMsg.Text="";};
     p7.Controls.AddRange(new Control[]{dpL,dpwBox,dpwEye,bSetPw});
-    int innerW=PX+PW;
     Size sT=dpL.PreferredSize;
     int rowP=Math.Max(sT.Height,bSetPw.Height);
     dpL.Location=new Point(PX,y+(rowP-sT.Height)/2);
     // The button is right-aligned to 532. The eye sits 8 px left of it, and the password box fills
     // the space between the label and the eye.
-    bSetPw.Location=new Point(innerW-bSetPw.Width,y+(rowP-bSetPw.Height)/2);
+    bSetPw.Location=new Point(pw-bSetPw.Width,y+(rowP-bSetPw.Height)/2);
     dpwEye.Bounds=new Rectangle(bSetPw.Left-8-(te+2),y+(rowP-te)/2,te+2,te);
     dpwBox.Bounds=new Rectangle(dpL.Left+sT.Width+6,y+(rowP-te)/2,dpwEye.Left-3-(dpL.Left+sT.Width+6),te);
     y+=rowP+8;

@@ -423,7 +423,7 @@ partial class SetupForm : Form
             Application.DoEvents();
             string root = termRootOv ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"MetaQuotes\\Terminal");
             Cursor=Cursors.WaitCursor;
-            try { string jr=journal,jt=root; Action<string> jl = m=>{ try { if(logBox!=null) LogLine(m); } catch{} }; Core.Rollback(jr,jt,jl); }
+            try { Core.Rollback(journal, root, m=>{ try { if(logBox!=null) LogLine(m); } catch{} }); }
             finally { Cursor=Cursors.Default; }
             if (stepLbl!=null) stepLbl.Text="ยกเลิกเรียบร้อย — กดติดตั้งใหม่ได้";
         }
